@@ -429,7 +429,7 @@ public sealed class Mesh
     }
 
     /// <summary>(uzavretý 2-varietný, počet hrán bez protiľahlej hrany, počet viacnásobne použitých orientovaných hrán)</summary>
-    public (bool Manifold, int NonManifoldEdges, int NonManifoldVertices) Check()
+    public (bool Closed, int OpenEdges, int BadEdges) Check()
     {
         var m = Weld();
         var edges = new Dictionary<(int, int), int>();
@@ -454,7 +454,7 @@ public sealed class Mesh
     }
 
     /// <summary>Priesečník lúča s trojuholníkmi (Möller–Trumbore): najbližší zásah (vzdialenosť, index trojuholníka) alebo null.</summary>
-    public (float t, int tri)? Raycast(Vector3 origin, Vector3 dir)
+    public (float dist, int triangle)? Raycast(Vector3 origin, Vector3 dir)
     {
         var best = float.MaxValue;
         var tri = -1;

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -176,4 +177,163 @@ public sealed class SceneFile
     /// </summary>
     public int Schema { get; set; } = 1;
     public Scene Scene { get; set; } = new();
+}
+
+/// <summary>
+/// Úložisko scén: &lt;AppData&gt;/3DCore/scenes/&lt;id&gt;/ (scene.json, meshes/*.mesh, textures/, thumb.png).
+/// </summary>
+public static class SceneStore
+{
+    public static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "3DCore");
+    public static string ScenesDir => Path.Combine(Root, "scenes");
+    public static string CacheDir => Path.Combine(Root, "cache");
+    /// <summary>Dokumenty\3DCore – sem idú exporty a G-code.</summary>
+    public static string ExportsDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "3DCore");
+
+    public static readonly JsonSerializerOptions JsonOptions = new()
+    {
+        WriteIndented = true,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Converters = { new Vector3Converter() },
+    };
+
+    public static string SceneDir(string sceneId) => Path.Combine(ScenesDir, sceneId);
+    static string SceneFilePath(string sceneId) => Path.Combine(SceneDir(sceneId), "scene.json");
+    static string MeshPath(Scene s, string meshId) => Path.Combine(SceneDir(s.Id), "meshes", meshId + ".mesh");
+
+    public static string TexturePath(Scene scene, string relativePath) =>
+        Path.GetFullPath(Path.Combine(SceneDir(scene.Id), relativePath.Replace('\\', '/')));
+
+    public static string ToJson(Scene s) => JsonSerializer.Serialize(new SceneFile { Scene = s }, JsonOptions);
+    public static Scene FromJson(string json) => JsonSerializer.Deserialize<SceneFile>(json, JsonOptions)!.Scene;
+
+    public static void Save(Scene s)
+    {
+        if (string.IsNullOrEmpty(s.Id)) s.Id = Editing.NewId();
+        Directory.CreateDirectory(SceneDir(s.Id));
+        File.WriteAllText(SceneFilePath(s.Id), ToJson(s));
+    }
+
+    /// <summary>Načíta scénu podľa id alebo cesty k scene.json / priečinku scény.</summary>
+    public static Scene? Load(string idOrPath)
+    {
+        string p = File.Exists(idOrPath) ? idOrPath
+            : Directory.Exists(idOrPath) ? Path.Combine(idOrPath, "scene.json")
+            : SceneFilePath(idOrPath);
+        if (!File.Exists(p)) return null;
+        try { return FromJson(File.ReadAllText(p)); }
+        catch (JsonException) { return null; }
+    }
+
+    public static void Delete(string sceneId)
+    {
+        if (string.IsNullOrEmpty(sceneId)) return;
+        var d = SceneDir(sceneId);
+        if (Directory.Exists(d)) Directory.Delete(d, true);
+    }
+
+    /// <summary>Všetky uložené scény, najnovšie prvé.</summary>
+    public static List<Scene> ListAll()
+    {
+        if (!Directory.Exists(ScenesDir)) return new();
+        return Directory.GetDirectories(ScenesDir)
+            .Select(d => Load(Path.Combine(d, "scene.json")))
+            .OfType<Scene>()
+            .OrderByDescending(s => s.UpdatedAt)
+            .ToList();
+    }
+
+    /// <summary>Zmaže siete a textúry, ktoré žiadny uzol ani materiál scény nepoužíva.</summary>
+    public static void Prune(Scene s)
+    {
+        var meshes = Path.Combine(SceneDir(s.Id), "meshes");
+        if (Directory.Exists(meshes))
+        {
+            var used = s.Nodes.Where(n => n.MeshId != null).Select(n => n.MeshId + ".mesh").ToHashSet();
+            foreach (var f in Directory.GetFiles(meshes))
+                if (!used.Contains(Path.GetFileName(f))) File.Delete(f);
+        }
+        var textures = Path.Combine(SceneDir(s.Id), "textures");
+        if (Directory.Exists(textures))
+        {
+            var used = s.Materials.Where(m => m.Texture != null).Select(m => TexturePath(s, m.Texture!)).ToHashSet();
+            foreach (var f in Directory.GetFiles(textures))
+                if (!used.Contains(Path.GetFullPath(f))) File.Delete(f);
+        }
+    }
+
+    public static void SaveMesh(Scene s, Mesh m)
+    {
+        if (string.IsNullOrEmpty(m.Id)) m.Id = Editing.NewId();
+        var path = MeshPath(s, m.Id);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write(m.Positions.Count);
+        foreach (var p in m.Positions) { w.Write(p.X); w.Write(p.Y); w.Write(p.Z); }
+        // Normály a UV sú voliteľné (0 = chýbajú).
+        w.Write(m.Normals.Count);
+        foreach (var n in m.Normals) { w.Write(n.X); w.Write(n.Y); w.Write(n.Z); }
+        w.Write(m.Uvs.Count);
+        foreach (var uv in m.Uvs) { w.Write(uv.X); w.Write(uv.Y); }
+        w.Write(m.Indices.Count);
+        foreach (var i in m.Indices) w.Write(i);
+        w.Write(m.FaceExtruder?.Count ?? -1);
+        if (m.FaceExtruder != null) w.Write(m.FaceExtruder.ToArray());
+    }
+
+    public static Mesh? LoadMesh(Scene s, string meshId)
+    {
+        var path = MeshPath(s, meshId);
+        if (!File.Exists(path)) return null;
+        using var r = new BinaryReader(File.OpenRead(path));
+        var m = new Mesh { Id = meshId };
+        int n = r.ReadInt32();
+        for (int i = 0; i < n; i++) m.Positions.Add(new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
+        n = r.ReadInt32();
+        for (int i = 0; i < n; i++) m.Normals.Add(new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
+        n = r.ReadInt32();
+        for (int i = 0; i < n; i++) m.Uvs.Add(new Vector2(r.ReadSingle(), r.ReadSingle()));
+        n = r.ReadInt32();
+        for (int i = 0; i < n; i++) m.Indices.Add(r.ReadInt32());
+        n = r.ReadInt32();
+        if (n >= 0) m.FaceExtruder = r.ReadBytes(n).ToList();
+        return m;
+    }
+
+    /// <summary>Balík .3dcore: zip so scene.json a súbormi scény (siete, textúry, náhľad).</summary>
+    public static void ExportPackage(Scene s, string path)
+    {
+        var dir = SceneDir(s.Id);
+        if (File.Exists(path)) File.Delete(path);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        var e = zip.CreateEntry("scene.json");
+        using (var w = new StreamWriter(e.Open())) w.Write(ToJson(s));
+        if (!Directory.Exists(dir)) return;
+        foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+        {
+            var rel = Path.GetRelativePath(dir, f).Replace('\\', '/');
+            if (rel != "scene.json") zip.CreateEntryFromFile(f, rel);
+        }
+    }
+
+    /// <summary>Načíta balík .3dcore ako NOVÚ scénu (nové id); pôvodná scéna zostane nedotknutá.</summary>
+    public static Scene ImportPackage(string path)
+    {
+        using var zip = ZipFile.OpenRead(path);
+        var entry = zip.GetEntry("scene.json") ?? throw new InvalidDataException("Balik neobsahuje scene.json");
+        Scene s;
+        using (var r = new StreamReader(entry.Open())) s = FromJson(r.ReadToEnd());
+        s.Id = Editing.NewId();
+        var dir = SceneDir(s.Id);
+        Directory.CreateDirectory(dir);
+        foreach (var e in zip.Entries)
+        {
+            if (e.FullName == "scene.json" || e.FullName.EndsWith('/')) continue;
+            var dest = Path.GetFullPath(Path.Combine(dir, e.FullName));
+            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+            e.ExtractToFile(dest, true);
+        }
+        Save(s);
+        return s;
+    }
 }

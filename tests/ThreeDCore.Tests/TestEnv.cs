@@ -1,0 +1,29 @@
+using System.Runtime.CompilerServices;
+
+namespace ThreeDCore.Tests;
+
+/// <summary>Points the stores (application data, documents) at a temp folder before any test runs,
+/// so no test touches the user's folders.</summary>
+static class TestEnv
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "threedcore-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        // GetFolderPath gives "" for a folder that does not exist, so each one is made first.
+        foreach (var (name, dir) in new[] { ("HOME", Home), ("XDG_CONFIG_HOME", Path.Combine(Home, ".config")), ("XDG_DATA_HOME", Path.Combine(Home, ".local", "share")) })
+        {
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable(name, dir);
+        }
+    }
+
+    /// <summary>A new empty folder under the test home.</summary>
+    public static string NewDir(string name)
+    {
+        var d = Path.Combine(Home, name + "-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(d);
+        return d;
+    }
+}
