@@ -61,7 +61,7 @@ public sealed partial class EditorWindow : Window
             // A package export saves the scene first, then packages it; other extensions go to the
             // mesh writer as binary.
             if (d.FileName.EndsWith(".3dcore", StringComparison.OrdinalIgnoreCase)) { _s.Save(); SceneStore.ExportPackage(_s.Scene, d.FileName); }
-            else Export.Write(_s, d.FileName, ascii: false);
+            else Export.Write(_s, d.FileName);
             _status.Text = "Exportovane: " + d.FileName;
         }
         catch (Exception ex) { _status.Text = "Export zlyhal: " + ex.Message; }

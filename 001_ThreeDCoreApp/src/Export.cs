@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Numerics;
 using ThreeDCore.Core;
-using ThreeDCore.Core.ThreeMf;
+using static ThreeDCore.Core.ThreeMf;
 
 namespace ThreeDCore.App;
 
@@ -113,7 +113,7 @@ public static class Export
     /// <summary>Slicne scenu cez PrusaSlicer s profilmi z bundlu. Projekt (3MF) aj konfiguraciu
     /// (ini) pripravi sam v cache adresari.</summary>
     public static async Task<Prusa.SliceResult> SliceAsync(Session s, string outGcode,
-                                                           IProgress<string>? progress, CancellationToken ct = default)
+                                                           IProgress<string>? progress = null, CancellationToken ct = default)
     {
         var bundlePath = Prusa.FindBundle() ?? throw new FileNotFoundException(
             "Profily PrusaSliceru (PrusaResearch.ini) sa nenasli - nainstaluj PrusaSlicer.");

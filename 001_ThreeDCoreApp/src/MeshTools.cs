@@ -37,7 +37,7 @@ public static class MeshTools
 
         // The hole is centred on the object's top face in world space and then lowered by the
         // depth, so it runs from the top down.
-        var center = new Vector3((b.Value.Min.X + b.Value.Max.X) / 2f, (b.Value.Min.Y + b.Value.Max.Y) / 2f, b.Value.Max.Z);
+        var center = new Vector3((b.Value.min.X + b.Value.max.X) / 2f, (b.Value.min.Y + b.Value.max.Y) / 2f, b.Value.max.Z);
         // The position is stored relative to the parent, so the world point must be brought into
         // the parent's local frame.
         Matrix4x4.Invert(Editing.WorldMatrix(s.Scene, target), out var inv);
@@ -137,8 +137,8 @@ public static class MeshTools
         var wb = Editing.WorldBounds(s.Scene, n);
         if (wb != null)
         {
-            double lo = axis switch { 'x' => wb.Value.Min.X, 'y' => wb.Value.Min.Y, _ => wb.Value.Min.Z };
-            double hi = axis switch { 'x' => wb.Value.Max.X, 'y' => wb.Value.Max.Y, _ => wb.Value.Max.Z };
+            double lo = axis switch { 'x' => wb.Value.min.X, 'y' => wb.Value.min.Y, _ => wb.Value.min.Z };
+            double hi = axis switch { 'x' => wb.Value.max.X, 'y' => wb.Value.max.Y, _ => wb.Value.max.Z };
             // Positions within 0.01 mm of either face are refused, so each side keeps a real
             // slice.
             if (worldPos <= lo + 0.01 || worldPos >= hi - 0.01)
@@ -185,7 +185,7 @@ public static class MeshTools
         var b = Editing.WorldBounds(s.Scene, target);
         // With no geometry a 20 mm fallback size is used; each side of the box is half the
         // object's size but at least 5.
-        var size = b != null ? b.Value.Max - b.Value.Min : new Vector3(20, 20, 20);
+        var size = b != null ? b.Value.max - b.Value.min : new Vector3(20, 20, 20);
         var mesh = Primitives.Box(Math.Max(5f, size.X / 2f), Math.Max(5f, size.Y / 2f), Math.Max(5f, size.Z / 2f));
         mesh.Id = Editing.NewId();
         s.RegisterMesh(mesh);

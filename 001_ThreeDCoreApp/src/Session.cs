@@ -158,6 +158,6 @@ public sealed class Session
             }
         }, mergeKey);
     }
-    public (System.Numerics.Vector3, System.Numerics.Vector3)? Bounds(Node n) =>
+    public (System.Numerics.Vector3 min, System.Numerics.Vector3 max)? Bounds(Node n) =>
         Editing.WorldBounds(Scene, n);
 }
