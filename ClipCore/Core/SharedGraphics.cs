@@ -1,0 +1,67 @@
+using System.Text.Json;
+
+namespace ClipCore.Core;
+
+/// <summary>Grafika (obrazok alebo video) v kniznici zdielanej medzi aplikaciami ClipCore, PhotoCore a 3DCore.</summary>
+public sealed class SharedGraphic
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    /// <summary>Meno skopirovaneho suboru v SharedGraphics.Dir.</summary>
+    public string File { get; set; } = "";
+    public string? Thumb { get; set; }
+    public int Width { get; set; }
+    public int Height { get; set; }
+    /// <summary>Dlzka videa v mikrosekundach; 0 pre obrazok.</summary>
+    public long DurationUs { get; set; }
+    /// <summary>Farba platna, ktoru ma ClipCore vyklucovat (video so zelenym pozadim).</summary>
+    public string? KeyColor { get; set; }
+    public string SourceApp { get; set; } = "";
+    public string SourceId { get; set; } = "";
+    public DateTime Added { get; set; }
+}
+
+/// <summary>Kniznica zdielanych grafik: priecinok a index.json pod ApplicationData/ClipCore.</summary>
+public static class SharedGraphics
+{
+    public static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ClipCore", "shared");
+    static string IndexPath => Path.Combine(Dir, "index.json");
+    static readonly object Gate = new();
+
+    /// <summary>Skopiruje obrazok do kniznice; predosla grafika z toho isteho zdroja sa nahradi.</summary>
+    public static SharedGraphic Add(string path, string name, int width, int height, string sourceApp, string sourceId)
+        => Store(new SharedGraphic { Name = name, Width = width, Height = height, SourceApp = sourceApp, SourceId = sourceId }, path, null);
+
+    /// <summary>Skopiruje video a jeho nahlad do kniznice.</summary>
+    public static SharedGraphic AddVideo(string path, string thumbPath, string name, int width, int height, long durationUs,
+        string keyColor, string sourceApp, string sourceId)
+        => Store(new SharedGraphic { Name = name, Width = width, Height = height, DurationUs = durationUs, KeyColor = keyColor, SourceApp = sourceApp, SourceId = sourceId }, path, thumbPath);
+
+    static SharedGraphic Store(SharedGraphic g, string path, string? thumbPath)
+    {
+        lock (Gate)
+        {
+            Directory.CreateDirectory(Dir);
+            var all = System.IO.File.Exists(IndexPath)
+                ? JsonSerializer.Deserialize<List<SharedGraphic>>(System.IO.File.ReadAllText(IndexPath)) ?? []
+                : [];
+            foreach (var old in all.Where(o => o.SourceApp == g.SourceApp && o.SourceId == g.SourceId).ToList())
+            {
+                all.Remove(old);
+                foreach (var f in new[] { old.File, old.Thumb }.OfType<string>()) System.IO.File.Delete(Path.Combine(Dir, f));
+            }
+            g.Id = Editing.NewId();
+            g.Added = DateTime.UtcNow;
+            g.File = g.Id + Path.GetExtension(path);
+            System.IO.File.Copy(path, Path.Combine(Dir, g.File));
+            if (thumbPath is not null)
+            {
+                g.Thumb = g.Id + "-thumb" + Path.GetExtension(thumbPath);
+                System.IO.File.Copy(thumbPath, Path.Combine(Dir, g.Thumb));
+            }
+            all.Add(g);
+            System.IO.File.WriteAllText(IndexPath, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
+            return g;
+        }
+    }
+}
