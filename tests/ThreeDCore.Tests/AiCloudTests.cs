@@ -1,0 +1,88 @@
+using System.Net;
+using PhotoCore.Editor;
+using SkiaSharp;
+using Xunit;
+
+namespace ThreeDCore.Tests;
+
+/// <summary>AiCloud against the AI stand-in (stubs/AiCloudStub) started here, and AiSettings in the test home.</summary>
+public class AiCloudTests
+{
+    private static readonly Lazy<Task> Stub = new(async () =>
+    {
+        var app = await AiCloudStub.AiCloudServer.Start(0);
+        Environment.SetEnvironmentVariable("PHOTOCORE_AI_URL", app.Urls.First());
+    });
+
+    private static readonly AiSettings Own = new() { Provider = "openai", ApiKey = "sk-test" };
+
+    private static SKBitmap Filled(int w, int h, SKColor c)
+    {
+        var b = new SKBitmap(w, h, SKColorType.Bgra8888, SKAlphaType.Premul);
+        b.Erase(c);
+        return b;
+    }
+
+    [Fact]
+    public async Task Generative_fill_repaints_the_transparent_part_of_the_mask()
+    {
+        await Stub.Value;
+        var (w, h) = AiCloud.ImageSize(300, 200);
+        Assert.Equal((1536, 1024), (w, h));
+        using var img = Filled(64, 48, SKColors.Red);
+        using var mask = Filled(64, 48, SKColors.White);
+        // The object to replace (green) sits under the transparent, "repaint" part of the mask.
+        for (int y = 10; y < 20; y++)
+            for (int x = 10; x < 20; x++) { img.SetPixel(x, y, SKColors.Lime); mask.SetPixel(x, y, SKColors.Transparent); }
+
+        using var edited = await AiCloud.EditAsync(Own, img, mask, "cervena stena");
+
+        Assert.Equal((64, 48), (edited.Width, edited.Height));
+        Assert.Equal(SKColors.Red, edited.GetPixel(15, 15));
+        Assert.Equal(SKColors.Red, edited.GetPixel(40, 30));
+    }
+
+    [Fact]
+    public async Task Describe_gives_text_and_tags_from_the_image()
+    {
+        await Stub.Value;
+        using var img = Filled(80, 40, new SKColor(20, 40, 230));
+
+        var (desc, tags) = await AiCloud.DescribeAsync(Own, img);
+
+        Assert.Contains("80 x 40", desc);
+        Assert.Equal(new[] { "modra", "80x40", "na sirku" }, tags);
+    }
+
+    [Fact]
+    public async Task Licence_check_and_licensed_requests_are_refused_with_the_servers_text()
+    {
+        await Stub.Value;
+        var lic = new AiSettings { Provider = "solvedor", LicenseKey = "AIPH-1234-5678" };
+
+        // "Overit balik" shows the exception's message as the status text.
+        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => AiCloud.SolvedorStatusAsync(lic));
+        Assert.Contains("licencny server ho odmietol", ex.Message);
+        Assert.Equal(HttpStatusCode.Forbidden, ex.StatusCode);
+        using var img = Filled(8, 8, SKColors.Red);
+        await Assert.ThrowsAsync<HttpRequestException>(() => AiCloud.DescribeAsync(lic, img));
+    }
+
+    [Fact]
+    public void Settings_without_a_key_ask_for_one_and_a_saved_key_loads_back()
+    {
+        var s = AiSettings.Load();
+        Assert.False(s.HasKey);
+        Assert.Contains("OpenAI API kluc", s.MissingText);
+
+        s.ApiKey = "sk-saved";
+        s.Save();
+        var back = AiSettings.Load();
+        Assert.True(back.HasKey);
+        Assert.Equal("sk-saved", back.ApiKey);
+        // The licence provider needs its own key; the API key does not count for it.
+        back.Provider = "solvedor";
+        Assert.False(back.HasKey);
+        Assert.Contains("licencny kluc", back.MissingText);
+    }
+}
