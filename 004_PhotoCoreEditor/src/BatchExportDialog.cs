@@ -11,6 +11,7 @@ using ClipCore.Core;
 using ClipCore.Media;
 using Microsoft.Win32;
 using PhotoCore.Core;
+using Editing = PhotoCore.Core.Editing;
 using SkiaSharp;
 using Document = PhotoCore.Core.Document;
 
@@ -473,7 +474,10 @@ public sealed class BatchExportDialog : Window
         if (aiUpscale is 2 or 4)
         {
             AiModels.EnsureAsync(AiModels.Upscaler).GetAwaiter().GetResult();
-            var up = AiUpscale.Upscale(bmp, aiUpscale);
+            // AiUpscale reads BGRA with premultiplied alpha; Raster.Decode gives RGBA without it.
+            using var bgra = new SKBitmap(bmp.Width, bmp.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+            bmp.ScalePixels(bgra, SKFilterQuality.None);
+            var up = AiUpscale.Upscale(bgra, aiUpscale);
             // The original bitmap is freed as soon as the upscaled one replaces it, so only one
             // large bitmap stays alive.
             bmp.Dispose(); bmp = up;
@@ -537,10 +541,11 @@ public sealed class BatchExportDialog : Window
             if (job.AutoLevels)
             {
                 using var r = new Renderer();
-                // Levels are measured on a preview at most 400 px wide, to keep the histogram
-                // cheap. A null height presumably follows the aspect ratio. Index 3 of the
-                // histogram is the channel passed to AutoLevels.
-                using var preview = r.RenderBitmap(d, Math.Min(400, d.Width), null, true);
+                // Levels are measured on a preview at most 400 px wide, with the aspect ratio
+                // kept, to keep the histogram cheap. Index 3 of the histogram is the channel
+                // passed to AutoLevels.
+                int pw = Math.Min(400, d.Width);
+                using var preview = r.RenderBitmap(d, pw, Math.Max(1, d.Height * pw / d.Width), true);
                 lv = Tone.AutoLevels(Raster.Histogram(preview)[3]);
             }
             // The adjustment layer is added after the square canvas and shadow steps, and before

@@ -11,6 +11,7 @@ using PhotoCore.Core;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;
+using GradientStop = PhotoCore.Core.GradientStop;
 
 namespace PhotoCore.Editor;
 
@@ -433,11 +434,11 @@ public sealed class CanvasView : Grid
         if ((_tool == Tool.Brush || _tool == Tool.Eraser || _tool == Tool.Clone || _tool == Tool.Heal) && IsMouseOver)
         {
             var p = ToScreen(_mouseDoc.X, _mouseDoc.Y);
-            float r = (float)(Options.BrushSize * Zoom / 2);
+            float br = (float)(Options.BrushSize * Zoom / 2);
             using var w = new SKPaint { Color = SKColors.White, Style = SKPaintStyle.Stroke, StrokeWidth = 1, IsAntialias = true };
             using var bl = new SKPaint { Color = SKColors.Black.WithAlpha(120), Style = SKPaintStyle.Stroke, StrokeWidth = 1, IsAntialias = true };
-            c.DrawCircle(p, r, w);
-            c.DrawCircle(p, r + 1, bl);
+            c.DrawCircle(p, br, w);
+            c.DrawCircle(p, br + 1, bl);
         }
     }
 

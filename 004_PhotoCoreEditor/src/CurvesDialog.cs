@@ -127,7 +127,7 @@ public sealed class CurvesDialog : Window
             // document gives a 400x300 histogram render.
             int w = Math.Max(1, Math.Min(400, s.Doc.Width));
             int h = Math.Max(1, s.Doc.Height * w / Math.Max(1, s.Doc.Width));
-            using var bm = s.Renderer.RenderBitmap(s.Doc, w, h, transparent: true, only: new HashSet<string> { l.Id });
+            using var bm = s.Renderer.RenderBitmap(s.Doc, w, h, transparentBg: true, onlyLayerIds: new HashSet<string> { l.Id });
             return Raster.Histogram(bm);
         }
         catch { return new[] { new int[256], new int[256], new int[256], new int[256] }; }
@@ -140,10 +140,10 @@ public sealed class CurvesDialog : Window
 
     void Edit(Action<Adjust> a, string? mergeKey = null)
     {
-        _s.Edit("Krivky a urovne", d => { var l = d.Find(_layerId); if (l == null) return; l.Adjust ??= new Adjust(); a(l.Adjust); }, mergeKey, breakBeforeOther: true);
+        _s.Edit("Krivky a urovne", d => { var l = d.Find(_layerId); if (l == null) return; l.Adjust ??= new Adjust(); a(l.Adjust); }, mergeKey);
         _plot.InvalidateVisual();
     }
-    void Apply(Action<Levels> set, bool drag)
+    void Apply(Action<Levels> set, bool drag = false)
     {
         // While dragging, edits share the merge key so a whole slider drag collapses into one undo
         // step; a plain change closes the step at once.
@@ -199,7 +199,7 @@ public sealed class CurvesDialog : Window
             // an empty Adjust.
             if (_origLevels == null && _origCurves == null) { if (l.Adjust != null) { l.Adjust.Levels = null; l.Adjust.Curves = null; } }
             else { l.Adjust ??= new Adjust(); l.Adjust.Levels = _origLevels?.Clone(); l.Adjust.Curves = _origCurves?.Clone(); }
-        }, null, breakBeforeOther: true);
+        }, null);
         _s.History.Break();
     }
 

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using ClipCore.Core;
 using ClipCore.Media;
 using PhotoCore.Core;
+using Editing = PhotoCore.Core.Editing;
 
 namespace PhotoCore.Editor;
 
@@ -650,7 +651,7 @@ public sealed class PropertiesPanel : StackPanel
         Children.Add(Ui.Header("Text"));
         // The layer name follows the text: at most 20 characters plus "...", or "Text" when empty.
         // The per-layer merge key makes continuous typing one undo entry.
-        Children.Add(Ui.TextRow("Text", t.Text, v => Edit("Text", x => { x.Text!.Text = v; x.Name = v.Length > 20 ? v.Substring(0, 20) + "..." : (v.Length == 0 ? "Text" : v); }, mergeKey: "text-" + l.Id), multi: true));
+        Children.Add(Ui.TextRow("Text", t.Text, v => Edit("Text", x => { x.Text!.Text = v; x.Name = v.Length > 20 ? v.Substring(0, 20) + "..." : (v.Length == 0 ? "Text" : v); }, mergeKey: "text-" + l.Id), multiline: true));
         Children.Add(Ui.ComboRow("Pismo", FontChoices(), t.FontId, v => Edit("Pismo", x => x.Text!.FontId = v)));
         WrapPanel fontRow = new();
         fontRow.Children.Add(Ui.Btn("Vlastne pismo...", () =>

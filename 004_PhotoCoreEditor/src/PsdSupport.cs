@@ -509,8 +509,12 @@ public static class PsdWriter
         w.Bytes(mp[2]);
     }
 
-    private static unsafe byte[][] Planes(SKBitmap b)
+    private static unsafe byte[][] Planes(SKBitmap src)
     {
+        // Layers come from Raster.Crop as RGBA without premultiplied alpha; the loop reads BGRA
+        // premultiplied, so every input is converted to that first.
+        using var b = new SKBitmap(src.Width, src.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+        src.ScalePixels(b, SKFilterQuality.None);
         var n = b.Width * b.Height;
         var r = new byte[n]; var g = new byte[n]; var bb = new byte[n]; var a = new byte[n];
         var p = (byte*)b.GetPixels();

@@ -2,6 +2,7 @@ using System.IO;
 using ClipCore.Core;
 using ClipCore.Media;
 using PhotoCore.Core;
+using Editing = PhotoCore.Core.Editing;
 using SkiaSharp;
 
 namespace PhotoCore.Editor;
@@ -63,7 +64,7 @@ public sealed class Renderer : IDisposable
 
     /// <summary>Render to an offscreen bitmap (export/thumbnail).</summary>
     public SKBitmap RenderBitmap(Document d, int? width = null, int? height = null,
-                                 bool transparent = false, HashSet<string>? onlyLayers = null)
+                                 bool transparentBg = false, HashSet<string>? onlyLayerIds = null)
     {
         // Sizes are floored at 1. Line 72 scales document units to the requested size.
         int w = Math.Max(1, width ?? d.Width), h = Math.Max(1, height ?? d.Height);
@@ -71,7 +72,7 @@ public sealed class Renderer : IDisposable
         using var canvas = new SKCanvas(bmp);
         canvas.Clear(SKColors.Transparent);
         canvas.Scale((float)w / d.Width, (float)h / d.Height);
-        Render(canvas, d, background: !transparent, onlyLayers: onlyLayers);
+        Render(canvas, d, background: !transparentBg, onlyLayers: onlyLayerIds);
         canvas.Flush();
         return bmp;
     }

@@ -147,7 +147,7 @@ public sealed class Session : IDisposable
     }
 
     public void Edit(string label, Action<Document> action,
-        string? mergeKey = null, bool save = true)
+        string? mergeKey = null, bool commit = true)
     {
         // The history entry is pushed before the action runs, so it holds the pre-edit state that
         // Undo returns to. With the same mergeKey, History may combine the steps into one.
@@ -155,7 +155,7 @@ public sealed class Session : IDisposable
         action(Doc);
         Editing.Touch(Doc);
         Dirty = true;
-        if (save) SaveQuiet();
+        if (commit) SaveQuiet();
 
         Changed?.Invoke();
     }
@@ -222,7 +222,7 @@ public sealed class Session : IDisposable
     public SKBitmap? Selection { get; private set; }
     public SKPath? SelectionPath { get; private set; }
 
-    public void SetSelection(SKBitmap? mask, SKPath? path)
+    public void SetSelection(SKBitmap? mask, SKPath? path = null)
     {
         // The session owns the selection mask and disposes the previous one. The caller must not
         // dispose a mask it has passed in.
@@ -423,7 +423,7 @@ public sealed class Session : IDisposable
                 X = pl.X + w / 2.0, Y = pl.Y + h / 2.0,
                 Opacity = pl.Opacity, Blend = pl.Blend, Visible = pl.Visible,
                 Image = new ImageContent { File = rel, Width = w, Height = h }
-            }), null, save: false);
+            }), null, commit: false);
             pl.Bitmap.Dispose();
             assets++;
         }

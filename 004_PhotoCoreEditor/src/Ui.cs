@@ -62,11 +62,12 @@ public static class Ui
         return b;
     }
 
-    public static Button Btn(string text, Action click, bool primary = false, string? tip = null)
+    public static Button Btn(string label, Action click, bool primary = false, string? tip = null,
+        string? text = null, string? hint = null, string? tooltip = null, bool action = false, bool accent = false)
     {
-        var b = new Button { Content = text, ToolTip = tip, Padding = new Thickness(10, 5, 10, 5),
+        var b = new Button { Content = label, ToolTip = tip ?? text ?? hint ?? tooltip, Padding = new Thickness(10, 5, 10, 5),
             Margin = new Thickness(0, 0, 6, 6) };
-        if (primary) b.Style = Style("Primary");
+        if (primary || action || accent) b.Style = Style("Primary");
         b.Click += (_, _) => click();
         return b;
     }
@@ -228,7 +229,7 @@ public static class Ui
     }
 
     public static DockPanel ColorRow(string label, string? value, Action<string?> set,
-        bool optional = false)
+        bool allowNone = false)
     {
         var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
         row.Children.Add(new TextBlock
@@ -236,7 +237,7 @@ public static class Ui
             Text = label, Style = Style("Dim"), FontSize = 12, Width = 88,
             VerticalAlignment = VerticalAlignment.Center,
         });
-        row.Children.Add(ColorButton(value, set, optional));
+        row.Children.Add(ColorButton(value, set, allowNone));
         return row;
     }
 
@@ -245,7 +246,7 @@ public static class Ui
     /// R/G/B/A. Posuvníky menia len hex vstup; do <paramref name="set"/> ide farba z palety,
     /// potvrdený hex vstup (OK / Enter) alebo „Bez farby“.
     /// </summary>
-    public static Button ColorButton(string? value, Action<string?> set, bool optional = false)
+    public static Button ColorButton(string? value, Action<string?> set, bool allowNone = false)
     {
         Border swatch = null!;
         TextBlock text = null!;
@@ -343,7 +344,7 @@ public static class Ui
                 panel.Children.Add(r);
                 s.ValueChanged += (_, _) => OnRgb();
             }
-            if (optional)
+            if (allowNone)
             {
                 // Shown only for optional colours, so a required colour can never be set to null
                 // from here.
