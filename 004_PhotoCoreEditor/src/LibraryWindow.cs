@@ -1,4 +1,5 @@
 using PhotoCore.Core;
+using Editing = PhotoCore.Core.Editing;
 using ClipCore.Core;
 using System.Windows;
 using System.Windows.Media;
@@ -60,7 +61,7 @@ public sealed class LibraryWindow : Window
     private static System.Windows.Controls.ScrollViewer Scroll(System.Windows.UIElement e) =>
         new() { Content = e, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
 
-    private static System.Windows.Controls.Button Tile(SKBitmap bmp, string tip, Action click)
+    internal static System.Windows.Controls.Button Tile(SKBitmap bmp, string tip, Action click)
     {
         var b = new System.Windows.Controls.Button
         {
@@ -117,6 +118,21 @@ public sealed class LibraryWindow : Window
         return sp;
     }
 
+    internal static SKBitmap StickerThumb(SKPicture pic)
+    {
+        var bmp = new SKBitmap(64, 64, SKColorType.Bgra8888, SKAlphaType.Premul);
+        using (var c = new SKCanvas(bmp))
+        {
+            c.Clear(SKColors.Transparent);
+            var cull = pic.CullRect;
+            // Stretches each axis on its own to fill 64x64, with no translate by the cull
+            // origin. This assumes sticker pictures start at 0,0 and are close to square.
+            c.Scale(64f / cull.Width, 64f / cull.Height);
+            c.DrawPicture(pic);
+        }
+        return bmp;
+    }
+
     private System.Windows.UIElement Stickers()
     {
         var wrap = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(8) };
@@ -124,16 +140,7 @@ public sealed class LibraryWindow : Window
         {
             var pic = ClipCore.Media.MediaAssets.Sticker(st.Id);
             if (pic == null) continue;
-            using var bmp = new SKBitmap(64, 64, SKColorType.Bgra8888, SKAlphaType.Premul);
-            using (var c = new SKCanvas(bmp))
-            {
-                c.Clear(SKColors.Transparent);
-                var cull = pic.CullRect;
-                // Stretches each axis on its own to fill 64x64, with no translate by the cull
-                // origin. This assumes sticker pictures start at 0,0 and are close to square.
-                c.Scale(64f / cull.Width, 64f / cull.Height);
-                c.DrawPicture(pic);
-            }
+            using var bmp = StickerThumb(pic);
 
             wrap.Children.Add(Tile(bmp, st.Name, () =>
             {
