@@ -593,7 +593,7 @@ public static class Editing
     }
 
     /// <summary>Rohy vrstvy v plátne: TL, TR, BR, BL.</summary>
-    public static (double x, double y)[] Corners(Layer l)
+    public static (double X, double Y)[] Corners(Layer l)
     {
         double w = l.NaturalWidth, h = l.NaturalHeight;
         var tl = ToCanvas(l, 0, 0);

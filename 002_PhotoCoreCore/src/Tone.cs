@@ -165,7 +165,7 @@ public static class Tone
     }
 
     /// <summary>Pomenované krivky (x;y) 0–1.</summary>
-    public static readonly (string Id, string Name, double[] Pts)[] Presets =
+    public static readonly (string Id, string Name, double[] Points)[] Presets =
     {
         ("linear", "Bez zmeny", new[] { 0.0, 0.0, 1, 1 }),
         ("contrast", "Kontrast (S)", new[] { 0.0, 0, 0.25, 0.18, 0.75, 0.82, 1, 1 }),

@@ -61,14 +61,13 @@ public sealed class UserLibrary
         if (Palettes.Count > 8) Palettes.RemoveRange(8, Palettes.Count - 8);
     }
 
-    /// <summary>Names of the SVG and PNG files in the elements folder, sorted.</summary>
+    /// <summary>Paths of the SVG and PNG files in the elements folder, sorted.</summary>
     public static List<string> Elements()
     {
         if (!Directory.Exists(ElementsDir)) return [];
         return Directory.GetFiles(ElementsDir)
             .Where(f => f.EndsWith(".svg", StringComparison.OrdinalIgnoreCase)
                         || f.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
-            .Select(f => Path.GetFileName(f))
             .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
