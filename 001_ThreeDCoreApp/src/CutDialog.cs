@@ -25,12 +25,12 @@ public static class CutDialog
 
         // The start position is the middle along Z to match the default horizontal plane, or 10
         // when the object has no bounds.
-        double start = b != null ? (b.Value.Min.Z + b.Value.Max.Z) / 2 : 10;
+        double start = b != null ? (b.Value.min.Z + b.Value.max.Z) / 2 : 10;
         var pos = new TextBox { Text = start.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) };
         panel.Children.Add(Dialogs.Field("Poloha (mm)", pos));
         if (b != null)
             panel.Children.Add(PhotoCore.Editor.Ui.Dim(
-                $"Objekt: X {b.Value.Min.X:0.#} az {b.Value.Max.X:0.#}, Y {b.Value.Min.Y:0.#} az {b.Value.Max.Y:0.#}, Z {b.Value.Min.Z:0.#} az {b.Value.Max.Z:0.#} mm."));
+                $"Objekt: X {b.Value.min.X:0.#} az {b.Value.max.X:0.#}, Y {b.Value.min.Y:0.#} az {b.Value.max.Y:0.#}, Z {b.Value.min.Z:0.#} az {b.Value.max.Z:0.#} mm."));
 
         var keep = new ComboBox();
         foreach (var o in new[] { "Ponechat obe casti", "Ponechat spodnu / lavu", "Ponechat vrchnu / pravu" }) keep.Items.Add(o);
@@ -44,9 +44,9 @@ public static class CutDialog
             if (b == null) return;
             double mid = axis.SelectedIndex switch
             {
-                1 => (b.Value.Min.X + b.Value.Max.X) / 2,
-                2 => (b.Value.Min.Y + b.Value.Max.Y) / 2,
-                _ => (b.Value.Min.Z + b.Value.Max.Z) / 2,
+                1 => (b.Value.min.X + b.Value.max.X) / 2,
+                2 => (b.Value.min.Y + b.Value.max.Y) / 2,
+                _ => (b.Value.min.Z + b.Value.max.Z) / 2,
             };
             pos.Text = mid.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         };

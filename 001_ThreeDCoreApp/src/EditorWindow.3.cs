@@ -254,13 +254,13 @@ public sealed partial class EditorWindow : Window
             var others = _s.Scene.Nodes.Where(x => x.Id != node.Id).Select(x => _s.Bounds(x)).Where(x => x is not null).Select(x => x!.Value).ToList();
             if (others.Count > 0)
             {
-                float maxX = others.Max(o => o.Max.X);
+                float maxX = others.Max(o => o.max.X);
                 _s.Edit("Umiestnit", sc =>
                 {
                     var placed = sc.Find(node.Id);
                     // The left edge is placed 8 mm past the rightmost existing edge. With maxX 50,
                     // own Min.X −10 and position 0, the new X is 68 and the left edge lands at 58.
-                    placed.Position = new Vector3(maxX + 8 - own.Value.Min.X + placed.Position.X, placed.Position.Y, placed.Position.Z);
+                    placed.Position = new Vector3(maxX + 8 - own.Value.min.X + placed.Position.X, placed.Position.Y, placed.Position.Z);
                 }, "place");
             }
         }
