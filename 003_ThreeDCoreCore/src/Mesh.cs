@@ -166,14 +166,14 @@ public sealed class Mesh
         var m = new Mesh { Id = Id };
         var map = new Dictionary<(long, long, long), int>();
         var remap = new int[Positions.Count];
-        // Positions are snapped to an eps grid; two points closer than eps can still land in
-        // neighbouring cells and stay apart.
+        // Positions are snapped to an eps grid; a point that lands in a new cell still joins a
+        // point within eps in a neighbouring cell.
         var inv = 1f / eps;
         for (var i = 0; i < Positions.Count; i++)
         {
             var p = Positions[i];
             var key = ((long)MathF.Round(p.X * inv), (long)MathF.Round(p.Y * inv), (long)MathF.Round(p.Z * inv));
-            if (!map.TryGetValue(key, out var id))
+            if (!map.TryGetValue(key, out var id) && !Near(key, p, out id))
             {
                 id = m.Positions.Count;
                 map[key] = id;
@@ -183,6 +183,13 @@ public sealed class Mesh
                 if (Uvs.Count == Positions.Count) m.Uvs.Add(Uvs[i]);
             }
             remap[i] = id;
+        }
+        bool Near((long X, long Y, long Z) k, Vector3 p, out int id)
+        {
+            for (long dx = -1; dx <= 1; dx++) for (long dy = -1; dy <= 1; dy++) for (long dz = -1; dz <= 1; dz++)
+                    if (map.TryGetValue((k.X + dx, k.Y + dy, k.Z + dz), out id) && Vector3.Distance(m.Positions[id], p) <= eps) return true;
+            id = -1;
+            return false;
         }
         for (var t = 0; t + 2 < Indices.Count; t += 3)
         {
