@@ -37,7 +37,7 @@ public static class Lithophane
     }
 
     /// <summary>
-    /// gray: [h,w] 0=biele … 1=čierne; vráti uzavretý mesh reliéfu (horný povrch, spodná doska, bočnice a voliteľne rám).
+    /// gray: [h,w] 0=čierne … 1=biele (ako ImportArt.GrayGrid); vráti uzavretý mesh reliéfu (horný povrch, spodná doska, bočnice a voliteľne rám).
     /// </summary>
     public static Mesh Build(float[,] gray, Options o)
     {
@@ -53,7 +53,7 @@ public static class Lithophane
         {
             var v = Math.Clamp(gray[yy, xx], 0f, 1f);
             if (o.Invert) v = 1f - v;
-            // Value 0 (white) gives MinThickness and 1 (black) gives MaxThickness; e.g. 0.5 with
+            // Value 1 (white) gives MinThickness and 0 (black) gives MaxThickness; e.g. 0.5 with
             // defaults gives 0.8 + 0.5*2.2 = 1.9 mm.
             return (float)(o.MinThickness + (1f - v) * (o.MaxThickness - o.MinThickness));
         }
@@ -145,8 +145,9 @@ public static class Lithophane
             // rám: kváder (WidthMm+2*FrameMm × výška+2*FrameMm) mínus kváder reliéfu posunutý o (0,0,-MaxThickness)
             var rámkaFull = Primitives.Box((float)(o.WidthMm + 2 * frameMm), (float)(totalH + 2 * frameMm), (float)o.MaxThickness);
             // The cut box is three times MaxThickness tall and shifted down by MaxThickness, so it
-            // pierces the whole frame slab and leaves only the border ring.
-            var reverseCut = Primitives.Box((float)o.WidthMm, (float)totalH, (float)(o.MaxThickness * 3));
+            // pierces the whole frame slab and leaves only the border ring. It is 0.01 mm smaller on
+            // each side, so the ring overlaps the relief instead of touching its side walls face to face.
+            var reverseCut = Primitives.Box((float)o.WidthMm - 0.02f, (float)totalH - 0.02f, (float)(o.MaxThickness * 3));
             reverseCut.Transform(Matrix4x4.CreateTranslation(0f, 0f, -(float)o.MaxThickness));
             var frame = Csg.Subtract(rámkaFull, reverseCut);
             // The frame is appended, not merged, so its shell stays separate from the relief and
