@@ -1,0 +1,260 @@
+using System.Numerics;
+using ThreeDCore.Core;
+using Xunit;
+
+namespace ThreeDCore.Tests;
+
+public class CoreTests
+{
+    static void SameBounds(Mesh expected, Mesh actual)
+    {
+        var (a0, a1) = expected.Bounds();
+        var (b0, b1) = actual.Bounds();
+        Assert.True(Vector3.Distance(a0, b0) < 1e-3f && Vector3.Distance(a1, b1) < 1e-3f, $"{a0} {a1} vs {b0} {b1}");
+    }
+
+    [Fact]
+    public void Package_export_then_import_makes_a_new_scene_with_the_same_content()
+    {
+        var s = Editing.CreateScene("Balik");
+        var box = Primitives.Box(10, 20, 30);
+        var ball = Primitives.Sphere(5, 24, 12);
+        box.Id = Editing.NewId();
+        ball.Id = Editing.NewId();
+        Editing.AddMeshNode(s, box, "Kocka");
+        Editing.AddMeshNode(s, ball, "Gula");
+        s.Materials.Add(new Material { Id = "m1", Texture = "textures/drevo.png" });
+        SceneStore.Save(s);
+        SceneStore.SaveMesh(s, box);
+        SceneStore.SaveMesh(s, ball);
+        var tex = SceneStore.TexturePath(s, "textures/drevo.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(tex)!);
+        File.WriteAllBytes(tex, [1, 2, 3, 4]);
+
+        var pkg = Path.Combine(TestEnv.NewDir("pkg"), "balik.3dcore");
+        SceneStore.ExportPackage(s, pkg);
+        var copy = SceneStore.ImportPackage(pkg);
+
+        Assert.NotEqual(s.Id, copy.Id);
+        var back = SceneStore.Load(copy.Id)!;
+        Assert.Equal("Balik", back.Name);
+        Assert.Equal(s.Nodes.Select(n => n.MeshId), back.Nodes.Select(n => n.MeshId));
+        Assert.Equal(box.TriangleCount, SceneStore.LoadMesh(back, box.Id)!.TriangleCount);
+        Assert.Equal(ball.TriangleCount, SceneStore.LoadMesh(back, ball.Id)!.TriangleCount);
+        Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(SceneStore.TexturePath(back, "textures/drevo.png")));
+
+        // ako "Duplikovat" a headless(): zmazanie kópie nechá originál celý
+        SceneStore.Delete(copy.Id);
+        Assert.Equal(2, SceneStore.Load(s.Id)!.Nodes.Count);
+        Assert.NotNull(SceneStore.LoadMesh(s, ball.Id));
+        Assert.True(File.Exists(tex));
+    }
+
+    [Fact]
+    public void Stl_obj_and_3mf_write_then_read_back()
+    {
+        var dir = TestEnv.NewDir("formats");
+        var box = Primitives.Box(10, 20, 30);
+        var moved = box.Clone();
+        moved.Transform(Matrix4x4.CreateTranslation(5, 0, 0));
+
+        Stl.Write(box, Path.Combine(dir, "a.stl"), Matrix4x4.CreateTranslation(5, 0, 0));
+        var stl = Stl.Read(Path.Combine(dir, "a.stl"));
+        Assert.Equal(12, stl.TriangleCount);
+        Assert.True(stl.Check().Closed);
+        SameBounds(moved, stl);
+
+        // ASCII STL (zapisujú ho iné programy): jeden trojuholník
+        File.WriteAllText(Path.Combine(dir, "b.stl"), "solid t\n facet normal 0 0 1\n  outer loop\n   vertex 0 0 0\n   vertex 1 0 0\n   vertex 0 1.5 0\n  endloop\n endfacet\nendsolid t\n");
+        var ascii = Stl.Read(Path.Combine(dir, "b.stl"));
+        Assert.Equal(1, ascii.TriangleCount);
+        Assert.Equal(new Vector3(0, 1.5f, 0), ascii.Positions[ascii.Indices[2]]);
+
+        Obj.Write([("Kocka", box, Matrix4x4.CreateTranslation(5, 0, 0)), ("Gula", Primitives.Sphere(4, 16, 8), Matrix4x4.Identity)], Path.Combine(dir, "c.obj"));
+        var obj = Obj.Read(Path.Combine(dir, "c.obj"));
+        Assert.Equal(["Kocka", "Gula"], obj.Select(o => o.name));
+        Assert.Equal(12, obj[0].mesh.TriangleCount);
+        SameBounds(moved, obj[0].mesh);
+
+        ThreeMf.Write([new ThreeMf.Item("Kocka", box, Matrix4x4.CreateTranslation(5, 0, 0), 2, "#FF0000")], Path.Combine(dir, "d.3mf"), "Test");
+        var items = ThreeMf.Read(Path.Combine(dir, "d.3mf"));
+        var item = Assert.Single(items);
+        Assert.Equal("Kocka", item.Name);
+        Assert.Equal(2, item.Extruder);
+        var world = item.Mesh.Clone();
+        world.Transform(item.Transform);
+        Assert.True(world.Check().Closed);
+        SameBounds(moved, world);
+    }
+
+    [Fact]
+    public void Csg_union_subtract_and_cut_give_closed_solids_of_the_right_volume()
+    {
+        var a = Primitives.Box(20, 20, 20);
+        var b = Primitives.Box(20, 20, 20);
+        b.Transform(Matrix4x4.CreateTranslation(10, 0, 0));
+
+        var union = Csg.Union(a, b);
+        Assert.True(union.Check().Closed);
+        Assert.Equal(12000, union.VolumeAndArea().volume, 0);
+
+        var sub = Csg.Subtract(a, b);
+        Assert.True(sub.Check().Closed);
+        Assert.Equal(4000, sub.VolumeAndArea().volume, 0);
+        Assert.Equal(0, sub.Bounds().Max.X, 3);
+
+        var (below, above) = Csg.Cut(a, new Vector3(0, 0, 5), Vector3.UnitZ);
+        Assert.True(below.Check().Closed && above.Check().Closed);
+        Assert.Equal(2000, below.VolumeAndArea().volume, 0);
+        Assert.Equal(6000, above.VolumeAndArea().volume, 0);
+        Assert.Equal(5, above.Bounds().Min.Z, 3);
+    }
+
+    [Fact]
+    public void Lithophane_from_a_gray_grid_with_its_frame_is_closed_and_dark_is_thick()
+    {
+        var gray = new float[4, 5];
+        for (int y = 0; y < 4; y++)
+            for (int x = 0; x < 5; x++) gray[y, x] = x / 4f; // 1 = biela (ako ImportArt.GrayGrid)
+        var o = new Lithophane.Options { WidthMm = 40, MinThickness = 0.8, MaxThickness = 3, FrameMm = 3 };
+        var m = Lithophane.Build(gray, o);
+        Assert.True(m.Check().Closed);
+        var (lo, hi) = m.Bounds();
+        Assert.Equal(46, hi.X - lo.X, 3);
+        Assert.Equal(36, hi.Y - lo.Y, 3);
+        Assert.Equal(3, hi.Z, 3);
+        // čierny okraj reliéfu (x = -20) je najhrubší, biely (x = 20) najtenší; rám okolo má 3 mm
+        Assert.Equal(3, m.Positions.Where(p => MathF.Abs(p.X + 20) < 1e-3f).Max(p => p.Z), 3);
+        Assert.Equal(0.8, m.Positions.Where(p => MathF.Abs(p.X - 20) < 1e-3f).Max(p => p.Z), 3);
+        Assert.True(m.VolumeAndArea().volume > 0);
+    }
+
+    [Fact]
+    public void Supports_detect_overhangs_keep_blockers_and_paint_round_trips()
+    {
+        // stĺp s ramenom: spodok ramena (z = 24) je previs, spodok stĺpa leží na podložke
+        var m = Primitives.Box(10, 10, 30);
+        m.Append(Primitives.Box(20, 10, 6), Matrix4x4.CreateTranslation(10, 0, 24));
+        var world = Matrix4x4.CreateTranslation(0, 0, 7);
+        var states = Supports.Detect(m, world);
+        Assert.Equal([12, 13], Enumerable.Range(0, states.Count).Where(i => states[i] == Supports.Enforce));
+        Assert.Equal((2, 200.0), Supports.Stats(m, world, states));
+
+        var keep = new byte[m.TriangleCount];
+        keep[12] = Supports.Block;
+        var again = Supports.Detect(m, world, keep: keep);
+        Assert.Equal(Supports.Block, again[12]);
+        Assert.Equal(Supports.Enforce, again[13]);
+
+        var rle = Paint.Encode(again);
+        Assert.Equal("0x12,2x1,1x1,0x10", rle);
+        Assert.Equal(again, Paint.Decode(rle, m.TriangleCount));
+        Assert.Null(Paint.Encode(new byte[5]));
+        Assert.Null(Paint.Decode("1xA", 5));
+    }
+
+    [Fact]
+    public void Gcode_read_stats_and_price()
+    {
+        var path = Path.Combine(TestEnv.NewDir("gcode"), "a.gcode");
+        File.WriteAllText(path, string.Join('\n',
+            "M83", "G1 Z0.2 F600", "G1 X10 Y0 E1 ; obvod", "G1 X10 Y10 E1", "G0 X0 Y10", "T1", "G1 Z0.4", "G1 X0 Y0 E0.5",
+            "; estimated printing time (normal mode) = 1h 2m 3s", "; filament used [g] = 1.50, 0.50", ""));
+
+        var layers = Gcode.Read(path);
+        Assert.Equal([0.2f, 0.4f], layers.Select(l => l.Z));
+        Assert.Equal(3, layers[0].Moves.Count);
+        Assert.Equal(2, layers[0].Extrusions);
+        Assert.Equal(1, layers[1].Moves.Single().Tool);
+
+        var (time, grams) = Gcode.Stats(path);
+        Assert.Equal(new TimeSpan(1, 2, 3), time);
+        Assert.Equal([1.5, 0.5], grams);
+
+        var printer = new Printer { CostPerHour = 1 };
+        printer.Filaments[1].PricePerKg = 50;
+        var (total, material, hours) = Gcode.Price(printer, grams, time);
+        Assert.Equal(1.5 * 0.025 + 0.5 * 0.05, material, 6);
+        Assert.Equal(time!.Value.TotalHours, hours, 6);
+        Assert.Equal(material + hours, total, 6);
+    }
+
+    [Fact]
+    public void Print_history_adds_a_copy_lists_newest_first_and_writes_csv()
+    {
+        var dir = TestEnv.NewDir("history");
+        var gcode = Path.Combine(dir, "a.gcode");
+        File.WriteAllText(gcode, "G1 X1 E1\n");
+        var scene = Editing.CreateScene("Stojan; \"novy\"");
+        var first = PrintHistory.Add(scene, gcode, TimeSpan.FromMinutes(90), [10, 2.5], 1.25, "0.20mm");
+        Thread.Sleep(5);
+        var second = PrintHistory.Add(scene, gcode, null, [1], null, null);
+        File.WriteAllText(gcode, "zmeneny");
+
+        var list = PrintHistory.List().Where(r => r.SceneId == scene.Id).ToList();
+        Assert.Equal([second.Id, first.Id], list.Select(r => r.Id));
+        Assert.Equal("G1 X1 E1\n", File.ReadAllText(PrintHistory.GcodePath(first)));
+
+        var csv = PrintHistory.ToCsv([first]).Split('\n');
+        Assert.StartsWith("datum;scena;stav;", csv[0]);
+        Assert.EndsWith(";\"Stojan; \"\"novy\"\"\";Narezane;90;12.5;1.25;0.2;15;\"0.20mm\";\"\"", csv[1]);
+    }
+
+    [Fact]
+    public void Prusa_bundle_resolves_inherits_and_builds_the_config()
+    {
+        var ini = Path.Combine(TestEnv.NewDir("bundle"), "Test.ini");
+        File.WriteAllText(ini, """
+            # maly bundle
+            [printer:*common*]
+            printer_model = COREONE
+            printer_variant = 0.4
+            bed_shape = 0x0,250x0,250x220,0x220
+            [printer:Test CORE One MMU3]
+            inherits = *common*
+            printer_model = COREONEMMU3
+            [print:*base*]
+            layer_height = 0.15
+            perimeters = 3
+            compatible_printers_condition = printer_model=="COREONE"
+            [print:0.20mm SPEED @COREONE]
+            inherits = *base*
+            layer_height = 0.2
+            [print:0.20mm @MK4]
+            layer_height = 0.2
+            [filament:*fil*]
+            filament_type = PLA
+            temperature = 215
+            [filament:Red PLA]
+            inherits = *fil*
+            filament_colour = #FF0000
+            [filament:Blue PETG]
+            inherits = *fil*
+            filament_type = PETG
+            temperature = 240
+            filament_colour = #0000FF
+            """);
+        var b = Prusa.Bundle.Load(ini);
+        Assert.Equal(["Test CORE One MMU3"], b.Names("printer"));
+        var print = b.Resolve("print", "0.20mm SPEED @COREONE");
+        Assert.Equal("0.2", print["layer_height"]);
+        Assert.Equal("3", print["perimeters"]);
+        Assert.False(print.ContainsKey("inherits"));
+        Assert.Equal(["0.20mm SPEED @COREONE"], Prusa.CompatibleNames(b, "print", "Test CORE One MMU3"));
+
+        var cfg = Prusa.BuildConfig(b, "Test CORE One MMU3", "0.20mm SPEED @COREONE", ["Red PLA", "Blue PETG"],
+            new PrintSettings { LayerHeight = 0.15, InfillPercent = 20, Supports = true }, ["#FF0000", "#0000FF"])
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Contains("printer_model = COREONEMMU3", cfg);
+        Assert.Contains("bed_shape = 0x0,250x0,250x220,0x220", cfg);
+        Assert.Contains("layer_height = 0.15", cfg);
+        Assert.Contains("perimeters = 2", cfg);
+        Assert.Contains("fill_density = 20%", cfg);
+        Assert.Contains("support_material = 1", cfg);
+        Assert.Contains("filament_type = PLA;PETG", cfg);
+        Assert.Contains("temperature = 215,240", cfg);
+        Assert.Contains("extruder_colour = #FF0000;#0000FF", cfg);
+        Assert.Contains("binary_gcode = 0", cfg);
+        Assert.DoesNotContain(cfg, l => l.StartsWith("compatible_printers_condition") || l.StartsWith("inherits"));
+    }
+}
