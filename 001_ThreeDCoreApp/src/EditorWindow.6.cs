@@ -31,12 +31,6 @@ public sealed partial class EditorWindow : Window
         return row;
     }
 
-    public static readonly (string Name, double Dia, double Pitch, double HeadD, double HeadH, double WrenchS)[] IsoSizes =
-    {
-        ("M3", 3, .5, 5.5, 2.0, 2.4), ("M4", 4, .7, 7, 2.8, 3.2), ("M5", 5, .8, 8, 3.5, 4.7), ("M6", 6, 1.0, 10, 4.0, 5.2),
-        ("M8", 8, 1.25, 13, 5.3, 6.8), ("M10", 10, 1.5, 17, 6.4, 8.4), ("M12", 12, 1.75, 19, 7.5, 10.8), ("M16", 16, 2, 24, 10, 14.8)
-    };
-
     /// <summary>
     /// Values that fail to parse, or are zero or negative, fall back to def; a comma is accepted as
     /// the decimal separator.
@@ -60,7 +54,6 @@ public sealed partial class EditorWindow : Window
         return p;
     }
 
-    private void Report(string text) => _status.Text = text;
 
     private void OnSelect(object? sender, SelectionChangedEventArgs e)
     {
@@ -75,7 +68,7 @@ public sealed partial class EditorWindow : Window
     {
         // Edits with the same coalesce key merge into one history step while dragging; on the
         // final event History.Break closes it so the next drag is a new step.
-        _s.Edit("Posunut", sc => { var n = sc.Find(id); if (n != null) n.Position = pos; }, coalesceKey: "move:" + id, breakCoalesce: true);
+        _s.Edit("Posunut", sc => { var n = sc.Find(id); if (n != null) n.Position = pos; }, mergeKey: "move:" + id, light: true);
         // The properties panel is refreshed only at the end of a drag, not on every move.
         if (final) { _s.History.Break(); _propsStale = false; RefreshProps(); }
     }
@@ -111,7 +104,7 @@ public sealed partial class EditorWindow : Window
             nd.MeshId = refined.Id; nd.Source = null;
             nd.FacePaint = moved != null ? ThreeDCore.Core.Paint.Encode(moved) : nd.FacePaint;
             nd.FaceSupport = movedSup != null ? ThreeDCore.Core.Paint.Encode(movedSup) : nd.FaceSupport;
-        }, coalesceKey: null, breakCoalesce: false);
+        }, mergeKey: null, light: false);
         _status.Text = $"{node.Name}: siet zjemnena na {refined.TriangleCount:N0} trojuholnikov (kvoli malovaniu).";
         return true;
     }
@@ -143,7 +136,7 @@ public sealed partial class EditorWindow : Window
             copy.Id = ThreeDCore.Core.Editing.NewId();
             _s.RegisterMesh(copy);
             _sculptMeshId = copy.Id;
-            _s.Edit("Sochat", sc => { var n = sc.Find(nodeId); if (n != null) { n.MeshId = copy.Id; n.Source = null; } }, coalesceKey: "sculpt:" + nodeId, breakCoalesce: false);
+            _s.Edit("Sochat", sc => { var n = sc.Find(nodeId); if (n != null) { n.MeshId = copy.Id; n.Source = null; } }, mergeKey: "sculpt:" + nodeId, light: false);
             mesh = copy;
         }
 
@@ -181,7 +174,7 @@ public sealed partial class EditorWindow : Window
                 var cur = ThreeDCore.Core.Paint.Decode(nd.FaceSupport, mesh.TriangleCount) ?? Enumerable.Repeat((byte)0, mesh.TriangleCount).ToList();
                 foreach (int t in tris) if (t >= 0 && t < cur.Count) cur[t] = state;
                 nd.FaceSupport = ThreeDCore.Core.Paint.Encode(cur);
-            }, coalesceKey: "paintsup:" + nodeId, breakCoalesce: false);
+            }, mergeKey: "paintsup:" + nodeId, light: false);
             return;
         }
 
@@ -192,7 +185,7 @@ public sealed partial class EditorWindow : Window
             // Below 100, the extruder number itself is stored as the byte per triangle.
             foreach (int t in tris) if (t >= 0 && t < cur.Count) cur[t] = (byte)_vp.PaintExtruder;
             nd.FacePaint = ThreeDCore.Core.Paint.Encode(cur);
-        }, coalesceKey: "paint:" + nodeId, breakCoalesce: false);
+        }, mergeKey: "paint:" + nodeId, light: false);
     }
 
     /// <summary>Klik na trojuholnik vyberie celu rovinnu plochu okolo neho a zvyrazni ju.</summary>

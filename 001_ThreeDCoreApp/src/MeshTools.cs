@@ -12,7 +12,7 @@ public static class MeshTools
 {
     /// <summary>Prida do objektu negativny objem so zavitom zvolenej velkosti.</summary>
     public static string AddThreadHole(Session s, string parentId, string size, double depth, double clearance,
-        (string Size, double Major, double Pitch, double Minor, double TapDrill, double Head)[] iso)
+        (string Name, double Nominal, double Pitch, double AcrossFlats, double HeadHeight, double Thickness)[] iso)
     {
         // Every tool returns an error message for the caller to show, or null on success; callers
         // pass that straight on.
@@ -20,14 +20,14 @@ public static class MeshTools
         if (target == null) return "Najprv vyber objekt.";
         var b = Editing.TreeBounds(s.Scene, target);
         if (b == null) return "Objekt nema geometriu.";
-        var row = iso.FirstOrDefault(x => x.Size == size);
+        var row = iso.FirstOrDefault(x => x.Name == size);
         // The ISO table holds value tuples, so a size that matches no row yields a default row
-        // whose Size is null.
-        if (row.Size == null) return "Neznama velkost " + size;
+        // whose Name is null.
+        if (row.Name == null) return "Neznama velkost " + size;
 
         // Thread radius is half the major diameter plus half the clearance, e.g. M6 with 0.2
         // clearance gives 3.1.
-        float d = (float)(row.Major / 2 + clearance / 2);
+        float d = (float)(row.Nominal / 2 + clearance / 2);
         // One extra unit of length lets the thread stick out past the top face instead of ending
         // flush with it.
         float lenLocal = (float)depth + 1f;

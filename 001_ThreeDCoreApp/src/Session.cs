@@ -3,7 +3,7 @@ using ThreeDCore.Core;
 namespace ThreeDCore.App;
 
 /// <summary>Stav otvorej ulohy: scena + historia + cache meshov + zvolene telo.</summary>
-public sealed class Session
+public sealed partial class Session
 {
     public Scene Scene { get; private set; }
     public History History { get; } = new();

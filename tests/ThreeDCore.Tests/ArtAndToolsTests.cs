@@ -65,8 +65,8 @@ public class ArtAndToolsTests
         var dir = TestEnv.NewDir("thread");
         var s = new Session(Editing.CreateScene("kocka-zavit"));
         var kocka = Box(s, 30, 30, 20, "Kocka");
-        // The M8 row of EditorWindow.IsoSizes (a window file, not linked here), passed as App.xaml.cs --thread-test passes the table.
-        (string, double, double, double, double, double)[] iso = [("M8", 8, 1.25, 13, 5.3, 6.8)];
+        // The program's ISO table, passed as App.xaml.cs --thread-test passes it.
+        var iso = EditorWindow.IsoSizes;
         Assert.Equal("Neznama velkost M7", MeshTools.AddThreadHole(s, kocka.Id, "M7", 15, 0.3, iso));
         Assert.Null(MeshTools.AddThreadHole(s, kocka.Id, "M8", 15, 0.3, iso));
 

@@ -1,0 +1,99 @@
+using System.Numerics;
+using ThreeDCore.App;
+using ThreeDCore.Core;
+using Xunit;
+
+namespace ThreeDCore.Tests;
+
+/// <summary>The editor's properties panel: the Session edits its rows and buttons call, each undoable.</summary>
+[Collection("App")]
+public class AppEditTests
+{
+    static Node Box(Session s, float w, float d, float h) =>
+        s.AddPrimitive(new Primitive { Kind = "box", Width = w, Depth = d, Height = h }, "Kocka");
+
+    static Vector3 Size(Session s, string id) { var b = s.Bounds(s.Scene.Find(id)!)!.Value; return b.max - b.min; }
+
+    [Fact]
+    public void Position_size_rotation_mirror_and_bed_edits_each_undo()
+    {
+        var s = new Session(Editing.CreateScene("Poloha"));
+        var id = Box(s, 20, 10, 5).Id;
+
+        s.SetTransform(id, new Vector3(30, 40, 7), null, null);
+        Assert.Equal(new Vector3(30, 40, 7), s.Scene.Find(id)!.Position);
+        // Only the changed axis counts; the scale stays uniform.
+        s.SetSize(id, 20, 10, 10);
+        Assert.Equal(new Vector3(40, 20, 10), Size(s, id));
+        s.Undo();
+        Assert.Equal(new Vector3(20, 10, 5), Size(s, id));
+
+        s.Rotate90(id, 2, 0.5f);
+        Assert.Equal(45, s.Scene.Find(id)!.RotationDeg.Z, 3);
+        s.Rotate90(id, 2, 0.5f);
+        Assert.Equal(new Vector3(10, 20, 5), Size(s, id), new Vec3Near());
+        s.Mirror(id, 0);
+        Assert.Equal(-1, s.Scene.Find(id)!.Scale.X);
+
+        s.DropOnBed(id);
+        Assert.Equal(0, s.Bounds(s.Scene.Find(id)!)!.Value.min.Z, 3);
+        Assert.Equal(30, s.Scene.Find(id)!.Position.X, 3);
+        s.CenterObject(id);
+        var b = s.Bounds(s.Scene.Find(id)!)!.Value;
+        Assert.Equal(0, (b.min.X + b.max.X) / 2, 3);
+        Assert.Equal(0, (b.min.Y + b.max.Y) / 2, 3);
+        s.Undo();
+        Assert.Equal(30, s.Scene.Find(id)!.Position.X, 3);
+    }
+
+    [Fact]
+    public void Name_filament_part_type_overrides_lock_and_duplicate()
+    {
+        var s = new Session(Editing.CreateScene("Objekt"));
+        var id = Box(s, 10, 10, 10).Id;
+        s.RenameNode(id, "Podstavec");
+        s.SetExtruder(id, 3);
+        s.SetVolumeType(id, "modifier");
+        s.SetOverride(id, "fill_density", " 80% ");
+        var n = s.Scene.Find(id)!;
+        Assert.Equal(("Podstavec", 3, "modifier", "80%"), (n.Name, n.Extruder, n.VolumeType, n.Overrides!["fill_density"]));
+        // A blank value removes the key and an empty set goes back to null.
+        s.SetOverride(id, "fill_density", " ");
+        Assert.Null(s.Scene.Find(id)!.Overrides);
+        s.ToggleLock(id);
+        Assert.True(s.Scene.Find(id)!.Locked);
+        s.ToggleLock(id);
+        Assert.False(s.Scene.Find(id)!.Locked);
+
+        s.Duplicate(id);
+        var copy = s.Scene.Nodes[1];
+        Assert.Equal(copy.Id, s.SelectedId);
+        Assert.Equal(15, copy.Position.X - n.Position.X, 3);    // its width plus 5 mm to the right
+        s.Undo();
+        Assert.Single(s.Scene.Nodes);
+        s.Undo(); s.Undo(); s.Undo();
+        Assert.Equal("modifier", s.Scene.Find(id)!.VolumeType);
+        Assert.Null(s.Scene.Find(id)!.Overrides);
+    }
+
+    [Fact]
+    public void Primitive_parameters_rebuild_the_mesh_and_a_drag_is_one_step()
+    {
+        var s = new Session(Editing.CreateScene("Parametre"));
+        var id = Box(s, 10, 10, 10).Id;
+        s.EditPrimitive(id, p => p.Width = 30, "w");
+        s.EditPrimitive(id, p => p.Width = 40, "w");
+        var n = s.Scene.Find(id)!;
+        Assert.Equal(40, n.Source!.Width);
+        Assert.Equal(new Vector3(40, 10, 10), Size(s, id), new Vec3Near());
+        s.Undo();
+        Assert.Equal(10, s.Scene.Find(id)!.Source!.Width);
+        Assert.Equal(new Vector3(10, 10, 10), Size(s, id), new Vec3Near());
+    }
+
+    sealed class Vec3Near : IEqualityComparer<Vector3>
+    {
+        public bool Equals(Vector3 a, Vector3 b) => Vector3.Distance(a, b) < 0.01f;
+        public int GetHashCode(Vector3 v) => 0;
+    }
+}
