@@ -42,7 +42,7 @@ public static class AiModels
     }
 
     /// <summary>Stiahne model ak este nie je, s checkom velkosti a pokusmi (ModelCatalog).</summary>
-    public static Task EnsureAsync(Model m, IProgress<string>? progress,
+    public static Task EnsureAsync(Model m, IProgress<string>? progress = null,
                                    CancellationToken ct = default)
     {
         // A model already on disk returns at once, even if it is missing from the catalog.
