@@ -47,7 +47,8 @@ public static class Primitives
             case "spring": case "helix": return Spring(r, r2, (float)p.Pitch, (float)p.Turns, seg);
             case "thread": return Thread(r, (float)p.Pitch, h, seg);
             case "bolt": return Bolt(r, (float)p.Pitch, h, w, d, seg);
-            case "nut": return Nut(r + (float)p.Bevel, (float)p.Pitch, h, w, seg);
+            // Bevel matice je vôľa na priemer (ako pri dierach so závitom v MeshTools)
+            case "nut": return Nut(r + (float)p.Bevel / 2, (float)p.Pitch, h, w, seg);
             case "text":
                 var flat = textBuilder?.Invoke(p.Text ?? "", p.FontId ?? "", p.FontSize);
                 return flat == null || flat.TriangleCount == 0 ? new Mesh() : Extrude(flat, h);
