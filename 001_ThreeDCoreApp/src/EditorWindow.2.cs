@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using ThreeDCore.Core;
 using PhotoCore.Editor;
-using PhotoCore.Shell;
 using UI = PhotoCore.Editor.Ui;
 
 namespace ThreeDCore.App;
@@ -20,8 +19,8 @@ public sealed partial class EditorWindow : Window
         var bar = new DockPanel { Background = UI.Brush("Surface"), Height = 44 };
         var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(8, 0, 0, 0) };
-        // Leaving for the overview saves everything first, so no changes are lost.
-        row.Children.Add(UI.IconButton(0xE72B, "Späť na prehľad (uloží)", () => { SaveAll(); Navigate(new Views.Hub()); }));
+        // Closing saves everything (Closing -> SaveAll) and the hub shows again on Closed.
+        row.Children.Add(UI.IconButton(0xE72B, "Späť na prehľad (uloží)", Close));
         _title.Text = _s.Scene.Name;
         _title.MouseLeftButtonUp += (_, _) => RenameScene();
         _title.Cursor = System.Windows.Input.Cursors.Hand;
@@ -44,7 +43,7 @@ public sealed partial class EditorWindow : Window
             var mi = new MenuItem { Header = name };
             // Every addition goes through _s.Edit under its own label, so one undo step removes
             // the shape, and the new shape becomes the selection.
-            mi.Click += (_, _) => _s.Edit("Pridať " + name.ToLower(), sc => { var n = AddPrimitive(sc, type, _s.Slice); init?.Invoke(n); _s.SelectedId = n.Id; });
+            mi.Click += (_, _) => AddPrimitive(type, name, init);
             menu.Items.Add(mi);
         }
         Item("Kvader", "box", null);
@@ -60,7 +59,7 @@ public sealed partial class EditorWindow : Window
         {
             var sub = new MenuItem { Header = name };
             // Same as Item, but the entry goes into the Mechanical submenu.
-            sub.Click += (_, _) => _s.Edit("Pridať " + name.ToLower(), sc => { var n = AddPrimitive(sc, type, _s.Slice); init?.Invoke(n); _s.SelectedId = n.Id; });
+            sub.Click += (_, _) => AddPrimitive(type, name, init);
             mech.Items.Add(sub);
         }
         Sub("Hranol (šesťboký)", "prism", p => { p.Radius = 10; p.Height = 20; p.Segments = 6; });
@@ -75,15 +74,15 @@ public sealed partial class EditorWindow : Window
         menu.Items.Add(new Separator());
         var litho = new MenuItem { Header = "Litofán z obrázka…",
             ToolTip = "Fotka ako doska s premenlivou hrúbkou (pri presvietení je vidieť obraz)" };
-        litho.Click += (_, _) => AddImageMenu(PixelFilter.Lithophane, "Litofán");
+        litho.Click += (_, _) => AddLithophane();
         menu.Items.Add(litho);
         var svg = new MenuItem { Header = "Tvar zo SVG…", ToolTip = "Logo alebo kresba zo SVG vytlačená do výšky" };
-        svg.Click += (_, _) => AddSvgMenu();
+        svg.Click += (_, _) => AddSvg();
         menu.Items.Add(svg);
         // The menu opens on a left click, not only on the usual right click.
         add.Click += (_, _) => menu.IsOpen = true;
         row.Children.Add(add);
-        row.Children.Add(UI.Btn("Import…", Import, false, "STL / OBJ / 3MF do tejto scény"));
+        row.Children.Add(UI.Btn("Import…", ImportDialog, false, "STL / OBJ / 3MF do tejto scény"));
         row.Children.Add(UI.Btn("Export…", DoExport, false, "STL / OBJ / 3MF (3MF nesie filamenty pre PrusaSlicer)"));
         row.Children.Add(Sep());
         // Nástroje -> rozbaľovacie menu
@@ -91,9 +90,9 @@ public sealed partial class EditorWindow : Window
         var tmenu = new ContextMenu();
         void TItem(string h, Action a, string? tip = null)
         { var mi = new MenuItem { Header = h, ToolTip = tip }; mi.Click += (_, _) => a(); tmenu.Items.Add(mi); }
-        TItem("Booleovská operácia…", () => BooleanMenu(), "Zlúčiť, odobrať alebo prienik dvoch objektov");
-        TItem("Rez rovinou…", () => SliceMenu(), "Rozdelí objekt rovinou (obe časti ostanú uzavreté)");
-        TItem("Diera so závitom…", () => ThreadHoleMenu(), "Metrický závit M3-M16 zhora do objektu (negatívny objem, odoberie sa pri rezaní) - skrutka sa potom zaskrutkuje priamo do výtlačku");
+        TItem("Booleovská operácia…", () => BooleanDialog.Show(this, _s, _s.SelectedId ?? "", Report), "Zlúčiť, odobrať alebo prienik dvoch objektov");
+        TItem("Rez rovinou…", () => CutDialog.Show(this, _s, _s.SelectedId ?? "", Report), "Rozdelí objekt rovinou (obe časti ostanú uzavreté)");
+        TItem("Diera so závitom…", () => ThreadHoleDialog(), "Metrický závit M3-M16 zhora do objektu (negatívny objem, odoberie sa pri rezaní) - skrutka sa potom zaskrutkuje priamo do výtlačku");
         tmenu.Items.Add(new Separator());
         TItem("Vyhladiť sieť", () => SmoothMesh(), "Zjemní hrany a schodíky (Laplace, 2 kolá)");
         TItem("Zjednodušiť sieť…", () => SimplifyMesh(), "Menej trojuholníkov (pre veľké skenované modely)");
@@ -102,12 +101,12 @@ public sealed partial class EditorWindow : Window
         TItem("Automatické podpory (previsy)…", () => AutoSupports(), "Nájde plochy, ktoré sa bez podpory nevytlačia, a označí ich (PrusaSlicer postaví podpory len tam)");
         // This clears the support faces of every mesh in the scene, not just the selected one, as
         // a single undoable edit.
-        TItem("Zmazať podpory", () => _s.Edit("Zmazať podpory", sc => { foreach (var m in sc.Nodes.OfType<Mesh>()) m.SupportFaces.Clear(); }), "Zruší namaľované aj automatické podpory vo všetkých objektoch");
+        TItem("Zmazať podpory", () => _s.Edit("Zmazať podpory", sc => { foreach (var n in sc.Nodes) n.FaceSupport = null; }), "Zruší namaľované aj automatické podpory vo všetkých objektoch");
         tmenu.Items.Add(new Separator());
-        TItem("Pridať modifikátor", () => AddChildPrimitive(ModifierKind.ModifierBox), "Kvader, v ktorom platia iné nastavenia tlače (výplň, vrstva, perimetre)");
-        TItem("Pridať negatívny objem", () => AddChildPrimitive(ModifierKind.NegativeVolume), "Tvar, ktorý sa z objektu odobere až pri rezaní");
-        TItem("Vynútiť podpory tu", () => AddForcerSpot(true), null);
-        TItem("Zakázať podpory tu", () => AddForcerSpot(false), null);
+        TItem("Pridať modifikátor", () => Report(MeshTools.AddPart(_s, _s.SelectedId ?? "", "modifier")), "Kvader, v ktorom platia iné nastavenia tlače (výplň, vrstva, perimetre)");
+        TItem("Pridať negatívny objem", () => Report(MeshTools.AddPart(_s, _s.SelectedId ?? "", "negative")), "Tvar, ktorý sa z objektu odobere až pri rezaní");
+        TItem("Vynútiť podpory tu", () => Report(MeshTools.AddPart(_s, _s.SelectedId ?? "", "support_enforcer")), null);
+        TItem("Zakázať podpory tu", () => Report(MeshTools.AddPart(_s, _s.SelectedId ?? "", "support_blocker")), null);
         // The Tools menu also opens on a left click.
         tools2.Click += (_, _) => tmenu.IsOpen = true;
         row.Children.Add(tools2);
@@ -128,11 +127,11 @@ public sealed partial class EditorWindow : Window
         BuildPaintBar();
         row.Children.Add(Sep());
         // zarovnanie a pohľady
-        row.Children.Add(UI.Btn("Rozložiť", () => _s.Edit("Rozložiť", sc => AutoLayout.Arrange(sc)), false, "Rozloží objekty po podložke"));
+        row.Children.Add(UI.Btn("Rozložiť", () => _s.Edit("Rozložiť", sc => Editing.Arrange(sc)), false, "Rozloží objekty po podložke"));
         // The selection is read when the button is clicked, and only its id is passed into the
         // edit. With no selection nothing happens and no undo step is recorded.
-        row.Children.Add(UI.Btn("Položiť", () => { var n = _s.Selected; if (n != null) _s.Edit("Položiť", sc => GroundNode(sc, n.Id)); }, false, "Spodok vybratého objektu na podložku"));
-        row.Children.Add(UI.Btn("Stred", () => { var sel = _s.Selected; if (sel != null) _s.Edit("Stred", sc => CenterNode(sc, sel.Id)); }));
+        row.Children.Add(UI.Btn("Položiť", () => { var n = _s.Selected; if (n != null) _s.Edit("Položiť", sc => Editing.DropToBed(sc, sc.Find(n.Id)!)); }, false, "Spodok vybratého objektu na podložku"));
+        row.Children.Add(UI.Btn("Stred", () => { var sel = _s.Selected; if (sel != null) _s.Edit("Stred", sc => Editing.CenterOnBed(sc, sc.Find(sel.Id)!)); }));
         // Buttons get a right gap, but icon buttons keep their own style margin. This has to run
         // after all buttons are added to the row.
         foreach (var b in row.Children.OfType<Button>().Where(b => b.Style != UI.Style("Icon"))) b.Margin = new Thickness(0, 0, 4, 0);
@@ -146,15 +145,15 @@ public sealed partial class EditorWindow : Window
         // This switches between the print colours view and the material render. The button label
         // shows the mode you can switch to, and the viewport is rebuilt so the change appears
         // right away.
-        _matBtn = UI.Btn("Materiály", () => { _renderSim = !_renderSim;
-            _vp.RenderMode = _renderSim; _matBtn.Content = _renderSim ? "Tlač" : "Materiály";
-            _vp.Rebuild(); _status.Text = _renderSim ? "Zobrazenie: materiály (skutočné farby, odlesky, tiene) - fotka aj animácia z toho." : "Zobrazenie: tlač (farbami podľa stetca)."; },
+        _matBtn = UI.Btn("Materiály", () => { _vp.MaterialView = !_vp.MaterialView;
+            _matBtn.Content = _vp.MaterialView ? "Tlač" : "Materiály";
+            _vp.Rebuild(); _status.Text = _vp.MaterialView ? "Zobrazenie: materiály (skutočné farby, odlesky, tiene) - fotka aj animácia z toho." : "Zobrazenie: tlač (farbami podľa stetca)."; },
             false, "Prepínač zobrazenia: Tlač (farby filamentov) / Materiály (render so svetlami - aj pre export animácie)");
         views.Children.Add(_matBtn);
-        views.Children.Add(UI.Btn("Animácia", () => EditAnimationDialog(), false, "Časová os: otočný stolík, rozloženie dielov, kľúče objektov a kamery, export videa a Do ClipCore"));
-        // The grid state is saved in the editor preferences so it stays the same the next time the
-        // editor opens.
-        views.Children.Add(UI.IconButton(0xE80A, "Mriežka", () => { var on = _vp.ToggleGrid(); EditorPrefs.Load().ShowGrid = on; EditorPrefs.Save(); }));
+        views.Children.Add(UI.Btn("Animácia", () => _anim.Visibility = Visibility.Visible, false, "Časová os: otočný stolík, rozloženie dielov, kľúče objektov a kamery, export videa a Do ClipCore"));
+        // The grid state is saved in the app settings so it stays the same the next time the
+        // editor opens; Bind redraws the bed with or without the grid.
+        views.Children.Add(UI.IconButton(0xE80A, "Mriežka", () => { _vp.ShowGrid = App.Settings.ShowGrid = !_vp.ShowGrid; App.Settings.Save(); _vp.Bind(_s); }));
         views.Children.Add(UI.IconButton(0xE897, "Pomoc (F1)", ShowHelp));
         foreach (var b in views.Children.OfType<Button>()) b.Margin = new Thickness(0, 0, 4, 0);
         DockPanel.SetDock(views, Dock.Right);
@@ -273,7 +272,7 @@ public sealed partial class EditorWindow : Window
             // The loop variable is copied so each click handler keeps its own index rather than
             // sharing the single variable the loop keeps changing.
             int extCapture = e;
-            string hex = e == 0 ? "#3A404E" : ThreeDCore.Exchange.Export.FilamentColor(_s.Scene, e);
+            string hex = e == 0 ? "#3A404E" : Export.FilamentColor(_s.Scene, e);
             var b = new Button { Content = e == 0 ? "0" : e.ToString(), Width = 28, Height = 26,
                 Margin = new Thickness(0, 0, 3, 0), Padding = new Thickness(0),
                 Background = new SolidColorBrush(Viewport.ParseColor(hex)),

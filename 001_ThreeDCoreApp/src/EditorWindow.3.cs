@@ -147,7 +147,7 @@ public sealed partial class EditorWindow : Window
         var d = Dialogs.Make(this, "Diera so zavitom", 440);
         var p = new StackPanel { Margin = new Thickness(16) };
         var size = new ComboBox();
-        foreach (var s in IsoSizes) size.Items.Add(s.Size);
+        foreach (var s in IsoSizes) size.Items.Add(s.Name);
         // Index 4 is the default, so this relies on the order and length of IsoSizes.
         size.SelectedIndex = 4;
         var depth = new TextBox { Text = "10" };
@@ -160,7 +160,7 @@ public sealed partial class EditorWindow : Window
         {
             // Unparsable depth falls back to 10 mm and clearance to 0.3 mm. Clearance is capped at
             // 1 mm.
-            Report(MeshTools.AddThreadHole(_s, _s.SelectedId, IsoSizes[size.SelectedIndex].Size, ke(depth, 10), Math.Min(ke(clr, 0.3), 1), IsoSizes));
+            Report(MeshTools.AddThreadHole(_s, _s.SelectedId, IsoSizes[size.SelectedIndex].Name, NumValue(depth, 10), Math.Min(NumValue(clr, 0.3), 1), IsoSizes));
             d.Close();
         }));
         d.Content = p; d.ShowDialog();
@@ -169,15 +169,15 @@ public sealed partial class EditorWindow : Window
     private static void ApplyIso(Primitive p, string size, double length)
     {
         // First throws if the size is not in IsoSizes.
-        var iso = IsoSizes.First(s => s.Size == size);
-        p.Radius = iso.Dia / 2;
+        var iso = IsoSizes.First(s => s.Name == size);
+        p.Radius = iso.Nominal / 2;
         p.Pitch = iso.Pitch;
-        p.Width = iso.Width;
+        p.Width = iso.AcrossFlats;
         p.Segments = 48;
-        // For a nut, the height is taken from the across value of the ISO size. Other kinds use
-        // the given length and the thread depth.
-        if (p.Kind == "nut") p.Height = iso.Across;
-        else { p.Height = length; p.Depth = iso.Depth; }
+        // For a nut, the height is the ISO nut thickness. Other kinds use the given length and the
+        // head height.
+        if (p.Kind == "nut") p.Height = iso.Thickness;
+        else { p.Height = length; p.Depth = iso.HeadHeight; }
     }
 
     private void ShowHelp()

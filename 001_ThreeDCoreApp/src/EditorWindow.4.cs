@@ -49,6 +49,21 @@ public sealed partial class EditorWindow : Window
         catch (Exception ex) { _status.Text = "Import zlyhal: " + ex.Message; Log.Error("editor", "import zlyhal", ex.ToString()); }
     }
 
+    void ImportDialog()
+    {
+        var d = new OpenFileDialog { Filter = "3D modely|*.stl;*.obj;*.3mf", Multiselect = true };
+        if (d.ShowDialog(this) == true) foreach (var f in d.FileNames) DoImport(f);
+    }
+
+    void RenameScene()
+    {
+        var name = Dialogs.Prompt(this, "Premenovat scenu", _s.Scene.Name);
+        if (string.IsNullOrWhiteSpace(name)) return;
+        _s.Rename(name.Trim());
+        _title.Text = _s.Scene.Name;
+        Title = $"3DCore - {_s.Scene.Name}";
+    }
+
     void DoExport()
     {
         var d = new SaveFileDialog { Filter = "3MF (objekty + filamenty)|*.3mf|STL (jeden mesh)|*.stl|OBJ|*.obj|3DCore balik|*.3dcore",

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using ThreeDCore.Core;
 using PhotoCore.Editor;
+using Material = ThreeDCore.Core.Material;
 
 namespace ThreeDCore.App;
 
@@ -17,12 +18,12 @@ public sealed partial class EditorWindow : Window
     {
         if (kind is "thread" or "bolt" or "nut")
         {
-            var opts = IsoSizes.Select(s => (s.Item1, $"{s.Item1} (stupanie {s.Item3.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)})")).ToList();
-            // Finds the ISO size whose diameter (Item2 is divided by 2 to compare with Radius) and
-            // pitch both match the part within tolerance. If nothing matches, Item1 of the default
+            var opts = IsoSizes.Select(s => (s.Name, $"{s.Name} (stupanie {s.Pitch.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)})")).ToList();
+            // Finds the ISO size whose diameter (Nominal is divided by 2 to compare with Radius) and
+            // pitch both match the part within tolerance. If nothing matches, Name of the default
             // tuple is null, so the dropdown falls back to the empty "custom" entry.
-            var cur = IsoSizes.FirstOrDefault(s => Math.Abs(s.Item2 / 2 - p.Radius) < 0.01
-                && Math.Abs(s.Item3 - p.Pitch) < 0.001).Item1;
+            var cur = IsoSizes.FirstOrDefault(s => Math.Abs(s.Nominal / 2 - p.Radius) < 0.01
+                && Math.Abs(s.Pitch - p.Pitch) < 0.001).Name;
             // The empty id marks custom dimensions and is added last, so every ISO entry comes
             // before it.
             opts.Add(("", "vlastny"));
@@ -91,42 +92,21 @@ public sealed partial class EditorWindow : Window
         ids.Insert(0, ("", mat != null ? "Vlastny: " + mat.Name : "Farba filamentu"));
         _props.Children.Add(Ui.ComboRow("Predvolba", ids, "", v =>
             {
-                // Choosing the placeholder is ignored; only a real preset applies.
-                if (v.Length == 0) return;
-                var p = Materials.Presets.First(x => x.Id == v);
-                // A body-picked node gets its material under the body's name, and any other node
-                // under its own name. Every setter below uses the same rule, so they all edit the
-                // same material.
-                var m = Materials.Ensure(_s.Scene, n.Pick == "body" ? Export.BodyName(_s.Scene, n) : n.Name);
-                Materials.Apply(_s.Scene, m, p.Color, p.Metallic, p.Roughness);
-                _s.Changed(0, "Material");
+                // Choosing the placeholder is ignored; only a real preset applies. Every setter below
+                // edits the node's own material (Materials.Own), found by its MaterialId.
+                if (v.Length > 0) ApplyMaterialPreset(id, v);
             }));
 
-        _props.Children.Add(Ui.ColorRow("Farba", mat?.Color ?? Export.FilamentColor(_s.Scene, n), v =>
-        {
-            _s.Edit("Farba", sc => Materials.Ensure(sc, n.Pick == "body" ? Export.BodyName(sc, n) : n.Name).Color = v ?? "#FFFFFF");
-        }));
+        _props.Children.Add(Ui.ColorRow("Farba", mat?.Color ?? Export.FilamentColor(_s.Scene, n), v => SetMaterialColor(id, v)));
 
-        _props.Children.Add(Ui.SliderRow("Kovovost", 0, 1, mat?.Metallic ?? 0, (v, _) =>
-        {
-            _s.Edit("Kovovost", sc => Materials.Ensure(sc, n.Pick == "body" ? Export.BodyName(sc, n) : n.Name).Metallic = v);
-        }, Ui.Pct, 0.05));
+        _props.Children.Add(Ui.SliderRow("Kovovost", 0, 1, mat?.Metallic ?? 0, (v, _) => SetMaterialMetallic(id, v), Ui.Pct, 0.05));
 
-        _props.Children.Add(Ui.SliderRow("Drsnost", 0, 1, mat?.Roughness ?? 0.6, (v, _) =>
-        {
-            _s.Edit("Drsnost", sc => Materials.Ensure(sc, n.Pick == "body" ? Export.BodyName(sc, n) : n.Name).Roughness = v);
-        }, Ui.Pct, 0.05));
+        _props.Children.Add(Ui.SliderRow("Drsnost", 0, 1, mat?.Roughness ?? 0.6, (v, _) => SetMaterialRoughness(id, v), Ui.Pct, 0.05));
 
         // The minimum of 0.05 keeps the material from becoming fully invisible.
-        _props.Children.Add(Ui.SliderRow("Priehladnost", 0.05, 1, mat?.Opacity ?? 1, (v, _) =>
-        {
-            _s.Edit("Priehladnost", sc => Materials.Ensure(sc, n.Pick == "body" ? Export.BodyName(sc, n) : n.Name).Opacity = v);
-        }, Ui.Pct, 0.05));
+        _props.Children.Add(Ui.SliderRow("Priehladnost", 0.05, 1, mat?.Opacity ?? 1, (v, _) => SetMaterialOpacity(id, v), Ui.Pct, 0.05));
 
-        _props.Children.Add(Ui.SliderRow("Svietenie", 0, 1, mat?.Emissive ?? 0, (v, _) =>
-        {
-            _s.Edit("Svietenie", sc => Materials.Ensure(sc, n.Pick == "body" ? Export.BodyName(sc, n) : n.Name).Emissive = v);
-        }, Ui.Pct, 0.05));
+        _props.Children.Add(Ui.SliderRow("Svietenie", 0, 1, mat?.Emissive ?? 0, (v, _) => SetMaterialEmissive(id, v), Ui.Pct, 0.05));
 
         // texture
         var row = new WrapPanel();
@@ -146,12 +126,9 @@ public sealed partial class EditorWindow : Window
         }, false, "Procedurna textura vo farbe materialu"));
         _props.Children.Add(row);
         _props.Children.Add(Ui.SliderRow("Textura po mm", 0, 200, mat?.TileMm ?? 0, (v, _) =>
-        {
-            // The slider value is rounded to whole millimetres before storing. Zero means the
-            // model's own UV mapping is used, as the formatter shows.
-            var sz = Math.Round(v);
-            _s.Edit("Textura po mm", sc => Materials.Ensure(sc, n.Pick == "body" ? Export.BodyName(sc, n) : n.Name).TileMm = sz);
-        }, v => v < 0.5 ? "UV modelu" : Math.Round(v) + " mm", 1));
+            // The value is rounded to whole millimetres before storing. Zero means the model's own
+            // UV mapping is used, as the formatter shows.
+            SetMaterialTile(id, v), v => v < 0.5 ? "UV modelu" : Math.Round(v) + " mm", 1));
         _props.Children.Add(Ui.Dim("Drsnost: 0 = zrkadlovy odlesk, 1 = matne. Kov berie farbu do odlesku. Textura po mm = kubicka projekcia (aj STL bez UV); 0 = UV z modelu (kvader, valec, gula)."));
     }
 
@@ -240,35 +217,9 @@ public sealed partial class EditorWindow : Window
         "ambient" => "okolie", "point" => "bodove", "spot" => "reflektor", _ => "smerove",
     };
 
-    private void SetOverride(string id, string key, string value)
-    {
-        _s.Edit("Nastavenie casti", sc =>
-        {
-            var n = sc.Find(id);
-            if (n == null) return;
-            n.Overrides ??= new();
-            // A blank value removes the key, and any other value is stored trimmed.
-            if (string.IsNullOrWhiteSpace(value)) n.Overrides.Remove(key); else n.Overrides[key] = value.Trim();
-            // An empty dictionary is reset to null, so a node without overrides is always stored
-            // as null.
-            if (n.Overrides.Count == 0) n.Overrides = null;
-        }, "ov:" + id + key);
-    }
+    private void SetOverride(string id, string key, string value) => _s.SetOverride(id, key, value);
 
-    private void Rot(string id, int axis, float deg)
-    {
-        _s.Edit("Otocit", sc =>
-        {
-            var n = sc.Find(id);
-            // Axis 0 is X and axis 1 is Y; any other value rotates around Z.
-            n.RotationDeg = axis switch
-            {
-                0 => n.RotationDeg + new System.Numerics.Vector3(deg, 0, 0),
-                1 => n.RotationDeg + new System.Numerics.Vector3(0, deg, 0),
-                _ => n.RotationDeg + new System.Numerics.Vector3(0, 0, deg),
-            };
-        });
-    }
+    private void Rot(string id, int axis, float deg) => _s.Rotate90(id, axis, deg / 90);
 
     private void SetTexture(string id, string imagePath)
     {

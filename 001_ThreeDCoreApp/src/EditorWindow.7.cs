@@ -84,36 +84,17 @@ public sealed partial class EditorWindow : Window
             if (m != null) m.Texture = null;
         }, null, false);
 
-    void DuplicateNode(string id) =>
-        _s.Edit("Duplikovat", sc =>
-        {
-            var copy = Editing.Duplicate(sc, id);
-            if (copy != null) _s.SelectedId = copy.Id;
-        }, null, false);
+    void DuplicateNode(string id) => _s.Duplicate(id);
 
-    void DropNode(string id) =>
-        _s.Edit("Polozit", sc => Editing.DropToBed(sc, sc.Find(id)), null, false);
+    void DropNode(string id) => _s.DropOnBed(id);
 
-    void CenterNode(string id) =>
-        _s.Edit("Stred", sc => Editing.CenterOnBed(sc, sc.Find(id)), null, false);
+    void CenterNode(string id) => _s.CenterObject(id);
 
-    void ToggleLock(string id, Node n) =>
-        _s.Edit("Zamknut", sc => sc.Find(id).Locked = !n.Locked, null, false);
+    void ToggleLock(string id, Node n) => _s.ToggleLock(id);
 
-    void SetExtruder(string id, int k) =>
-        _s.Edit("Filament " + k, sc => sc.Find(id).Extruder = k, null, false);
+    void SetExtruder(string id, int k) => _s.SetExtruder(id, k);
 
-    // Zmena rozmeru: meni sa len os, ktorej hodnota sa zmenila.
-    void ResizeNode(string id, Vector3 size, Vector3 v) =>
-        _s.Edit("Rozmer", sc =>
-        {
-            var node = sc.Find(id);
-            // Only the first axis whose value differs by more than 0.001 is resized. If X changed,
-            // any change to Y or Z in the same vector is ignored.
-            if (Math.Abs(v.X - size.X) > 0.001) Editing.ScaleToSize(sc, node, 'x', v.X);
-            else if (Math.Abs(v.Y - size.Y) > 0.001) Editing.ScaleToSize(sc, node, 'y', v.Y);
-            else if (Math.Abs(v.Z - size.Z) > 0.001) Editing.ScaleToSize(sc, node, 'z', v.Z);
-        }, "size:" + id, false);
+    void ResizeNode(string id, Vector3 size, Vector3 v) => _s.SetSize(id, v.X, v.Y, v.Z);
 
     // ---- material ------------------------------------------------------------
 

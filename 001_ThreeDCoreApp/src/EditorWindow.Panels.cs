@@ -150,9 +150,7 @@ public sealed partial class EditorWindow
                 var st = Paint.Histogram(faces).Where(kv => kv.Key > 0).OrderBy(kv => kv.Key).ToList();
                 _props.Children.Add(Ui.Header("Malovanie filamentu"));
                 _props.Children.Add(Ui.Dim(string.Join(", ", st.Select(kv => $"F{kv.Key}: {kv.Value} plosok ({(double)kv.Value / faces.Count * 100:0}%)"))));
-                // Clearing paint sets the field directly instead of going through _s, so the scene
-                // is marked dirty by hand here.
-                _props.Children.Add(Ui.Btn("Zmazat malovanie", () => { n.FacePaint = null; _s.Scene.Dirty = true; }));
+                _props.Children.Add(Ui.Btn("Zmazat malovanie", () => ClearFacePaint(id)));
             }
         }
 
@@ -171,7 +169,7 @@ public sealed partial class EditorWindow
                 _props.Children.Add(Ui.Header("Podpory"));
                 // Area comes in mm2; dividing by 100 gives cm2, e.g. 250 mm2 shows as 2.5 cm2.
                 _props.Children.Add(Ui.Dim($"Vynutene: {en1} plosok ({a1 / 100:0.#} cm2)" + (enb > 0 ? $", zakazane: {enb}" : "") + ". Upravit: Malovat -> P+ / P- / Px."));
-                _props.Children.Add(Ui.Btn("Zmazat podpory objektu", () => { n.FaceSupport = null; _s.Scene.Dirty = true; }));
+                _props.Children.Add(Ui.Btn("Zmazat podpory objektu", () => ClearFaceSupport(id)));
             }
         }
 
@@ -181,9 +179,9 @@ public sealed partial class EditorWindow
         var mat = n.MaterialId != null ? _s.Scene.Materials.FirstOrDefault(m => m.Id == n.MaterialId) : null;
         _props.Children.Add(Ui.Dim(mat?.Texture != null ? "Obrazok: " + mat.Texture : "Bez textury - farba filamentu."));
         var tex = new StackPanel { Orientation = Orientation.Horizontal };
-        tex.Children.Add(Ui.Btn("Obrazok...", () => TextureImage(n)));
-        tex.Children.Add(Ui.Btn("PhotoCore...", () => TexturePhotoCore(n), tooltip: "Nakreslit / upravit texturu v PhotoCore"));
-        if (mat?.Texture != null) tex.Children.Add(Ui.Btn("Zrusit", () => { n.MaterialId = null; _s.Scene.Dirty = true; }));
+        tex.Children.Add(Ui.Btn("Obrazok...", () => PickTexture(id)));
+        tex.Children.Add(Ui.Btn("PhotoCore...", () => EditTexture(id), tooltip: "Nakreslit / upravit texturu v PhotoCore"));
+        if (mat?.Texture != null) tex.Children.Add(Ui.Btn("Zrusit", () => _s.Edit("Bez textury", sc => sc.Find(id)!.MaterialId = null)));
         _props.Children.Add(tex);
 
         _props.Children.Add(Ui.Header("Akcie"));

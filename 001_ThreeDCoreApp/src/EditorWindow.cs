@@ -94,7 +94,7 @@ public sealed partial class EditorWindow : Window
             // While the tree is being rebuilt, selection changes are ignored so they do not feed
             // back into the session.
             if (_building) return;
-            _s.Select(_tree.SelectedItem is TreeRow r ? r.Key : null);
+            _s.Select((_tree.SelectedItem as ListBoxItem)?.Tag as string);
         };
         left.Children.Add(new ScrollViewer { Content = _tree, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         Grid.SetColumn(left, 0); grid.Children.Add(left);
@@ -115,7 +115,7 @@ public sealed partial class EditorWindow : Window
         {
             // Move events share the key "move:"+id and coalesce into one history entry. The final
             // event breaks the history so the next drag starts a new entry.
-            _s.Edit("Posunut", sc => { var n = sc.Find(id); if (n != null) n.Position = pos; }, "move:" + id, coalesce: true);
+            _s.Edit("Posunut", sc => { var n = sc.Find(id); if (n != null) n.Position = pos; }, "move:" + id, light: true);
             // The property panel is rebuilt only at the end of a drag, because intermediate moves
             // only mark it stale through OnChanged.
             if (final) { _s.History.Break(); _propsStale = false; RefreshProps(); }
@@ -146,7 +146,7 @@ public sealed partial class EditorWindow : Window
                 nn.MeshId = refined.Id; nn.Source = null;
                 nn.FacePaint = moved != null ? Paint.Encode(moved) : nn.FacePaint;
                 nn.FaceSupport = movedSup != null ? Paint.Encode(movedSup) : nn.FaceSupport;
-            }, null, coalesce: false);
+            }, null, light: false);
             _status.Text = $"{n.Name}: siet zjemnena na {refined.TriangleCount:N0} trojuholnikov (kvoli malovaniu).";
             return true;
         };
@@ -173,7 +173,7 @@ public sealed partial class EditorWindow : Window
                 // kópiu do nového MeshId - pred-sochaný tvar zostane v istori ako je
                 var copy = mesh.Clone(); copy.Id = Editing.NewId(); _s.RegisterMesh(copy);
                 _sculptMeshId = copy.Id;
-                _s.Edit("Sochat", sc => { var nn = sc.Find(nodeId); if (nn != null) { nn.MeshId = copy.Id; nn.Source = null; } }, "sculpt:" + nodeId, coalesce: false);
+                _s.Edit("Sochat", sc => { var nn = sc.Find(nodeId); if (nn != null) { nn.MeshId = copy.Id; nn.Source = null; } }, "sculpt:" + nodeId, light: false);
                 mesh = copy;
             }
             // Holding Shift while sculpting pushes in the other direction.
@@ -205,7 +205,7 @@ public sealed partial class EditorWindow : Window
                     var f = Paint.Decode(nn.FaceSupport, mesh.TriangleCount) ?? Enumerable.Repeat<byte>(0, mesh.TriangleCount).ToList();
                     foreach (var t in tris) if (t >= 0 && t < f.Count) f[t] = sb;
                     nn.FaceSupport = Paint.Encode(f);
-                }, "paintsup:" + nodeId, coalesce: false);
+                }, "paintsup:" + nodeId, light: false);
                 return;
             }
             _s.Edit("Malovat filament", sc =>
@@ -216,7 +216,7 @@ public sealed partial class EditorWindow : Window
                 // values below 100.
                 foreach (var t in tris) if (t >= 0 && t < f.Count) f[t] = (byte)_vp.PaintExtruder;
                 nn.FacePaint = Paint.Encode(f);
-            }, "paint:" + nodeId, coalesce: false);
+            }, "paint:" + nodeId, light: false);
         };
         _vp.FacePicked += (nodeId, tri) =>
         {

@@ -7,7 +7,7 @@ using ClipCore.Services;
 using Microsoft.Win32;
 using PhotoCore.Editor;
 using ThreeDCore.Core;
-using ThreeDCore.Core.Prusa;
+using static ThreeDCore.Core.Prusa;
 using static PhotoCore.Editor.Ui;
 
 namespace ThreeDCore.App;
@@ -173,7 +173,7 @@ public sealed class PrintPanel : StackPanel
         var p = scene.Print;
         Children.Add(Ui.ComboRow("Vrstva", new[] { ("0.1", "0,10 mm (jemna)"), ("0.15", "0,15 mm"), ("0.2", "0,20 mm (bezna)"), ("0.25", "0,25 mm"), ("0.3", "0,30 mm (hruba)") },
             p.LayerHeight.ToString("0.##", CultureInfo.InvariantCulture), v => _s.Edit("Vrstva", x => x.Print.LayerHeight = double.Parse(v, CultureInfo.InvariantCulture))));
-        Children.Add(Ui.SliderRow("Vypln", 0, 100, p.InfillPercent, (v, drag) => _s.Edit("Vypln", x => x.Print.InfillPercent = (int)Math.Round(v), drag: "infill"),
+        Children.Add(Ui.SliderRow("Vypln", 0, 100, p.InfillPercent, (v, drag) => _s.Edit("Vypln", x => x.Print.InfillPercent = (int)Math.Round(v), mergeKey: "infill"),
             v => Math.Round(v) + " %", 1));
         Children.Add(Ui.ComboRow("Vzor vyplne", new[] { ("gyroid", "Gyroid"), ("grid", "Mriezka"), ("cubic", "Kubicka"), ("honeycomb", "Vcelie platy"), ("rectilinear", "Priamociara"), ("triangles", "Trojuholniky"), ("lightning", "Blesk (uspora)") }, p.InfillPattern ?? "gyroid",
             v => _s.Edit("Vzor", x => x.Print.InfillPattern = v)));
@@ -338,7 +338,7 @@ public sealed class PrintPanel : StackPanel
                 _progress.Text = result.GcodePath;
                 // The second tuple item is the per-filament usage in grams. The price and the
                 // archive entry are both computed from it.
-                var (_, color, _) = Gcode.Stats(result.GcodePath!);
+                var (_, color) = Gcode.Stats(result.GcodePath!);
                 var (total, fc, pc) = Gcode.Price(_s.Scene.Printer, color!, result.Time);
                 _price.Text = $"Cena ~ {total:0.00} EUR (material {fc:0.00} + prevadzka {pc:0.00}); filament per cievku: " + string.Join(", ", color!.Select((g, i) => $"{i + 1}: {g:0.#} g"));
                 try

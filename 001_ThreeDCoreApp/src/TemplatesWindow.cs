@@ -9,6 +9,7 @@ using ClipCore.Services;
 using PhotoCore.Editor;
 using ThreeDCore.Core;
 using Brushes = System.Windows.Media.Color;
+using Material = ThreeDCore.Core.Material;
 
 namespace ThreeDCore.App;
 

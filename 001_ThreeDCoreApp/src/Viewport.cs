@@ -79,6 +79,27 @@ public sealed class Viewport : Grid
     /// <summary>Notice a face pick: node id, triangle (source index).</summary>
     public event Action<string, int>? FacePicked;
 
+    public Viewport()
+    {
+        // The background makes empty space hit-testable, so orbit and pan start anywhere.
+        Background = new SolidColorBrush(Color.FromRgb(0x14, 0x17, 0x1e));
+        ClipToBounds = true;
+        Focusable = true;
+        _cam = new PerspectiveCamera { FieldOfView = 45, UpDirection = new Vector3D(0, 0, 1) };
+        _vp = new Viewport3D { Camera = _cam };
+        _lightsRoot = new(); _bedRoot = new(); _sceneRoot = new(); _selRoot = new(); _hlRoot = new(); _gizmoRoot = new();
+        foreach (var v in new[] { _lightsRoot, _bedRoot, _sceneRoot, _selRoot, _hlRoot }) _vp.Children.Add(v);
+        _hud = new TextBlock { Foreground = new SolidColorBrush(Color.FromRgb(0x8a, 0x93, 0xa6)), FontSize = 11, Margin = new Thickness(10, 0, 0, 8),
+            VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Left, IsHitTestVisible = false };
+        Children.Add(_vp);
+        Children.Add(_hud);
+        MouseDown += OnDown; MouseMove += OnMove; MouseUp += OnUp; MouseWheel += OnWheel; MouseLeave += OnLeave;
+        // Brush and sculpt start inside their toolbar slider ranges (0-15, 1-30, 0.05-2 mm).
+        PaintRadius = 2; SculptRadius = 8; SculptAmount = 0.5;
+        ShowGrid = App.Settings.ShowGrid;
+        UpdateCamera();
+    }
+
     /// <summary>Triangle highlight (support etc.). nodeId = object, tris = triangle indices.</summary>
     public void SetHighlight(string? nodeId, IReadOnlyList<int>? tris)
     {

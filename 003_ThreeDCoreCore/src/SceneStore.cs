@@ -13,7 +13,8 @@ public sealed class Scene
     public List<Material> Materials { get; set; } = new();
     public Printer Printer { get; set; } = new();
     public PrintSettings Print { get; set; } = new();
-    public List<SceneLight> Lights { get; set; } = new();
+    /// <summary>Null = the default studio lights (Animator.DefaultLights), as the app reads it.</summary>
+    public List<SceneLight>? Lights { get; set; }
     public SceneAnimation? Animation { get; set; }
     public string Background { get; set; } = "#14171E";
     public long CreatedAt { get; set; }

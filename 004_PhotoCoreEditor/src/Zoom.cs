@@ -30,7 +30,7 @@ namespace PhotoCore.Editor;
 
 
 /// <summary>Zdielane male okna editora: nove platno, zmena rozmeru, export.</summary>
-internal static class DialogUi
+public static class DialogUi
 {
     public static Window Make(Window owner, string title, double width = 440)
     {
@@ -82,6 +82,18 @@ internal static class DialogUi
         w.Loaded += (_, _) => { tb.SelectAll(); tb.Focus(); };
         // Returns null on cancel or Escape, and the edited text otherwise.
         return w.ShowDialog() == true ? tb.Text : null;
+    }
+
+    /// <summary>Dlhy text na citanie (pomoc, log) s posuvnikom.</summary>
+    public static void Text(Window owner, string title, string text)
+    {
+        var w = Make(owner, title, 640);
+        var panel = new StackPanel { Margin = new Thickness(16) };
+        panel.Children.Add(new TextBox { Text = text, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 520,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        panel.Children.Add(Buttons(w, "OK", w.Close));
+        w.Content = panel;
+        w.ShowDialog();
     }
 
     /// <summary>

@@ -1,11 +1,12 @@
 using System.Numerics;
+using SkiaSharp;
 using ThreeDCore.App;
 using ThreeDCore.Core;
 using Xunit;
 
 namespace ThreeDCore.Tests;
 
-/// <summary>The editor's properties panel: the Session edits its rows and buttons call, each undoable.</summary>
+/// <summary>The editor's properties panel: the Session edits its rows and buttons call, each undoable, and materials.</summary>
 [Collection("App")]
 public class AppEditTests
 {
@@ -89,6 +90,43 @@ public class AppEditTests
         s.Undo();
         Assert.Equal(10, s.Scene.Find(id)!.Source!.Width);
         Assert.Equal(new Vector3(10, 10, 10), Size(s, id), new Vec3Near());
+    }
+
+    [Fact]
+    public void Every_template_material_id_has_a_preset_and_every_preset_texture_a_kind()
+    {
+        var ctx = new TemplateContext { TextBuilder = TextMesh.Build };
+        var ids = ModelTemplates.All.SelectMany(t => t.Build(t.Defaults(), t.TextDefaults(), ctx)).Select(p => p.Material).Distinct().ToList();
+        Assert.Contains("bricks", ids);
+        Assert.All(ids, id => Assert.Contains(Materials.Presets, p => p.Id == id));
+        Assert.All(Materials.Presets.Where(p => p.Texture != null), p => Assert.Contains(Materials.TextureKinds, k => k.Id == p.Texture));
+    }
+
+    [Fact]
+    public void A_preset_gives_the_node_its_own_textured_material_in_one_undo_step()
+    {
+        var s = new Session(Editing.CreateScene("Materialy"));
+        var a = Box(s, 10, 10, 10).Id;
+        var b = Box(s, 10, 10, 10).Id;
+        var shared = s.Scene.Materials[0].Id;
+        s.Edit("Spolocny", sc => { sc.Find(a)!.MaterialId = shared; sc.Find(b)!.MaterialId = shared; });
+
+        Materials.Apply(s, a, Materials.Presets.First(p => p.Id == "wood"));
+        var m = s.Scene.MaterialOf(s.Scene.Find(a)!)!;
+        Assert.NotEqual(shared, m.Id);                          // the shared one was copied, b keeps it
+        Assert.Equal(shared, s.Scene.Find(b)!.MaterialId);
+        Assert.Equal(("Drevo", "#9C6B3F", 40.0), (m.Name, m.Color, m.TileMm));
+        using (var tex = SKBitmap.Decode(SceneStore.TexturePath(s.Scene, m.Texture!)))
+            Assert.Equal((512, 512), (tex.Width, tex.Height));
+        s.Undo();
+        Assert.Equal(shared, s.Scene.Find(a)!.MaterialId);
+
+        // A node without a material ("Zrusit" texture) gets one in its filament colour (the metal row).
+        var c = Box(s, 10, 10, 10);
+        s.Edit("Bez textury", sc => sc.Find(c.Id)!.MaterialId = null);
+        s.Edit("Kovovost", sc => Materials.Own(sc, sc.Find(c.Id)!).Metallic = 1);
+        var own = s.Scene.MaterialOf(s.Scene.Find(c.Id)!)!;
+        Assert.Equal((Export.FilamentColor(s.Scene, c), 1.0), (own.Color, own.Metallic));
     }
 
     sealed class Vec3Near : IEqualityComparer<Vector3>
