@@ -267,8 +267,8 @@ namespace ThreeDCore.App
 
             // SVG -> vytiahnutý rovinný tvar v STL
             int vi = Array.IndexOf(args, "--svg");
-            // This mode needs four values: the SVG, the rounding value, the extrusion height in mm
-            // and the output STL.
+            // This mode needs four values: the SVG, the width in mm, the extrusion height in mm and
+            // the output STL.
             if (vi >= 0 && vi + 4 < args.Length)
             {
                 try
