@@ -349,9 +349,9 @@ public sealed class AreaContent
 /// šířce/výšce vrstvy.</summary>
 public sealed class GradientContent
 {
-    public string Kind { get; set; } = "linear";   // "linear" | "radial" | "angular"
+    public string Kind { get; set; } = "linear";   // "linear" | "radial" | "conic"
     public double Angle { get; set; } = 90;   // stupně
-    public double CenterX { get; set; } = 0.5;    // radial/angular
+    public double CenterX { get; set; } = 0.5;    // radial/conic
     public double CenterY { get; set; } = 0.5;
     public double Radius { get; set; } = 0.5;     // radial
     /// <summary>

@@ -189,6 +189,7 @@ public sealed class Session : IDisposable
         Dirty = true;
         if (ActiveLayerId is not null && Doc.Find(ActiveLayerId) is null)
             ActiveLayerId = Doc.Layers.LastOrDefault()?.Id;
+        SelectedIds.RemoveWhere(x => Doc.Find(x) is null);
         Renderer.Invalidate();
         SaveQuiet();
         Changed?.Invoke();
@@ -204,6 +205,7 @@ public sealed class Session : IDisposable
         Dirty = true;
         if (ActiveLayerId is not null && Doc.Find(ActiveLayerId) is null)
             ActiveLayerId = Doc.Layers.LastOrDefault()?.Id;
+        SelectedIds.RemoveWhere(x => Doc.Find(x) is null);
         Renderer.Invalidate();
         SaveQuiet();
         Changed?.Invoke();
