@@ -154,7 +154,8 @@ public sealed class LayersPanel : StackPanel
 
     private void Delete()
     {
-        List<string> ids = [.. _s.SelectedIds];
+        // Bez oznacenych vrstiev plati aktivna (ako Session.EditSelected), napr. hned po otvoreni.
+        List<string> ids = _s.SelectedIds.Count > 0 ? [.. _s.SelectedIds] : _s.ActiveLayerId is { } a ? [a] : [];
         if (ids.Count == 0) return;
         _s.Edit("Zmazat vrstvy", d => { foreach (string id in ids) Editing.Remove(d, id); });
         _s.Select(_s.Doc.Layers.LastOrDefault()?.Id);
