@@ -10,6 +10,8 @@ public static class PhotoCoreApi
     public static void Configure(string assetsDir)
     {
         ClipCore.Media.MediaAssets.AssetsDir = assetsDir;
+        // Chyby AI nastrojov idu do logu hostitela (ClipCore Log).
+        AiTools.LogError = (area, detail) => ClipCore.Services.Log.Error(area, "AI nastroj zlyhal", detail);
         Application.Current?.Resources.MergedDictionaries.Add(new ResourceDictionary
         {
             Source = new Uri("pack://application:,,,/PhotoCore.Editor;component/src/Theme.xaml")
