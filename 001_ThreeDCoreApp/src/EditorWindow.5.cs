@@ -142,8 +142,8 @@ public sealed partial class EditorWindow : Window
         foreach (var c in presets.Children.OfType<Button>()) c.Margin = new Thickness(0, 0, 4, 4);
         _props.Children.Add(presets);
 
-        // With no lights stored, the rows show the defaults. The edit callbacks use sc.Lights! and
-        // index by position, so they depend on sc.Lights being populated when they run.
+        // With no lights stored, the rows show the defaults; the light edits (EditorWindow.7.cs)
+        // store the default list first and index by position.
         var lights = _s.Scene.Lights ?? Animator.DefaultLights();
         if (_s.Scene.Lights == null)
             _props.Children.Add(Ui.Dim("Predvolene studiove svetla (3 body: okolie, hlavne, doplnkove). Uprava vytvori vlastne."));
@@ -156,12 +156,12 @@ public sealed partial class EditorWindow : Window
             var l = lights[i];
             var head = new DockPanel { Margin = new Thickness(0, 8, 0, 2) };
             var cb = new CheckBox { IsChecked = l.Enabled, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
-            cb.Click += (_, _) => _s.Edit("Svetlo", sc => sc.Lights![k].Enabled = cb.IsChecked == true);
+            cb.Click += (_, _) => EnableLight(k, cb);
             DockPanel.SetDock(cb, Dock.Left);
             head.Children.Add(cb);
             // Removal is by position, so it relies on the row's index still matching the list when
             // the edit runs.
-            var del = Ui.Btn("x", () => _s.Edit("Zmazat svetlo", sc => sc.Lights!.RemoveAt(k)), false, "Zmazat svetlo");
+            var del = Ui.Btn("x", () => DeleteLight(k), false, "Zmazat svetlo");
             DockPanel.SetDock(del, Dock.Right);
             head.Children.Add(del);
             head.Children.Add(new TextBlock
@@ -174,20 +174,20 @@ public sealed partial class EditorWindow : Window
             if (!l.Enabled) continue;
 
             // A null colour result keeps the light's current colour instead of clearing it.
-            _props.Children.Add(Ui.ColorRow("Farba", l.Color, v => _s.Edit("Svetlo", sc => sc.Lights![k].Color = v ?? l.Color)));
-            _props.Children.Add(Ui.SliderRow("Sila", 0, 2, l.Intensity, (v, _) => _s.Edit("Svetlo", sc => sc.Lights![k].Intensity = v), Ui.Pct, 0.05));
+            _props.Children.Add(Ui.ColorRow("Farba", l.Color, v => SetLightColor(k, v ?? l.Color)));
+            _props.Children.Add(Ui.SliderRow("Sila", 0, 2, l.Intensity, (v, _) => SetLightIntensity(k, v), Ui.Pct, 0.05));
             if (l.Kind is "directional" or "spot")
             {
-                _props.Children.Add(Ui.SliderRow("Smer (azimut)", 0, 360, l.Azimuth, (v, _) => _s.Edit("Svetlo", sc => sc.Lights![k].Azimuth = v), Ui.Deg, 1));
-                _props.Children.Add(Ui.SliderRow("Vyska", -10, 90, l.Elevation, (v, _) => _s.Edit("Svetlo", sc => sc.Lights![k].Elevation = v), Ui.Deg, 1));
+                _props.Children.Add(Ui.SliderRow("Smer (azimut)", 0, 360, l.Azimuth, (v, _) => SetLightAzimuth(k, v), Ui.Deg, 1));
+                _props.Children.Add(Ui.SliderRow("Vyska", -10, 90, l.Elevation, (v, _) => SetLightElevation(k, v), Ui.Deg, 1));
             }
             if (l.Kind is "point" or "spot")
             {
-                _props.Children.Add(Vec3Row("Poloha", l.Position, v => _s.Edit("Svetlo", sc => sc.Lights![k].Position = v), ""));
-                _props.Children.Add(Ui.SliderRow("Dosah", 50, 2000, l.Range, (v, _) => _s.Edit("Svetlo", sc => sc.Lights![k].Range = v), v => Math.Round(v) + " mm", 10));
+                _props.Children.Add(Vec3Row("Poloha", l.Position, v => SetLightPosition(k, v), ""));
+                _props.Children.Add(Ui.SliderRow("Dosah", 50, 2000, l.Range, (v, _) => SetLightRange(k, v), v => Math.Round(v) + " mm", 10));
             }
             if (l.Kind == "spot")
-                _props.Children.Add(Ui.SliderRow("Kuzel", 5, 90, l.SpotAngle, (v, _) => _s.Edit("Svetlo", sc => sc.Lights![k].SpotAngle = v), Ui.Deg, 1));
+                _props.Children.Add(Ui.SliderRow("Kuzel", 5, 90, l.SpotAngle, (v, _) => SetLightSpotAngle(k, v), Ui.Deg, 1));
         }
 
         var add = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
