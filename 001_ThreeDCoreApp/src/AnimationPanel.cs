@@ -186,9 +186,10 @@ public sealed class AnimationPanel : DockPanel
     private void ShowTime(double t)
     {
         _timeText.Text = $"{t:0.00} / {Anim.Duration:0.##} s";
-        // The viewport is driven only when a real, non-empty animation exists. The default
-        // instance from Anim never reaches the viewport.
-        if (_s.Scene.Animation is { IsEmpty: false }) _vp.ApplyAnimation(t);
+        // The viewport is driven only when a real, non-empty animation exists and the panel is
+        // open: a scene edit rebuilds the closed panel too, and must not pose the view again after
+        // Zavriet ended the animation. The default instance from Anim never reaches the viewport.
+        if (_s.Scene.Animation is { IsEmpty: false } && IsVisible) _vp.ApplyAnimation(t);
     }
 
     private void TogglePlay()
