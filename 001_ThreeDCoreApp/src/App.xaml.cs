@@ -294,7 +294,11 @@ namespace ThreeDCore.App
                 if (scene is null || !File.Exists(args[gi + 2])) { Console.Error.WriteLine("scena alebo G-code nenajdeny"); Shutdown(2); return; }
                 var layers = Gcode.Read(args[gi + 2]);
                 Console.Error.WriteLine($"vrstiev: {layers.Count}");
-                new GcodeWindow(new Window(), scene, args[gi + 2], layers).Show();
+                // The owner is never shown and would keep the application alive, so closing the
+                // viewer ends the run.
+                var viewer = new GcodeWindow(new Window(), scene, args[gi + 2], layers);
+                viewer.Closed += (_, _) => Shutdown(0);
+                viewer.Show();
                 return;
             }
 
