@@ -257,7 +257,7 @@ public static class Primitives
         return Loft(rings, true);
     }
 
-    static Vector3[] Circle(float r, float z, int seg)
+    internal static Vector3[] Circle(float r, float z, int seg)
     {
         var ring = new Vector3[seg];
         for (int i = 0; i < seg; i++)
@@ -356,7 +356,7 @@ public static class Primitives
     }
 
     /// <summary>Pásy medzi za sebou idúcimi slučkami; closed = posledná sa spojí s prvou, inak sa konce zavrú viečkami.</summary>
-    static Mesh Loft(List<Vector3[]> rings, bool closed)
+    internal static Mesh Loft(List<Vector3[]> rings, bool closed)
     {
         var m = new Mesh();
         for (int j = 0; j + 1 < rings.Count; j++) Band(m, rings[j], rings[j + 1]);
