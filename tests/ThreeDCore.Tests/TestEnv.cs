@@ -2,8 +2,8 @@ using System.Runtime.CompilerServices;
 
 namespace ThreeDCore.Tests;
 
-/// <summary>Points the stores (application data, documents) at a temp folder before any test runs,
-/// so no test touches the user's folders.</summary>
+/// <summary>Points the stores (application data, documents) and Path.GetTempPath at a temp folder before any
+/// test runs, so no test touches the user's folders or leaves files outside it.</summary>
 static class TestEnv
 {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "threedcore-tests-" + Environment.ProcessId);
@@ -12,7 +12,7 @@ static class TestEnv
     internal static void Init()
     {
         // GetFolderPath gives "" for a folder that does not exist, so each one is made first.
-        foreach (var (name, dir) in new[] { ("HOME", Home), ("XDG_CONFIG_HOME", Path.Combine(Home, ".config")), ("XDG_DATA_HOME", Path.Combine(Home, ".local", "share")) })
+        foreach (var (name, dir) in new[] { ("HOME", Home), ("XDG_CONFIG_HOME", Path.Combine(Home, ".config")), ("XDG_DATA_HOME", Path.Combine(Home, ".local", "share")), ("TMPDIR", Path.Combine(Home, "tmp")) })
         {
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable(name, dir);
