@@ -215,15 +215,10 @@ public static class SceneStore
         File.WriteAllText(SceneFilePath(s.Id), ToJson(s));
     }
 
-    /// <summary>Načíta scénu podľa id alebo cesty k scene.json / priečinku scény.</summary>
-    public static Scene? Load(string idOrPath)
+    public static Scene? Load(string sceneId)
     {
-        string p = File.Exists(idOrPath) ? idOrPath
-            : Directory.Exists(idOrPath) ? Path.Combine(idOrPath, "scene.json")
-            : SceneFilePath(idOrPath);
-        if (!File.Exists(p)) return null;
-        try { return FromJson(File.ReadAllText(p)); }
-        catch (JsonException) { return null; }
+        var p = SceneFilePath(sceneId);
+        return File.Exists(p) ? FromJson(File.ReadAllText(p)) : null;
     }
 
     public static void Delete(string sceneId)
@@ -238,7 +233,7 @@ public static class SceneStore
     {
         if (!Directory.Exists(ScenesDir)) return new();
         return Directory.GetDirectories(ScenesDir)
-            .Select(d => Load(Path.Combine(d, "scene.json")))
+            .Select(d => Load(Path.GetFileName(d)))
             .OfType<Scene>()
             .OrderByDescending(s => s.UpdatedAt)
             .ToList();
