@@ -18,7 +18,6 @@ public sealed class SharedGraphic
     public string? KeyColor { get; set; }
     public string SourceApp { get; set; } = "";
     public string SourceId { get; set; } = "";
-    public DateTime Added { get; set; }
 }
 
 /// <summary>Kniznica zdielanych grafik: priecinok a index.json pod ApplicationData/ClipCore.</summary>
@@ -51,7 +50,6 @@ public static class SharedGraphics
                 foreach (var f in new[] { old.File, old.Thumb }.OfType<string>()) System.IO.File.Delete(Path.Combine(Dir, f));
             }
             g.Id = Editing.NewId();
-            g.Added = DateTime.UtcNow;
             g.File = g.Id + Path.GetExtension(path);
             System.IO.File.Copy(path, Path.Combine(Dir, g.File));
             if (thumbPath is not null)

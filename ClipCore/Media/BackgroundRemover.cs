@@ -5,7 +5,7 @@ using SkiaSharp;
 namespace ClipCore.Media;
 
 /// <summary>Vysledok odstranenia pozadia: PNG s maskou predmetu v alfe.</summary>
-public sealed record BackgroundRemovalResult(string Path, int Width, int Height);
+public sealed record BackgroundRemovalResult(string Path);
 
 /// <summary>Odstranenie pozadia modelom U2-Net (vyznacny predmet) cez ONNX Runtime, na tomto PC.</summary>
 public static class BackgroundRemover
@@ -44,7 +44,7 @@ public static class BackgroundRemover
             }
             using (var data = result.Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(outputPath, data.ToArray());
             progress?.Report((1, "Predmet najdeny."));
-            return new BackgroundRemovalResult(outputPath, w, h);
+            return new BackgroundRemovalResult(outputPath);
         }, ct);
     }
 
