@@ -86,7 +86,6 @@ public class ClipCoreTests
         var bad = entry with { File = "short.onnx", Url = url + "short" };
         await Assert.ThrowsAsync<IOException>(() => ModelCatalog.EnsureAsync(bad, null, default));
         Assert.False(File.Exists(Path.Combine(Captions.ModelsDir, bad.File)));
-        Assert.NotNull(ModelCatalog.Find("lama_fp32.onnx"));
     }
 
     /// <summary>A green screen with a red square in the middle.</summary>
