@@ -79,24 +79,12 @@ public static class DocStore
         .Select(f => Resolve(d, f!))
         .ToHashSet();
 
-    /// <summary>Zmaže súbory vrstiev, ktoré nepoužíva žiadna vrstva ani krok histórie, ak je daná.</summary>
-    public static void Prune(Document d, History? history = null)
+    /// <summary>Zmaže súbory vrstiev, ktoré nepoužíva žiadna vrstva (pri zatvorení editora; história sa zahodí).</summary>
+    public static void Prune(Document d)
     {
         var dir = LayersDir(d.Id);
         if (!Directory.Exists(dir)) return;
         var used = Files(d);
-        if (history != null)
-        {
-            // Kroky sú dostupné len cez JumpTo: prejde všetky a vráti sa na aktuálny.
-            int at = history.CurrentIndex, count = history.StepLabels().Count;
-            var cur = d;
-            for (int i = 0; i < count; i++)
-            {
-                cur = history.JumpTo(i, cur) ?? cur;
-                used.UnionWith(Files(cur));
-            }
-            history.JumpTo(at, cur);
-        }
         foreach (var f in Directory.GetFiles(dir))
             if (!used.Contains(Path.GetFullPath(f))) File.Delete(f);
     }

@@ -26,9 +26,7 @@ public class PhotoStoreTests
         Assert.Equal("jpeg", File.ReadAllText(DocStore.Resolve(d, img.Image.File)));
         Assert.StartsWith(DocStore.LayersDir(d.Id), DocStore.Resolve(d, img.Image.File));
 
-        // Every pixel edit gets a new file; history keeps the old one reachable.
-        var h = new History();
-        h.Push(d, "Uprava");
+        // Every pixel edit gets a new file, so undo snapshots keep pointing at the old one.
         string old = img.Image.File, edited = Write(d, DocStore.NewLayerFile(d, img.Id));
         Assert.NotEqual(edited, DocStore.NewLayerFile(d, img.Id));
         Assert.EndsWith(".png", DocStore.NewLayerFile(d, img.Id, "-mask"));
@@ -43,12 +41,8 @@ public class PhotoStoreTests
         Assert.Null(DocStore.Load("neexistuje"));
         Assert.Contains("\"Schema\": 1", File.ReadAllText(Path.Combine(DocStore.DocDir(d.Id), "document.json")));
 
-        DocStore.Prune(d, h);
-        Assert.False(File.Exists(DocStore.Resolve(d, orphan)));
-        Assert.True(File.Exists(DocStore.Resolve(d, old)));
-        Assert.Equal(["Otvorenie", "Uprava"], h.StepLabels());
-        Assert.Equal(1, h.CurrentIndex);
         DocStore.Prune(d);
+        Assert.False(File.Exists(DocStore.Resolve(d, orphan)));
         Assert.False(File.Exists(DocStore.Resolve(d, old)));
         Assert.Equal(2, Directory.GetFiles(DocStore.LayersDir(d.Id)).Length);
 
