@@ -258,7 +258,8 @@ public sealed partial class EditorWindow : Window
                 // predvolba pre rozpracovaný projekt: režim materiálov + rovno Animácia
                 StartWithAnimation = false;
                 _vp.MaterialView = true;
-                if (_matBtn != null) _matBtn.Style = Ui.Style("Primary");
+                // The toolbar toggle shows the mode it switches to, as its click handler sets it.
+                if (_matBtn != null) _matBtn.Content = "Tlač";
                 _vp.Rebuild();
                 _anim.Visibility = Visibility.Visible;
             }
