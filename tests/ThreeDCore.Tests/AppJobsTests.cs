@@ -145,14 +145,14 @@ public class AppJobsTests
         var s = Settings.Load();
         s.PrinterHost = "127.0.0.1:8080";
         s.ShowGrid = false;
-        s.LastFilamentProfiles = ["Prusament PLA"];
+        s.PrinterApiKey = "kluc";
         s.Save();
 
         Assert.True(File.Exists(Path.Combine(SceneStore.Root, "settings.json")));
         var back = Settings.Load();
         Assert.Equal("127.0.0.1:8080", back.PrinterHost);
         Assert.False(back.ShowGrid);
-        Assert.Equal(["Prusament PLA"], back.LastFilamentProfiles);
+        Assert.Equal("kluc", back.PrinterApiKey);
         Assert.Equal("usb", back.PrinterStorage);
     }
 }
