@@ -1,71 +1,37 @@
-using System.Text;
+using Google.Protobuf;
+using Onnx;
 
 namespace ThreeDCore.Tests;
 
-/// <summary>Builds the protobuf bytes of a tiny ONNX model (opset 13, float tensors) for tests, e.g.
+/// <summary>Builds a tiny ONNX model (opset 13, float tensors) for tests through OnnxSharp's ONNX messages, e.g.
 /// <c>TinyOnnx.Model([TinyOnnx.Node("Sigmoid", ["x"], ["y"])], [], [TinyOnnx.Value("x", 1, 3, -1, -1)], [TinyOnnx.Value("y", 1, 1, -1, -1)])</c>.
 /// A dimension of -1 is symbolic.</summary>
 static class TinyOnnx
 {
-    public static byte[] Model(byte[][] nodes, byte[][] initializers, byte[][] inputs, byte[][] outputs)
+    public static byte[] Model(NodeProto[] nodes, TensorProto[] initializers, ValueInfoProto[] inputs, ValueInfoProto[] outputs)
     {
-        var graph = new Proto();
-        foreach (var n in nodes) graph.Bytes(1, n);
-        graph.Text(2, "tiny");
-        foreach (var t in initializers) graph.Bytes(5, t);
-        foreach (var v in inputs) graph.Bytes(11, v);
-        foreach (var v in outputs) graph.Bytes(12, v);
-        return new Proto().Int(1, 8).Bytes(7, graph.ToArray()).Bytes(8, new Proto().Text(1, "").Int(2, 13).ToArray()).ToArray();
+        var graph = new GraphProto { Name = "tiny", Node = { nodes }, Initializer = { initializers }, Input = { inputs }, Output = { outputs } };
+        return new ModelProto { IrVersion = 8, Graph = graph, OpsetImport = { new OperatorSetIdProto { Domain = "", Version = 13 } } }.ToByteArray();
     }
 
-    /// <summary>A node; attributes from <see cref="Ints"/>, <see cref="Float"/> or <see cref="Int"/>.</summary>
-    public static byte[] Node(string op, string[] inputs, string[] outputs, params byte[][] attributes)
-    {
-        var p = new Proto();
-        foreach (var i in inputs) p.Text(1, i);
-        foreach (var o in outputs) p.Text(2, o);
-        p.Text(4, op);
-        foreach (var a in attributes) p.Bytes(5, a);
-        return p.ToArray();
-    }
+    /// <summary>A node; attributes from <see cref="Ints"/>.</summary>
+    public static NodeProto Node(string op, string[] inputs, string[] outputs, params AttributeProto[] attributes) =>
+        new() { OpType = op, Input = { inputs }, Output = { outputs }, Attribute = { attributes } };
 
-    public static byte[] Float(string name, float v) => new Proto().Text(1, name).Fixed32(2, v).Int(20, 1).ToArray();
-    public static byte[] Int(string name, long v) => new Proto().Text(1, name).Int(3, v).Int(20, 2).ToArray();
-    public static byte[] Ints(string name, params long[] v)
-    {
-        var p = new Proto().Text(1, name);
-        foreach (var x in v) p.Int(8, x);
-        return p.Int(20, 7).ToArray();
-    }
+    public static AttributeProto Ints(string name, params long[] v) =>
+        new() { Name = name, Ints = { v }, Type = AttributeProto.Types.AttributeType.Ints };
 
     /// <summary>A float initializer.</summary>
-    public static byte[] Tensor(string name, long[] dims, float[] data)
-    {
-        var p = new Proto();
-        foreach (var d in dims) p.Int(1, d);
-        p.Int(2, 1);
-        p.Bytes(4, data.SelectMany(BitConverter.GetBytes).ToArray());
-        return p.Text(8, name).ToArray();
-    }
+    public static TensorProto Tensor(string name, long[] dims, float[] data) =>
+        new() { Name = name, Dims = { dims }, DataType = (int)TensorProto.Types.DataType.Float, FloatData = { data } };
 
     /// <summary>A float graph input or output.</summary>
-    public static byte[] Value(string name, params long[] dims)
+    public static ValueInfoProto Value(string name, params long[] dims)
     {
-        var shape = new Proto();
+        var shape = new TensorShapeProto();
         for (int i = 0; i < dims.Length; i++)
-            shape.Bytes(1, dims[i] >= 0 ? new Proto().Int(1, dims[i]).ToArray() : new Proto().Text(2, "d" + i).ToArray());
-        var tensor = new Proto().Int(1, 1).Bytes(2, shape.ToArray());
-        return new Proto().Text(1, name).Bytes(2, new Proto().Bytes(1, tensor.ToArray()).ToArray()).ToArray();
-    }
-
-    sealed class Proto
-    {
-        readonly MemoryStream _s = new();
-        void Varint(ulong v) { for (; v >= 0x80; v >>= 7) _s.WriteByte((byte)(v | 0x80)); _s.WriteByte((byte)v); }
-        public Proto Int(int field, long v) { Varint((ulong)field << 3); Varint((ulong)v); return this; }
-        public Proto Fixed32(int field, float v) { Varint((ulong)field << 3 | 5); _s.Write(BitConverter.GetBytes(v)); return this; }
-        public Proto Bytes(int field, byte[] b) { Varint((ulong)field << 3 | 2); Varint((ulong)b.Length); _s.Write(b); return this; }
-        public Proto Text(int field, string s) => Bytes(field, Encoding.UTF8.GetBytes(s));
-        public byte[] ToArray() => _s.ToArray();
+            shape.Dim.Add(dims[i] >= 0 ? new TensorShapeProto.Types.Dimension { DimValue = dims[i] } : new TensorShapeProto.Types.Dimension { DimParam = "d" + i });
+        var tensor = new TypeProto.Types.Tensor { ElemType = (int)TensorProto.Types.DataType.Float, Shape = shape };
+        return new ValueInfoProto { Name = name, Type = new TypeProto { TensorType = tensor } };
     }
 }
