@@ -210,7 +210,6 @@ public static class SceneStore
 
     public static void Save(Scene s)
     {
-        if (string.IsNullOrEmpty(s.Id)) s.Id = Editing.NewId();
         Directory.CreateDirectory(SceneDir(s.Id));
         File.WriteAllText(SceneFilePath(s.Id), ToJson(s));
     }
@@ -260,7 +259,6 @@ public static class SceneStore
 
     public static void SaveMesh(Scene s, Mesh m)
     {
-        if (string.IsNullOrEmpty(m.Id)) m.Id = Editing.NewId();
         var path = MeshPath(s, m.Id);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var w = new BinaryWriter(File.Create(path));
