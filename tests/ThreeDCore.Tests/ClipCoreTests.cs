@@ -4,6 +4,7 @@ using System.Text.Json;
 using ClipCore.Core;
 using ClipCore.Media;
 using ClipCore.Services;
+using PhotoCore.Editor;
 using SkiaSharp;
 using Xunit;
 
@@ -99,13 +100,24 @@ public class ClipCoreTests
         return b;
     }
 
+    /// <summary>A picture as the editor places it: an image layer over the whole document, rendered by its Renderer.</summary>
+    static SKBitmap Render(SKBitmap picture, Action<PhotoCore.Core.Layer> set)
+    {
+        var d = PhotoCore.Core.Editing.CreateDocument("obrazok", picture.Width, picture.Height, "transparent");
+        string rel = PhotoCore.Core.DocStore.NewLayerFile(d, PhotoCore.Core.Editing.NewId());
+        Raster.SavePng(picture, PhotoCore.Core.DocStore.Resolve(d, rel));
+        set(PhotoCore.Core.Editing.AddImageLayer(d, rel, picture.Width, picture.Height));
+        using var r = new Renderer();
+        return r.RenderBitmap(d, transparentBg: true);
+    }
+
     [Fact]
-    public void Keying_detects_a_green_screen_and_keys_it_out()
+    public void Keying_detects_a_green_screen_and_the_keyed_layer_renders_without_it()
     {
         using var src = GreenScreen();
         var key = Keying.AutoDetect(src)!;
         Assert.Equal("#1EC828", key.Color);
-        using var keyed = Keying.Apply(src, key);
+        using var keyed = Render(src, l => l.ChromaKey = key);
         Assert.Equal(0, keyed.GetPixel(2, 2).Alpha);
         Assert.Equal(new SKColor(220, 40, 30), keyed.GetPixel(20, 20));
 
@@ -115,23 +127,24 @@ public class ClipCoreTests
     }
 
     [Fact]
-    public void Keying_mask_path_is_rotated_about_the_mask_centre()
+    public void Shape_mask_of_a_layer_is_rotated_about_its_centre()
     {
-        var m = new Mask { Shape = "rect", X = 0.5, Y = 0.5, Width = 0.8, Height = 0.2, RotationDeg = 90 };
-        using var path = Keying.MaskPath(m, new SKRect(0, 0, 100, 100));
-        Assert.True(path.Contains(50, 85));
-        Assert.False(path.Contains(85, 50));
+        using var src = new SKBitmap(100, 100);
+        src.Erase(SKColors.Red);
+        using var masked = Render(src, l => l.Mask = new PhotoCore.Core.LayerMask { Shape = new Mask { Shape = "rect", Width = 0.8, Height = 0.2, RotationDeg = 90 } });
+        Assert.Equal(255, masked.GetPixel(50, 85).Alpha);
+        Assert.Equal(0, masked.GetPixel(85, 50).Alpha);
     }
 
     [Fact]
-    public void Lut_noir_greys_the_image_by_strength()
+    public void Lut_noir_greys_the_layer_by_strength()
     {
         using var src = new SKBitmap(2, 2);
         src.Erase(new SKColor(200, 60, 40));
-        using var full = LutAssets.Apply(src, LutAssets.Get("noir")!, 1);
+        using var full = Render(src, l => l.LutId = "noir");
         var g = full.GetPixel(1, 1);
         Assert.True(g.Red == g.Green && g.Green == g.Blue);
-        using var half = LutAssets.Apply(src, LutAssets.Get("noir")!, 0.5f);
+        using var half = Render(src, l => (l.LutId, l.LutStrength) = ("noir", 0.5));
         Assert.InRange(half.GetPixel(1, 1).Red, g.Red + 1, 199);
         Assert.All(ClipCore.Core.Lut.All, l => Assert.NotNull(LutAssets.Get(l.Id)));
     }
@@ -139,11 +152,12 @@ public class ClipCoreTests
     [Fact]
     public void Media_colour_forms()
     {
-        Assert.Equal(new SKColor(0xFF, 0x00, 0x88), MediaAssets.Color("#F08", SKColors.Black));
-        Assert.Equal(new SKColor(0x12, 0x34, 0x56), MediaAssets.Color("#123456", SKColors.Black));
-        Assert.Equal(new SKColor(0x12, 0x34, 0x56, 0x80), MediaAssets.Color("#80123456", SKColors.Black));
-        Assert.Equal(SKColors.Transparent, MediaAssets.Color("transparent", SKColors.Black));
-        Assert.Equal(SKColors.Red, MediaAssets.Color("zelena", SKColors.Red));
+        // as the documents store colours, read through the editor
+        Assert.Equal(new SKColor(0xFF, 0x00, 0x88), Renderer.Color("#F08", SKColors.Black));
+        Assert.Equal(new SKColor(0x12, 0x34, 0x56), Renderer.Color("#123456", SKColors.Black));
+        Assert.Equal(new SKColor(0x12, 0x34, 0x56, 0x80), Renderer.Color("#80123456", SKColors.Black));
+        Assert.Equal(SKColors.Transparent, Renderer.Color("transparent", SKColors.Black));
+        Assert.Equal(SKColors.Red, Renderer.Color("zelena", SKColors.Red));
     }
 
     [Fact]
