@@ -101,7 +101,7 @@ public class ClipCoreTests
     }
 
     /// <summary>A picture as the editor places it: an image layer over the whole document, rendered by its Renderer.</summary>
-    static SKBitmap Render(SKBitmap picture, Action<PhotoCore.Core.Layer> set)
+    internal static SKBitmap Render(SKBitmap picture, Action<PhotoCore.Core.Layer> set)
     {
         var d = PhotoCore.Core.Editing.CreateDocument("obrazok", picture.Width, picture.Height, "transparent");
         string rel = PhotoCore.Core.DocStore.NewLayerFile(d, PhotoCore.Core.Editing.NewId());
