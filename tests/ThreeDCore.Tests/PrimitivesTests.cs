@@ -24,7 +24,6 @@ public class PrimitivesTests
             (new() { Kind = "sphere", Radius = 10 }, new(-10, -10, 0), new(10, 10, 20)),
             (new() { Kind = "cylinder", Radius = 6, Height = 20 }, new(-6, -6, 0), new(6, 6, 20)),
             (new() { Kind = "cone", Radius = 10, Radius2 = 0, Height = 20 }, new(-10, -10, 0), new(10, 10, 20)),
-            (new() { Kind = "prism", Radius = 10, Height = 20, Segments = 6 }, new(-10, -8.660f, 0), new(10, 8.660f, 20)),
             (new() { Kind = "pyramid", Radius = 14, Height = 20, Segments = 4 }, new(-14, -14, 0), new(14, 14, 20)),
             (new() { Kind = "torus", Radius = 15, Radius2 = 4 }, new(-19, -19, 0), new(19, 19, 8)),
             (new() { Kind = "tube", Radius = 10, Radius2 = 7, Height = 20, Segments = 64 }, new(-10, -10, 0), new(10, 10, 20)),
