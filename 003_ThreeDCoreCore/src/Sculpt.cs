@@ -32,17 +32,21 @@ public static class Sculpt
     public static Mesh Smooth(Mesh mesh, int passes, double strength, HashSet<int>? region)
     {
         var m = mesh.Clone();
-        var group = Groups(m, out var pos);
+        // zvarená kópia v tom istom poradí: group[i] = zvarený vrchol vrcholu i (-1 = nie je v trojuholníku)
+        var w = MeshOps.WeldKeepOrder(m);
+        var pos = w.Positions.ToArray();
+        var group = Enumerable.Repeat(-1, m.Positions.Count).ToArray();
+        for (int k = 0; k < m.Indices.Count; k++) group[m.Indices[k]] = w.Indices[k];
         var nb = new HashSet<int>[pos.Length];
         for (int i = 0; i < nb.Length; i++) nb[i] = new();
-        for (int t = 0; t + 2 < m.Indices.Count; t += 3)
+        for (int t = 0; t + 2 < w.Indices.Count; t += 3)
             for (int k = 0; k < 3; k++)
             {
-                int a = group[m.Indices[t + k]], b = group[m.Indices[t + (k + 1) % 3]];
+                int a = w.Indices[t + k], b = w.Indices[t + (k + 1) % 3];
                 if (a != b) { nb[a].Add(b); nb[b].Add(a); }
             }
         var free = new bool[pos.Length];
-        for (int i = 0; i < group.Length; i++) if (region == null || region.Contains(i)) free[group[i]] = true;
+        for (int i = 0; i < group.Length; i++) if (group[i] >= 0 && (region == null || region.Contains(i))) free[group[i]] = true;
         for (int p = 0; p < passes; p++)
         {
             var next = (Vector3[])pos.Clone();
@@ -55,25 +59,9 @@ public static class Sculpt
             }
             pos = next;
         }
-        for (int i = 0; i < group.Length; i++) m.Positions[i] = pos[group[i]];
+        for (int i = 0; i < group.Length; i++) if (group[i] >= 0) m.Positions[i] = pos[group[i]];
         m.RecomputeNormals();
         return m;
-    }
-
-    /// <summary>Skupina každého vrcholu podľa polohy (zvar na 1e-4 mm) a poloha skupiny.</summary>
-    static int[] Groups(Mesh m, out Vector3[] pos)
-    {
-        var map = new Dictionary<(long, long, long), int>();
-        var group = new int[m.Positions.Count];
-        var list = new List<Vector3>();
-        for (int i = 0; i < group.Length; i++)
-        {
-            var p = m.Positions[i];
-            var key = ((long)MathF.Round(p.X * 1e4f), (long)MathF.Round(p.Y * 1e4f), (long)MathF.Round(p.Z * 1e4f));
-            if (!map.TryGetValue(key, out group[i])) { group[i] = map[key] = list.Count; list.Add(p); }
-        }
-        pos = list.ToArray();
-        return group;
     }
 
     /// <summary>
