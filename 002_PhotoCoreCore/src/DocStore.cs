@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace PhotoCore.Core;
 
@@ -19,7 +18,6 @@ public static class DocStore
     public static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
 
     public static string DocDir(string docId) => Path.Combine(DocsDir, docId);

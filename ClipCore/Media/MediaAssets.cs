@@ -46,7 +46,7 @@ public static class MediaAssets
         return file is null ? null : SKTypeface.FromFile(file);
     }
 
-    /// <summary>Farba z "#RGB", "#RRGGBB", "#AARRGGBB" alebo "transparent"; inak fallback.</summary>
+    /// <summary>Farba z "#RGB", "#RRGGBB", "#RRGGBBAA" alebo "transparent"; inak fallback.</summary>
     public static SKColor Color(string s, SKColor fallback)
     {
         if (string.IsNullOrWhiteSpace(s)) return fallback;
@@ -57,7 +57,7 @@ public static class MediaAssets
         {
             3 => new SKColor((byte)((v >> 8 & 0xF) * 17), (byte)((v >> 4 & 0xF) * 17), (byte)((v & 0xF) * 17)),
             6 => new SKColor(0xFF000000 | v),
-            8 => new SKColor(v),
+            8 => new SKColor((v & 0xFF) << 24 | v >> 8),
             _ => fallback,
         };
     }

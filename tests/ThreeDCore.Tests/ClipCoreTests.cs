@@ -155,7 +155,7 @@ public class ClipCoreTests
         // as the documents store colours, read through the editor
         Assert.Equal(new SKColor(0xFF, 0x00, 0x88), Renderer.Color("#F08", SKColors.Black));
         Assert.Equal(new SKColor(0x12, 0x34, 0x56), Renderer.Color("#123456", SKColors.Black));
-        Assert.Equal(new SKColor(0x12, 0x34, 0x56, 0x80), Renderer.Color("#80123456", SKColors.Black));
+        Assert.Equal(new SKColor(0x12, 0x34, 0x56, 0x80), Renderer.Color("#12345680", SKColors.Black));
         Assert.Equal(SKColors.Transparent, Renderer.Color("transparent", SKColors.Black));
         Assert.Equal(SKColors.Red, Renderer.Color("zelena", SKColors.Red));
     }

@@ -55,6 +55,17 @@ public class PhotoStoreTests
     }
 
     [Fact]
+    public void An_unfilled_shape_stays_unfilled_when_duplicated_and_reloaded()
+    {
+        // "Vypln: Bez farby" sets the fill to null; undo and redo take the same JSON path as a reload.
+        var d = Editing.CreateDocument("Obrys", 100, 100);
+        var l = Editing.AddShapeLayer(d, "rect", 40, 40, null!, "#000000");
+        Assert.Null(Editing.Duplicate(d, l.Id)!.Shape!.Fill);
+        DocStore.Save(d);
+        Assert.All(DocStore.Load(d.Id)!.Layers, x => Assert.Null(x.Shape!.Fill));
+    }
+
+    [Fact]
     public void User_library_keeps_favourites_palettes_elements_and_fonts()
     {
         var lib = UserLibrary.Load();
