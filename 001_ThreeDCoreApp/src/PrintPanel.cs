@@ -286,14 +286,14 @@ public sealed class PrintPanel : StackPanel
         _check.Text = (ok ? "✓ " : "⚠ ") + msg;
         _check.Foreground = ok ? Ui.Brush("Text") : Ui.Brush("Danger");
         var scene = _s.Scene;
-        // The signature covers the printer profile, each node's extruder, filament colours and
-        // profiles, the serialized print settings and whether enforcers exist. A scene edit that
-        // changes none of these only refreshes the check text.
+        // The signature covers the printer profile, each node's extruder, filament colours,
+        // profiles and prices, the serialized print settings, whether enforcers exist and the
+        // hourly cost. A scene edit that changes none of these only refreshes the check text.
         var sig = scene.Printer.Profile + "|"
             + string.Join(",", scene.Nodes.Select(n => n.Extruder)) + "|"
-            + string.Join(",", scene.Printer.Filaments.Select(f => f.Color + f.Profile))
+            + string.Join(",", scene.Printer.Filaments.Select(f => f.Color + f.Profile + f.PricePerKg))
             + "|" + SceneStore.JsonOptions.GetHashCode() + System.Text.Json.JsonSerializer.Serialize(scene.Print, SceneStore.JsonOptions)
-            + "|" + Supports.HasEnforcers(scene);
+            + "|" + Supports.HasEnforcers(scene) + "|" + scene.Printer.CostPerHour;
         // Rebuild only when the signature differs, and never while slicing, because Build clears
         // and recreates every child control. A slice in progress keeps the panel it started with.
         if (sig != _sig && !_busy) { _sig = sig; Build(); }
@@ -350,9 +350,9 @@ public sealed class PrintPanel : StackPanel
                     PrintHistory.Add(_s.Scene, result.GcodePath, result.Time, color!, total, Export.LastPrintProfile, thumb);
                 }
                 catch (Exception ex) { Log.Error("print", "archiv", ex.ToString()); }
-                // Clearing the signature forces a rebuild, so the preview and send buttons pick up
-                // the newly set _lastGcode and become enabled.
-                _sig = ""; RefreshCheck();
+                // Clearing the signature forces the rebuild after the finally, once _busy is false,
+                // so the preview and send buttons pick up the newly set _lastGcode and become enabled.
+                _sig = "";
             }
             else
             {
@@ -368,6 +368,7 @@ public sealed class PrintPanel : StackPanel
             Log.Error("print", "slice", ex.ToString());
         }
         finally { _busy = false; }
+        RefreshCheck();
     }
 
     private void ShowGcode()
