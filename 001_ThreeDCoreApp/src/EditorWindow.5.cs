@@ -274,30 +274,7 @@ public sealed partial class EditorWindow : Window
     private static TextBox NumBox(double value, Action<double> set, double width = double.NaN)
     {
         var tb = new TextBox { Text = value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), Width = width, TextAlignment = TextAlignment.Center };
-        void Commit()
-        {
-            // A comma is accepted as the decimal separator. Unparseable text is reset to the value
-            // the box was built with, not the last value committed.
-            if (!double.TryParse(tb.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out var v)) { tb.Text = value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture); return; }
-            set(v);
-        }
-        // Both Enter and losing focus commit, so pressing Enter and then leaving the box calls the
-        // setter twice.
-        tb.KeyDown += (_, e) => { if (e.Key == Key.Return) Commit(); };
-        tb.LostFocus += (_, _) => Commit();
-        tb.PreviewMouseWheel += (_, e) =>
-        {
-            if (!double.TryParse(tb.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out var v)) return;
-            // Holding the left Shift key steps by 0.1, otherwise the step is 1. Rounding to three
-            // decimals prevents floating-point drift, for example 0.1+0.2 is stored as 0.3.
-            var step = Keyboard.IsKeyDown(Key.LeftShift) ? 0.1 : 1;
-            v += e.Delta > 0 ? step : -step;
-            set(Math.Round(v, 3));
-            // The wheel event is marked handled so the panel does not also scroll.
-            e.Handled = true;
-        };
+        NumericField(tb, value, set);
         return tb;
     }
 }
