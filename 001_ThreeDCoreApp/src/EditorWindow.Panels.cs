@@ -181,7 +181,7 @@ public sealed partial class EditorWindow
         var tex = new StackPanel { Orientation = Orientation.Horizontal };
         tex.Children.Add(Ui.Btn("Obrazok...", () => PickTexture(id)));
         tex.Children.Add(Ui.Btn("PhotoCore...", () => EditTexture(id), tooltip: "Nakreslit / upravit texturu v PhotoCore"));
-        if (mat?.Texture != null) tex.Children.Add(Ui.Btn("Zrusit", () => _s.Edit("Bez textury", sc => sc.Find(id)!.MaterialId = null)));
+        if (mat?.Texture != null) tex.Children.Add(Ui.Btn("Zrusit", () => RemoveTexture(id)));
         _props.Children.Add(tex);
 
         _props.Children.Add(Ui.Header("Akcie"));
