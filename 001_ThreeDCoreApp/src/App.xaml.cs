@@ -241,7 +241,7 @@ namespace ThreeDCore.App
                         // WebM gets a transparent background. Every other format uses the scene
                         // background.
                         var res = await AnimationExport.RunAsync(vp, ses.Scene, new AnimationExport.Options(fmt, w, h, fmt == "webm" ? "transparent" : "scene", false), outFile, new Progress<string>(_ => { }));
-                        Console.Error.WriteLine($"animacia {res.Frames} snimok {w}x{h} za {sw.Elapsed.TotalSeconds:0.#} s -> {res.Path} ({new FileInfo(res.Path).Length / 1024} kB), nahlad {res.Thumb}");
+                        Console.Error.WriteLine($"animacia {res.Frames} snimok {w}x{h} za {sw.Elapsed.TotalSeconds:0.#} s -> {res.Path} ({(Directory.Exists(res.Path) ? "priecinok" : new FileInfo(res.Path).Length / 1024 + " kB")}), nahlad {res.Thumb}");
                         Shutdown(0);
                     }
                     catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Shutdown(1); }
