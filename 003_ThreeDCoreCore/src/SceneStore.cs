@@ -320,13 +320,7 @@ public static class SceneStore
         s.Id = Editing.NewId();
         var dir = SceneDir(s.Id);
         Directory.CreateDirectory(dir);
-        foreach (var e in zip.Entries)
-        {
-            if (e.FullName == "scene.json" || e.FullName.EndsWith('/')) continue;
-            var dest = Path.GetFullPath(Path.Combine(dir, e.FullName));
-            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            e.ExtractToFile(dest, true);
-        }
+        zip.ExtractToDirectory(dir, true);
         Save(s);
         return s;
     }

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Numerics;
 using ThreeDCore.Core;
 using Xunit;
@@ -65,6 +66,21 @@ public class CoreTests
         Assert.Equal(2, SceneStore.Load(s.Id)!.Nodes.Count);
         Assert.NotNull(SceneStore.LoadMesh(s, ball.Id));
         Assert.True(File.Exists(tex));
+    }
+
+    [Fact]
+    public void Package_entry_climbing_out_of_the_scene_folder_is_not_written_outside_it()
+    {
+        var pkg = Path.Combine(TestEnv.NewDir("pkg"), "zly.3dcore");
+        var name = "unik-" + Guid.NewGuid().ToString("N") + ".txt";
+        using (var zip = ZipFile.Open(pkg, ZipArchiveMode.Create))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("scene.json").Open())) w.Write(SceneStore.ToJson(Editing.CreateScene("Zly")));
+            using (var w = new StreamWriter(zip.CreateEntry("../../" + name).Open())) w.Write("x");
+        }
+        // vnútri priečinka scény, alebo balík odmietnutý; scenes/<id>/../../ je koreň úložiska
+        try { SceneStore.ImportPackage(pkg); } catch (IOException) { }
+        Assert.False(File.Exists(Path.Combine(SceneStore.Root, name)));
     }
 
     [Fact]
