@@ -55,7 +55,7 @@ public static class ColorMatrix
         return Multiply(con, sat);
     }
 
-    /// <summary>Pre SKColorFilter.CreateColorMatrix, ktory v SkiaSharp 3 berie posun v 0..1.</summary>
+    /// <summary>Pre SKColorFilter.CreateColorMatrix, ktory berie posun v 0..1.</summary>
     public static float[] ToSkia(float[] m)
     {
         var r = (float[])m.Clone();

@@ -39,8 +39,8 @@ public static class BackgroundRemover
                 if (cutout) c.DrawBitmap(img, 0, 0); else c.Clear(SKColors.White);
                 // DstIn necha obsah len tam, kde ma maska (roztiahnuta na obrazok) alfu
                 using var maskImage = SKImage.FromBitmap(mask);
-                using var p = new SKPaint { BlendMode = SKBlendMode.DstIn };
-                c.DrawImage(maskImage, new SKRect(0, 0, w, h), new SKSamplingOptions(SKFilterMode.Linear), p);
+                using var p = new SKPaint { BlendMode = SKBlendMode.DstIn, FilterQuality = SKFilterQuality.Low };
+                c.DrawImage(maskImage, new SKRect(0, 0, w, h), p);
             }
             using (var data = result.Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(outputPath, data.ToArray());
             progress?.Report((1, "Predmet najdeny."));
@@ -49,7 +49,7 @@ public static class BackgroundRemover
     }
 
     static SKBitmap Resized(SKBitmap src, int w, int h) =>
-        src.Resize(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Premul), new SKSamplingOptions(SKCubicResampler.Mitchell))
+        src.Resize(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Premul), SKFilterQuality.High)
         ?? throw new InvalidOperationException("Zmena velkosti zlyhala.");
 
     /// <summary>Maska predmetu 320 x 320: biela s alfou podla vystupu modelu, normalizovaneho na 0..1 (min-max).</summary>
