@@ -259,6 +259,9 @@ public sealed class Renderer : IDisposable
         var clipAdjusts = clipped.Where(x => x.Kind == "adjust").ToList();
         var clipDraws = clipped.Where(x => x.Kind != "adjust").ToList();
         int saves = 0;
+        // The unadjusted stack goes down first, so the adjusted one lands over it at the
+        // adjustments' strength, as ApplyAdjustLayer draws the adjusted backdrop over what is there.
+        if (clipAdjusts.Count > 0) DrawClippedGroup(c, d, baseLayer, clipDraws);
         // The layers are pushed in reverse, so on restore the first clipped adjustment runs first
         // over the clipped stack and later ones wrap it.
         foreach (var a in clipAdjusts.AsEnumerable().Reverse()) { c.SaveLayer(AdjustPaint(a)); saves++; }
