@@ -130,8 +130,8 @@ public sealed partial class EditorWindow : Window
         row.Children.Add(UI.Btn("Rozložiť", () => _s.Edit("Rozložiť", sc => Editing.Arrange(sc)), false, "Rozloží objekty po podložke"));
         // The selection is read when the button is clicked, and only its id is passed into the
         // edit. With no selection nothing happens and no undo step is recorded.
-        row.Children.Add(UI.Btn("Položiť", () => { var n = _s.Selected; if (n != null) _s.Edit("Položiť", sc => Editing.DropToBed(sc, sc.Find(n.Id)!)); }, false, "Spodok vybratého objektu na podložku"));
-        row.Children.Add(UI.Btn("Stred", () => { var sel = _s.Selected; if (sel != null) _s.Edit("Stred", sc => Editing.CenterOnBed(sc, sc.Find(sel.Id)!)); }));
+        row.Children.Add(UI.Btn("Položiť", () => { var n = _s.Selected; if (n != null) _s.DropOnBed(n.Id); }, false, "Spodok vybratého objektu na podložku"));
+        row.Children.Add(UI.Btn("Stred", () => { var sel = _s.Selected; if (sel != null) _s.CenterObject(sel.Id); }));
         // Buttons get a right gap, but icon buttons keep their own style margin. This has to run
         // after all buttons are added to the row.
         foreach (var b in row.Children.OfType<Button>().Where(b => b.Style != UI.Style("Icon"))) b.Margin = new Thickness(0, 0, 4, 0);

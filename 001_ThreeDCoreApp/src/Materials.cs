@@ -42,7 +42,6 @@ public static class Materials
     /// <summary>Gives the node its own material with the preset's values, as one undo step.</summary>
     public static void Apply(Session s, string nodeId, MaterialPreset p)
     {
-        if (s.Scene.Find(nodeId) == null) return;
         // The texture file is written before the edit, so the material never points at a missing file.
         string? tex = null;
         if (p.Texture != null)

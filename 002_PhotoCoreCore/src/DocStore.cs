@@ -46,7 +46,6 @@ public static class DocStore
 
     public static void Save(Document d)
     {
-        if (string.IsNullOrEmpty(d.Id)) d.Id = Editing.NewId();
         Directory.CreateDirectory(DocDir(d.Id));
         File.WriteAllText(DocFilePath(d.Id), ToJson(d));
     }
@@ -55,8 +54,7 @@ public static class DocStore
     {
         string p = DocFilePath(docId);
         if (!File.Exists(p)) return null;
-        try { return FromJson(File.ReadAllText(p)); }
-        catch (JsonException) { return null; }
+        return FromJson(File.ReadAllText(p));
     }
 
     /// <summary>Všetky uložené dokumenty, najnovšie prvé.</summary>

@@ -222,7 +222,6 @@ public static class SceneStore
 
     public static void Delete(string sceneId)
     {
-        if (string.IsNullOrEmpty(sceneId)) return;
         var d = SceneDir(sceneId);
         if (Directory.Exists(d)) Directory.Delete(d, true);
     }

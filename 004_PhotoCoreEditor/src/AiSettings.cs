@@ -31,18 +31,10 @@ public sealed class AiSettings
     public static AiSettings Load()
     {
         if (!File.Exists(FilePath)) return new AiSettings();
-        // A damaged file or a key sealed for another user gives the defaults, as if nothing was saved.
-        try
-        {
-            var s = JsonSerializer.Deserialize<AiSettings>(File.ReadAllText(FilePath)) ?? new AiSettings();
-            s.ApiKey = Open(s.ApiKey);
-            s.LicenseKey = Open(s.LicenseKey);
-            return s;
-        }
-        catch (Exception ex) when (ex is JsonException or CryptographicException or FormatException)
-        {
-            return new AiSettings();
-        }
+        var s = JsonSerializer.Deserialize<AiSettings>(File.ReadAllText(FilePath)) ?? new AiSettings();
+        s.ApiKey = Open(s.ApiKey);
+        s.LicenseKey = Open(s.LicenseKey);
+        return s;
     }
 
     public void Save()

@@ -39,18 +39,12 @@ public sealed class ModelsWindow : Window
         Rebuild();
     }
 
-    private static bool Ready(string file, long minBytes)
-    {
-        var path = Path.Combine(Captions.ModelsDir, file);
-        return File.Exists(path) && new FileInfo(path).Length >= minBytes;
-    }
-
     private void Rebuild()
     {
         _list.Children.Clear();
         foreach (var (file, name, min) in Models())
         {
-            bool ready = Ready(file, min);
+            bool ready = AiModels.Ready(new AiModels.Model(file, "", min, name, ""));
             var row = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
             if (!ready) buttons.Children.Add(Ui.Btn("Stiahnut", async () => await Download(file)));

@@ -23,11 +23,11 @@ public sealed class SharedGraphic
 /// <summary>Kniznica zdielanych grafik: priecinok a index.json pod ApplicationData/ClipCore.</summary>
 public static class SharedGraphics
 {
-    public static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ClipCore", "shared");
+    static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ClipCore", "shared");
     static string IndexPath => Path.Combine(Dir, "index.json");
     static readonly object Gate = new();
 
-    /// <summary>Skopiruje obrazok do kniznice; predosla grafika z toho isteho zdroja sa nahradi.</summary>
+    /// <summary>Skopiruje obrazok do kniznice.</summary>
     public static SharedGraphic Add(string path, string name, int width, int height, string sourceApp, string sourceId)
         => Store(new SharedGraphic { Name = name, Width = width, Height = height, SourceApp = sourceApp, SourceId = sourceId }, path, null);
 
@@ -44,11 +44,6 @@ public static class SharedGraphics
             var all = System.IO.File.Exists(IndexPath)
                 ? JsonSerializer.Deserialize<List<SharedGraphic>>(System.IO.File.ReadAllText(IndexPath)) ?? []
                 : [];
-            foreach (var old in all.Where(o => o.SourceApp == g.SourceApp && o.SourceId == g.SourceId).ToList())
-            {
-                all.Remove(old);
-                foreach (var f in new[] { old.File, old.Thumb }.OfType<string>()) System.IO.File.Delete(Path.Combine(Dir, f));
-            }
             g.Id = Editing.NewId();
             g.File = g.Id + Path.GetExtension(path);
             System.IO.File.Copy(path, Path.Combine(Dir, g.File));

@@ -28,7 +28,7 @@ public static class Update
         try
         {
             var remote = await Http.GetFromJsonAsync<RemoteVersion>(VersionUrl, Json);
-            if (remote is null || remote.Url == "") return (null, false);
+            if (remote is null) return (null, false);
             return (remote, remote.Build > Device.Build);
         }
         catch (Exception e) when (e is HttpRequestException or JsonException or TaskCanceledException or InvalidOperationException or NotSupportedException)

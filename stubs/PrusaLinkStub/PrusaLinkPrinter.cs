@@ -30,9 +30,6 @@ public sealed class PrusaLinkPrinter : IDisposable
         _ = Task.Run(Loop);
     }
 
-    /// <summary>Priecinok s nahranymi subormi (podpriecinok pre kazde ulozisko).</summary>
-    public string StorageDir => _dir;
-
     async Task Loop()
     {
         while (_http.IsListening)

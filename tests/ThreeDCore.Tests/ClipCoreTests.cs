@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Text.Json;
 using ClipCore.Core;
 using ClipCore.Media;
 using ClipCore.Services;
@@ -15,10 +13,7 @@ public class ClipCoreTests
     /// <summary>Serves answer(path, request number) on 127.0.0.1 until the listener is closed; returns the base address.</summary>
     static string Serve(Func<string, int, byte[]> answer, out HttpListener listener)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestEnv.FreePort();
         var l = listener = new HttpListener();
         l.Prefixes.Add($"http://127.0.0.1:{port}/");
         l.Start();
@@ -171,21 +166,6 @@ public class ClipCoreTests
         var text = File.ReadAllText(Log.FilePath);
         Assert.Contains("[test] chyba exportu", text);
         Assert.DoesNotContain("skryta", text);
-    }
-
-    [Fact]
-    public void Shared_graphics_lists_the_copied_file()
-    {
-        var png = Path.Combine(TestEnv.NewDir("shared"), "a.png");
-        File.WriteAllBytes(png, [1, 2, 3]);
-        var id = Guid.NewGuid().ToString("N");
-        SharedGraphics.Add(png, "Prvy", 10, 20, "photocore", id);
-        var g = SharedGraphics.Add(png, "Logo", 10, 20, "photocore", id);
-        File.Delete(png);
-        var all = JsonSerializer.Deserialize<List<SharedGraphic>>(File.ReadAllText(Path.Combine(SharedGraphics.Dir, "index.json")))!;
-        var mine = Assert.Single(all, x => x.SourceId == id);
-        Assert.Equal(("Logo", 10, 20), (mine.Name, mine.Width, mine.Height));
-        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(SharedGraphics.Dir, g.File)));
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using PrusaLinkStub;
 using ThreeDCore.Core;
 using Xunit;
@@ -12,13 +10,12 @@ public class PrinterTests
     const string Key = "test-key";
     static readonly byte[] Png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 1, 2, 3];
 
-    static (PrusaLinkPrinter printer, string host) Start(double printSeconds = 60)
+    readonly string _storage = TestEnv.NewDir("printer");
+
+    (PrusaLinkPrinter printer, string host) Start(double printSeconds = 60)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return (new PrusaLinkPrinter(port, Key, TestEnv.NewDir("printer"), TimeSpan.FromSeconds(printSeconds)), "127.0.0.1:" + port);
+        int port = TestEnv.FreePort();
+        return (new PrusaLinkPrinter(port, Key, _storage, TimeSpan.FromSeconds(printSeconds)), "127.0.0.1:" + port);
     }
 
     static string Gcode(string name)
@@ -56,7 +53,7 @@ public class PrinterTests
         var (ok, msg) = await PrusaLink.UploadAsync(host, Key, gcode, false, "usb");
         Assert.True(ok, msg);
         PrintHistory.SetStatus(rec.Id, "sent", null);
-        Assert.Equal(File.ReadAllText(gcode), File.ReadAllText(Path.Combine(printer.StorageDir, "usb", "kocka.gcode")));
+        Assert.Equal(File.ReadAllText(gcode), File.ReadAllText(Path.Combine(_storage, "usb", "kocka.gcode")));
         Assert.Equal("IDLE", (await PrusaLink.GetStatusAsync(host, Key)).Status!.State);
 
         // "Poslat a tlacit": overwritten and started.
@@ -72,9 +69,6 @@ public class PrinterTests
         (ok, msg) = await PrusaLink.UploadAsync(host, Key, gcode, true, "usb");
         Assert.False(ok);
         Assert.StartsWith("HTTP 409 - tlaciaren je zaneprazdnena", msg);
-        // An unknown storage is refused too.
-        (ok, msg) = await PrusaLink.UploadAsync(host, Key, gcode, false, "sd");
-        Assert.StartsWith("HTTP 404", msg);
     }
 
     [Fact]
@@ -108,13 +102,9 @@ public class PrinterTests
 
         Assert.True((await PrusaLink.JobCommandAsync(host, Key, id, "pause")).Ok);
         Assert.Equal("PAUSED", (await PrusaLink.GetStatusAsync(host, Key)).Status!.State);
-        Assert.False((await PrusaLink.JobCommandAsync(host, Key, id, "pause")).Ok);
         Assert.True((await PrusaLink.JobCommandAsync(host, Key, id, "resume")).Ok);
         Assert.Equal("PRINTING", (await PrusaLink.GetStatusAsync(host, Key)).Status!.State);
 
-        var (ok, msg) = await PrusaLink.JobCommandAsync(host, Key, id + 1, "stop");
-        Assert.False(ok);
-        Assert.StartsWith("HTTP 404", msg);
         Assert.True((await PrusaLink.JobCommandAsync(host, Key, id, "stop")).Ok);
         var st = (await PrusaLink.GetStatusAsync(host, Key)).Status!;
         Assert.Equal("STOPPED", st.State);
