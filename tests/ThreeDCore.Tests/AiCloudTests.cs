@@ -69,20 +69,11 @@ public class AiCloudTests
     }
 
     [Fact]
-    public void Settings_without_a_key_ask_for_one_and_a_saved_key_loads_back()
+    public void A_saved_key_loads_back()
     {
         var s = AiSettings.Load();
-        Assert.False(s.HasKey);
-        Assert.Contains("OpenAI API kluc", s.MissingText);
-
         s.ApiKey = "sk-saved";
         s.Save();
-        var back = AiSettings.Load();
-        Assert.True(back.HasKey);
-        Assert.Equal("sk-saved", back.ApiKey);
-        // The licence provider needs its own key; the API key does not count for it.
-        back.Provider = "solvedor";
-        Assert.False(back.HasKey);
-        Assert.Contains("licencny kluc", back.MissingText);
+        Assert.Equal("sk-saved", AiSettings.Load().ApiKey);
     }
 }

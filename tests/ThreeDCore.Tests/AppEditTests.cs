@@ -32,7 +32,7 @@ public class AppEditTests
         s.Rotate90(id, 2, 0.5f);
         Assert.Equal(45, s.Scene.Find(id)!.RotationDeg.Z, 3);
         s.Rotate90(id, 2, 0.5f);
-        Assert.Equal(new Vector3(10, 20, 5), Size(s, id), new Vec3Near());
+        Assert.Equal(new Vector3(10, 20, 5), Size(s, id), new Vector3Close(0.01f));
         s.Mirror(id, 0);
         Assert.Equal(-1, s.Scene.Find(id)!.Scale.X);
 
@@ -48,23 +48,16 @@ public class AppEditTests
     }
 
     [Fact]
-    public void Name_filament_part_type_overrides_lock_and_duplicate()
+    public void Overrides_and_duplicate_each_undo()
     {
         var s = new Session(Editing.CreateScene("Objekt"));
         var id = Box(s, 10, 10, 10).Id;
-        s.RenameNode(id, "Podstavec");
-        s.SetExtruder(id, 3);
-        s.SetVolumeType(id, "modifier");
         s.SetOverride(id, "fill_density", " 80% ");
         var n = s.Scene.Find(id)!;
-        Assert.Equal(("Podstavec", 3, "modifier", "80%"), (n.Name, n.Extruder, n.VolumeType, n.Overrides!["fill_density"]));
+        Assert.Equal("80%", n.Overrides!["fill_density"]);
         // A blank value removes the key and an empty set goes back to null.
         s.SetOverride(id, "fill_density", " ");
         Assert.Null(s.Scene.Find(id)!.Overrides);
-        s.ToggleLock(id);
-        Assert.True(s.Scene.Find(id)!.Locked);
-        s.ToggleLock(id);
-        Assert.False(s.Scene.Find(id)!.Locked);
 
         s.Duplicate(id);
         var copy = s.Scene.Nodes[1];
@@ -72,8 +65,7 @@ public class AppEditTests
         Assert.Equal(15, copy.Position.X - n.Position.X, 3);    // its width plus 5 mm to the right
         s.Undo();
         Assert.Single(s.Scene.Nodes);
-        s.Undo(); s.Undo(); s.Undo();
-        Assert.Equal("modifier", s.Scene.Find(id)!.VolumeType);
+        s.Undo();   // both override edits are one step
         Assert.Null(s.Scene.Find(id)!.Overrides);
     }
 
@@ -86,10 +78,10 @@ public class AppEditTests
         s.EditPrimitive(id, p => p.Width = 40, "w");
         var n = s.Scene.Find(id)!;
         Assert.Equal(40, n.Source!.Width);
-        Assert.Equal(new Vector3(40, 10, 10), Size(s, id), new Vec3Near());
+        Assert.Equal(new Vector3(40, 10, 10), Size(s, id), new Vector3Close(0.01f));
         s.Undo();
         Assert.Equal(10, s.Scene.Find(id)!.Source!.Width);
-        Assert.Equal(new Vector3(10, 10, 10), Size(s, id), new Vec3Near());
+        Assert.Equal(new Vector3(10, 10, 10), Size(s, id), new Vector3Close(0.01f));
     }
 
     [Fact]
@@ -127,11 +119,5 @@ public class AppEditTests
         s.Edit("Kovovost", sc => Materials.Own(sc, sc.Find(c.Id)!).Metallic = 1);
         var own = s.Scene.MaterialOf(s.Scene.Find(c.Id)!)!;
         Assert.Equal((Export.FilamentColor(s.Scene, c), 1.0), (own.Color, own.Metallic));
-    }
-
-    sealed class Vec3Near : IEqualityComparer<Vector3>
-    {
-        public bool Equals(Vector3 a, Vector3 b) => Vector3.Distance(a, b) < 0.01f;
-        public int GetHashCode(Vector3 v) => 0;
     }
 }

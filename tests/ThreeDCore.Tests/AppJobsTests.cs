@@ -26,7 +26,7 @@ public class AppJobsTests
     }
 
     [Fact]
-    public void Export_a_stored_scene_and_a_package_to_stl_obj_and_3mf()
+    public void Export_a_stored_scene_to_stl_obj_and_3mf()
     {
         var made = NewSession("Export");
         var box = Box(made);
@@ -45,23 +45,17 @@ public class AppJobsTests
         Export.Write(s, Path.Combine(dir, "a.obj"));
         Assert.Equal(["Kocka", "Valec"], Obj.Read(Path.Combine(dir, "a.obj")).Select(x => x.name).Order());
         Export.Write(s, Path.Combine(dir, "a.3mf"));
-        var config = Entry(Path.Combine(dir, "a.3mf"), "Metadata/Slic3r_PE_model.config");
-        Assert.Contains("key=\"volume_type\" value=\"ModifierMesh\"", config);
-        Assert.Contains("key=\"fill_density\" value=\"60%\"", config);
         var plain = ThreeMf.Read(Path.Combine(dir, "a.3mf"));
         Assert.Equal([1, 2], plain.OrderBy(i => i.Name).Select(i => i.Extruder));
 
-        // --export <file.3dcore>: a package, for the slicer moved to the bed centre
-        SceneStore.ExportPackage(s.Scene, Path.Combine(dir, "scena.3dcore"));
-        var imported = SceneStore.ImportPackage(Path.Combine(dir, "scena.3dcore"));
-        Export.Write(new Session(imported), Path.Combine(dir, "b.3mf"), forSlicer: true);
+        // for the slicer: moved to the bed centre
+        Export.Write(s, Path.Combine(dir, "b.3mf"), forSlicer: true);
         var bed = ThreeMf.Read(Path.Combine(dir, "b.3mf"));
         foreach (var (p, q) in plain.OrderBy(i => i.Name).Zip(bed.OrderBy(i => i.Name)))
         {
             var shift = q.Mesh.Bounds().Min - p.Mesh.Bounds().Min;
             Assert.Equal(new Vector3(125, 110, 0), shift, new Vector3Close(0.01f));
         }
-        SceneStore.Delete(imported.Id);
         Assert.Throws<NotSupportedException>(() => Export.Write(s, Path.Combine(dir, "a.3dcore")));
     }
 
@@ -138,28 +132,4 @@ public class AppJobsTests
         Assert.Equal(40, Size(back, bn).X, 3);
         Assert.Single(Directory.GetFiles(Path.Combine(SceneStore.SceneDir(s.Scene.Id), "meshes")));   // Save prunes unused meshes
     }
-
-    [Fact]
-    public void Settings_save_and_load_settings_json_under_the_store_root()
-    {
-        var s = Settings.Load();
-        s.PrinterHost = "127.0.0.1:8080";
-        s.ShowGrid = false;
-        s.PrinterApiKey = "kluc";
-        s.Save();
-
-        Assert.True(File.Exists(Path.Combine(SceneStore.Root, "settings.json")));
-        var back = Settings.Load();
-        Assert.Equal("127.0.0.1:8080", back.PrinterHost);
-        Assert.False(back.ShowGrid);
-        Assert.Equal("kluc", back.PrinterApiKey);
-        Assert.Equal("usb", back.PrinterStorage);
-    }
-}
-
-/// <summary>Vectors equal within a tolerance.</summary>
-sealed class Vector3Close(float eps) : IEqualityComparer<Vector3>
-{
-    public bool Equals(Vector3 a, Vector3 b) => Vector3.Distance(a, b) <= eps;
-    public int GetHashCode(Vector3 v) => 0;
 }

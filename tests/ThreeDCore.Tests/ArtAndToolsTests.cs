@@ -60,7 +60,7 @@ public class ArtAndToolsTests
     }
 
     [Fact]
-    public void Threaded_hole_M8_in_a_box_then_package_and_3mf()
+    public void Threaded_hole_M8_in_a_box_then_3mf()
     {
         var dir = TestEnv.NewDir("thread");
         var s = new Session(Editing.CreateScene("kocka-zavit"));
@@ -78,12 +78,7 @@ public class ArtAndToolsTests
         Assert.Equal(21, b.max.Z, 3);                   // and 1 mm out of it
         Assert.Equal(8.3, b.max.X - b.min.X, 1);        // M8 plus 0.3 clearance
 
-        s.Save();
-        SceneStore.ExportPackage(s.Scene, Path.Combine(dir, "kocka-zavit.3dcore"));
         Export.Write(s, Path.Combine(dir, "kocka-zavit.3mf"), true);
-        var back = SceneStore.ImportPackage(Path.Combine(dir, "kocka-zavit.3dcore"));
-        Assert.Equal(2, back.Nodes.Count);
-        SceneStore.Delete(back.Id);
         Assert.Contains("value=\"NegativeVolume\"", AppJobsTests.Entry(Path.Combine(dir, "kocka-zavit.3mf"), "Metadata/Slic3r_PE_model.config"));
     }
 

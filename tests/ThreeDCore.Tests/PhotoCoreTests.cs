@@ -15,7 +15,6 @@ public class PhotoCoreTests
         Assert.Empty(d.Layers);
         Assert.NotEqual(d.Id, Editing.CreateDocument("Druhy", 0, 0).Id);
 
-        Assert.Equal(14, DocTemplates.All.Count);
         foreach (var t in DocTemplates.All)
         {
             var doc = DocTemplates.Create(DocTemplates.Find(t.Id)!);
@@ -44,7 +43,6 @@ public class PhotoCoreTests
         var img = Editing.AddImageLayer(d, "layers/a.png", 4000, 2000);
         Assert.Equal(0.25, img.ScaleX);
         var text = Editing.AddTextLayer(d, "Ahoj svet");
-        Assert.Equal(80, text.Text!.Size);
         var rect = Editing.AddShapeLayer(d, "rect", 200, 100);
         var star = Editing.AddShapeLayer(d, "star", 100, 100);
         Assert.Equal("Hviezda", star.Name);

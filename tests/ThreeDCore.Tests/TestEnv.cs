@@ -1,4 +1,5 @@
 using System.Net;
+using System.Numerics;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
@@ -38,4 +39,11 @@ static class TestEnv
         probe.Stop();
         return port;
     }
+}
+
+/// <summary>Vectors equal within a tolerance.</summary>
+sealed class Vector3Close(float eps) : IEqualityComparer<Vector3>
+{
+    public bool Equals(Vector3 a, Vector3 b) => Vector3.Distance(a, b) <= eps;
+    public int GetHashCode(Vector3 v) => 0;
 }
