@@ -80,12 +80,12 @@ public static class Primitives
                 }
                 rings.Add([.. ring]);
             }
-        return Loft(rings, false);
+        return AxialUv(Loft(rings, false));
     }
 
     /// <summary>Valec alebo zrezaný kužeľ (rTop = 0 dá kužeľ so špičkou); segments strán.</summary>
     public static Mesh Cylinder(float rBottom, float rTop, float h, int segments) =>
-        Loft([Circle(rBottom, 0, segments), Circle(rTop, h, segments)], false);
+        AxialUv(Loft([Circle(rBottom, 0, segments), Circle(rTop, h, segments)], false));
 
     /// <summary>Guľa s polomerom r, stojí na podložke (Z od 0 po 2r).</summary>
     public static Mesh Sphere(float r, int segments, int rings)
@@ -96,7 +96,7 @@ public static class Primitives
             float phi = (k / (float)rings - 0.5f) * MathF.PI;
             list.Add(Circle(r * MathF.Cos(phi), r + r * MathF.Sin(phi), segments));
         }
-        return Loft(list, false);
+        return AxialUv(Loft(list, false));
     }
 
     /// <summary>Prstenec: R = polomer kružnice stredu trubice, r = polomer trubice; Z od 0 po 2r.</summary>
@@ -367,6 +367,42 @@ public static class Primitives
             Fan(m, rings[^1], rings[^1].Aggregate(Vector3.Zero, (s, v) => s + v) / rings[^1].Length, true);
         }
         return Finish(m);
+    }
+
+    /// <summary>
+    /// UV telesa okolo osi Z (valec, guľa, zaoblený kváder), natiahnuté raz cez celý model: bok valcovo
+    /// (u = uhol okolo osi, v = výška), rovné viečka (normála ±Z) zhora cez obrys. Vrchol na švíku (uhol ±180°),
+    /// na hrane viečka a na osi (pól, špička) sa zdvojí; trojuholníky, ich poradie a normály ostávajú.
+    /// </summary>
+    static Mesh AxialUv(Mesh w)
+    {
+        var (lo, hi) = w.Bounds();
+        var size = Vector3.Max(hi - lo, new Vector3(1e-6f));
+        var m = new Mesh();
+        var at = new Dictionary<(int, Vector2), int>();
+        for (int t = 0; t + 2 < w.Indices.Count; t += 3)
+        {
+            var p = new[] { w.Positions[w.Indices[t]], w.Positions[w.Indices[t + 1]], w.Positions[w.Indices[t + 2]] };
+            bool cap = MathF.Abs(Vector3.Normalize(Vector3.Cross(p[1] - p[0], p[2] - p[0])).Z) > 0.999f;
+            var u = p.Select(q => MathF.Atan2(q.Y, q.X) / (2 * MathF.PI) + 0.5f).ToArray();
+            var off = Enumerable.Range(0, 3).Where(k => p[k].X * p[k].X + p[k].Y * p[k].Y > 1e-6f).ToList();
+            // trojuholník cez švík: menšie u idú o otáčku ďalej; vrchol na osi berie priemer ostatných
+            if (off.Count > 0 && off.Max(k => u[k]) - off.Min(k => u[k]) > 0.5f) foreach (var k in off) if (u[k] < 0.5f) u[k] += 1;
+            for (int k = 0; k < 3; k++)
+            {
+                if (!off.Contains(k) && off.Count > 0) u[k] = off.Average(j => u[j]);
+                var q = (p[k] - lo) / size;
+                var uv = cap ? new Vector2(q.X, q.Y) : new Vector2(u[k], q.Z);
+                int v = w.Indices[t + k];
+                if (!at.TryGetValue((v, uv), out int i))
+                {
+                    at[(v, uv)] = i = m.Positions.Count;
+                    m.Positions.Add(p[k]); m.Normals.Add(w.Normals[v]); m.Uvs.Add(uv);
+                }
+                m.Indices.Add(i);
+            }
+        }
+        return m;
     }
 
     /// <summary>Zvarí zhodné body (zahodí zdegenerované trojuholníky) a otočí steny von, ak vyšiel záporný objem.</summary>

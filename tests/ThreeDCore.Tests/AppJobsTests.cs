@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Numerics;
+using System.Xml.Linq;
 using ThreeDCore.App;
 using ThreeDCore.Core;
 using Xunit;
@@ -101,6 +102,28 @@ public class AppJobsTests
         Assert.InRange(size.Y, 7, 14);        // cap height of a 14 mm font
         Assert.InRange(size.X, size.Y, 30);   // two glyphs side by side
         Assert.Null(TextMesh.Build("  ", "poppins-bold", 14));
+    }
+
+    [Fact]
+    public void Textured_box_cylinder_sphere_and_rounded_box_export_to_3mf_with_texture_coordinates_on_every_triangle()
+    {
+        var s = NewSession("Textura");
+        // ako "Generovat" v paneli materialu: subor textury, potom vlastny material uzla s nim
+        const string file = "textures/uvgrid.png";
+        Materials.Generate("uvgrid", "#FFFFFF", SceneStore.TexturePath(s.Scene, file));
+        foreach (var p in new Primitive[] { new() { Kind = "box" }, new() { Kind = "box", Bevel = 3 }, new() { Kind = "cylinder" }, new() { Kind = "sphere" } })
+        {
+            var n = s.AddPrimitive(p, p.Kind + p.Bevel);
+            s.Edit("Textura", sc => Materials.Own(sc, sc.Find(n.Id)!).Texture = file);
+        }
+        var path = Path.Combine(TestEnv.NewDir("uv"), "textura.3mf");
+        Export.Write(s, path);
+
+        XNamespace core = "http://schemas.microsoft.com/3dmanufacturing/core/2015/02";
+        var objects = XDocument.Parse(Entry(path, "3D/3dmodel.model")).Descendants(core + "object").ToList();
+        Assert.Equal(4, objects.Count);
+        foreach (var o in objects)
+            Assert.True(o.Descendants(core + "triangle").All(t => t.Attribute("p3") != null), (string?)o.Attribute("name"));
     }
 
     [Fact]
