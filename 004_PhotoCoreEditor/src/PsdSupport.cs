@@ -395,7 +395,14 @@ public static class PsdWriter
                     else if (c.Kind == "adjust") ids.Add(c.Id);
                 }
                 double opacity;
-                using (var rendered0 = renderer.RenderBitmap(doc, null, null, true, ids))
+                // The layer is drawn shown and opaque: a hidden layer is written too, marked
+                // hidden, and its opacity goes into the opacity field only.
+                var (wasVisible, wasOpacity) = (l.Visible, l.Opacity);
+                (l.Visible, l.Opacity) = (true, 1);
+                SKBitmap full;
+                try { full = renderer.RenderBitmap(doc, null, null, true, ids); }
+                finally { (l.Visible, l.Opacity) = (wasVisible, wasOpacity); }
+                using (var rendered0 = full)
                 {
                     var bounds = Raster.Bounds(rendered0);
                     // Fully transparent renders produce no layer.

@@ -17,11 +17,10 @@ public static class Raster
     public static SKBitmap? Decode(string path)
     {
         var ext = Path.GetExtension(path).ToLowerInvariant();
+        LastDecodeError = null;
         if (PhotoInput.IsRaw(path) || PhotoInput.WicExtensions.Contains(ext))
         {
             var wicBitmap = PhotoInput.DecodeWic(path, out var wicError);
-            // LastDecodeError is written only on this branch, so after a Skia decode it still
-            // holds the previous value.
             LastDecodeError = wicError;
             return wicBitmap;
         }
