@@ -388,7 +388,12 @@ public sealed class EditorWindow : Window
             var r = await ClipCore.Media.BackgroundRemover.RemoveAsync(source, tmp, progress, default, 2048, true);
             using var bmp = Raster.Decode(r.Path);
             if (bmp is null) { S.Say("Vysledok sa nepodarilo nacitat."); return; }
+            // A photo over 2048 px comes back smaller; the layer scale grows by the same ratio, as
+            // in ResizeLayer, so the layer keeps its size on the canvas.
+            double kx = (double)l.Image.Width / bmp.Width, ky = (double)l.Image.Height / bmp.Height;
             S.WriteLayerBitmap(l, bmp, "Odstranit pozadie");
+            if (kx != 1 || ky != 1)
+                S.Edit("Odstranit pozadie", d => { var dl = d.Find(l.Id)!; dl.ScaleX *= kx; dl.ScaleY *= ky; });
             S.Say("Pozadie odstranene.");
         }
         catch (Exception e) { S.Say("Odstranenie pozadia zlyhalo: " + e.Message); }
