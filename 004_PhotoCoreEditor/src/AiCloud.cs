@@ -5,15 +5,15 @@ using SkiaSharp;
 namespace PhotoCore.Editor;
 
 /// <summary>Cloudove AI sluzby: OpenAI (vlastny kluc) alebo server SolveDor (licencny kluc, rovnake
-/// poziadavky cez nas server). Adresu sluzby prepise premenna PHOTOCORE_AI_URL
-/// (napr. stand-in zo stubs/AiCloudStub na 127.0.0.1).</summary>
+/// poziadavky cez nas server). Adresu OpenAI prepise premenna PHOTOCORE_AI_URL
+/// (napr. stand-in zo stubs/AiCloudStub na 127.0.0.1); SolveDor si necha svoju adresu.</summary>
 public static class AiCloud
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
     private static string Base(AiSettings s) =>
-        Environment.GetEnvironmentVariable("PHOTOCORE_AI_URL") is { Length: > 0 } url ? url.TrimEnd('/')
-        : s.Provider == "solvedor" ? "https://ai.solvedor.example" : "https://api.openai.com";
+        s.Provider == "solvedor" ? "https://ai.solvedor.example"
+        : Environment.GetEnvironmentVariable("PHOTOCORE_AI_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://api.openai.com";
 
     /// <summary>Velkost, ktoru obrazkovy model berie: stvorec, na sirku alebo na vysku podla pomeru stran.</summary>
     public static (int w, int h) ImageSize(int w, int h) =>

@@ -1,8 +1,8 @@
-// STAND-IN: plain local replacement for the cloud services PhotoCore's AiCloud calls - the OpenAI
-// image edit (/v1/images/edits) and chat/vision (/v1/chat/completions) endpoints and the SolveDor
-// licence server (/v1/license). It is not the real service: the edit fills the transparent part of
-// the mask with the mean colour of the rest, the description names the image's size and mean colour,
-// and every call made with a licence key is ALWAYS refused. Start: `dotnet run --project
+// STAND-IN: plain local replacement for the OpenAI services PhotoCore's AiCloud calls with an own
+// API key - the image edit (/v1/images/edits) and chat/vision (/v1/chat/completions) endpoints. It is
+// not the real service: the edit fills the transparent part of the mask with the mean colour of the
+// rest, and the description names the image's size and mean colour. The SolveDor licence provider
+// keeps its own address and never reaches it. Start: `dotnet run --project
 // stubs/AiCloudStub -- PORT`, then set PHOTOCORE_AI_URL=http://127.0.0.1:PORT; tests start it in-process.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -32,7 +32,6 @@ public static class AiCloudServer
         var app = builder.Build();
         app.MapPost("/v1/images/edits", Edit);
         app.MapPost("/v1/chat/completions", Describe);
-        app.MapGet("/v1/license", () => Error(403, "Licencny kluc nie je platny - licencny server ho odmietol."));
         await app.StartAsync();
         return app;
     }
@@ -40,10 +39,9 @@ public static class AiCloudServer
     private static IResult Error(int status, string message) =>
         Results.Json(new JsonObject { ["error"] = new JsonObject { ["message"] = message } }, statusCode: status);
 
-    // Only an own API key is served; a licence key is refused as the licence endpoint refuses it.
+    // Only a request with an API key (Bearer) is served.
     private static IResult? Refused(HttpRequest r) =>
-        r.Headers.ContainsKey("X-License-Key") ? Error(403, "Licencny kluc nie je platny - licencny server ho odmietol.")
-        : r.Headers.Authorization.ToString().StartsWith("Bearer ") && r.Headers.Authorization.ToString().Length > 7 ? null
+        r.Headers.Authorization.ToString().StartsWith("Bearer ") && r.Headers.Authorization.ToString().Length > 7 ? null
         : Error(401, "Chyba API kluc.");
 
     private static async Task<IResult> Edit(HttpRequest r)

@@ -1,4 +1,3 @@
-using System.Net;
 using PhotoCore.Editor;
 using SkiaSharp;
 using Xunit;
@@ -55,17 +54,13 @@ public class AiCloudTests
     }
 
     [Fact]
-    public async Task Licence_check_and_licensed_requests_are_refused_with_the_servers_text()
+    public async Task The_address_setting_leaves_the_licence_provider_at_its_own_address()
     {
         await Stub.Value;
+        // The own key reaches the stand-in (above); the licence check gets no server's answer here.
         var lic = new AiSettings { Provider = "solvedor", LicenseKey = "AIPH-1234-5678" };
-
-        // "Overit balik" shows the exception's message as the status text.
         var ex = await Assert.ThrowsAsync<HttpRequestException>(() => AiCloud.SolvedorStatusAsync(lic));
-        Assert.Contains("licencny server ho odmietol", ex.Message);
-        Assert.Equal(HttpStatusCode.Forbidden, ex.StatusCode);
-        using var img = Filled(8, 8, SKColors.Red);
-        await Assert.ThrowsAsync<HttpRequestException>(() => AiCloud.DescribeAsync(lic, img));
+        Assert.Null(ex.StatusCode);
     }
 
     [Fact]
