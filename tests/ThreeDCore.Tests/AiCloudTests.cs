@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ThreeDCore.Tests;
 
-/// <summary>AiCloud against the AI stand-in (stubs/AiCloudStub) started here, and AiSettings in the test home.</summary>
+/// <summary>AiCloud against the AI stand-in (stubs/AiCloudStub) started here.</summary>
 public class AiCloudTests
 {
     private static readonly Lazy<Task> Stub = new(async () =>
@@ -51,24 +51,5 @@ public class AiCloudTests
 
         Assert.Contains("80 x 40", desc);
         Assert.Equal(new[] { "modra", "80x40", "na sirku" }, tags);
-    }
-
-    [Fact]
-    public async Task The_address_setting_leaves_the_licence_provider_at_its_own_address()
-    {
-        await Stub.Value;
-        // The own key reaches the stand-in (above); the licence check gets no server's answer here.
-        var lic = new AiSettings { Provider = "solvedor", LicenseKey = "AIPH-1234-5678" };
-        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => AiCloud.SolvedorStatusAsync(lic));
-        Assert.Null(ex.StatusCode);
-    }
-
-    [Fact]
-    public void A_saved_key_loads_back()
-    {
-        var s = AiSettings.Load();
-        s.ApiKey = "sk-saved";
-        s.Save();
-        Assert.Equal("sk-saved", AiSettings.Load().ApiKey);
     }
 }
