@@ -3,6 +3,7 @@ using SkiaSharp;
 using ThreeDCore.App;
 using ThreeDCore.Core;
 using Xunit;
+using static ThreeDCore.Tests.TestEnv;
 
 namespace ThreeDCore.Tests;
 
@@ -10,9 +11,6 @@ namespace ThreeDCore.Tests;
 [Collection("App")]
 public class AppEditTests
 {
-    static Node Box(Session s, float w, float d, float h) =>
-        s.AddPrimitive(new Primitive { Kind = "box", Width = w, Depth = d, Height = h }, "Kocka");
-
     static Vector3 Size(Session s, string id) { var b = s.Bounds(s.Scene.Find(id)!)!.Value; return b.max - b.min; }
 
     [Fact]

@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using ThreeDCore.App;
 using ThreeDCore.Core;
 using Xunit;
+using static ThreeDCore.Tests.TestEnv;
 
 namespace ThreeDCore.Tests;
 
@@ -13,9 +14,6 @@ namespace ThreeDCore.Tests;
 public class AppJobsTests
 {
     static Session NewSession(string name) => new(Editing.CreateScene(name));
-
-    static Node Box(Session s, float w = 20, float d = 20, float h = 10, string name = "Kocka") =>
-        s.AddPrimitive(new Primitive { Kind = "box", Width = w, Depth = d, Height = h }, name);
 
     static Vector3 Size(Session s, Node n) { var b = s.Bounds(n)!.Value; return b.max - b.min; }
 
@@ -154,5 +152,8 @@ public class AppJobsTests
         Assert.Equal(40, bn.Source!.Width);
         Assert.Equal(40, Size(back, bn).X, 3);
         Assert.Single(Directory.GetFiles(Path.Combine(SceneStore.SceneDir(s.Scene.Id), "meshes")));   // Save prunes unused meshes
+        Assert.Contains(SceneStore.ListAll(), x => x.Id == s.Scene.Id);
+        SceneStore.Delete(s.Scene.Id);
+        Assert.Null(SceneStore.Load(s.Scene.Id));
     }
 }

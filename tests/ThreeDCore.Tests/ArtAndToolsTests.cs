@@ -3,6 +3,7 @@ using SkiaSharp;
 using ThreeDCore.App;
 using ThreeDCore.Core;
 using Xunit;
+using static ThreeDCore.Tests.TestEnv;
 
 namespace ThreeDCore.Tests;
 
@@ -10,9 +11,6 @@ namespace ThreeDCore.Tests;
 [Collection("App")]
 public class ArtAndToolsTests
 {
-    static Node Box(Session s, float w, float d, float h, string name) =>
-        s.AddPrimitive(new Primitive { Kind = "box", Width = w, Depth = d, Height = h }, name);
-
     [Fact]
     public void Lithophane_of_a_drawn_png_is_a_closed_plate_of_the_asked_width()
     {

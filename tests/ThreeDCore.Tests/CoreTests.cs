@@ -7,42 +7,13 @@ namespace ThreeDCore.Tests;
 
 public class CoreTests
 {
-    /// <summary>A stored scene with a node for each mesh, as Session saves one.</summary>
-    static Scene Stored(string name, params Mesh[] meshes)
-    {
-        var s = Editing.CreateScene(name);
-        foreach (var m in meshes)
-        {
-            m.Id = Editing.NewId();
-            Editing.AddMeshNode(s, m, "Teleso");
-            SceneStore.SaveMesh(s, m);
-        }
-        SceneStore.Save(s);
-        return s;
-    }
-
-    [Fact]
-    public void Save_load_list_and_delete_a_scene()
-    {
-        var box = Primitives.Box(10, 20, 30);
-        var s = Stored("Test", box);
-
-        Assert.StartsWith(TestEnv.Home, SceneStore.Root);
-        var back = SceneStore.Load(s.Id)!;
-        Assert.Equal("Test", back.Name);
-        Assert.Equal(box.TriangleCount, SceneStore.LoadMesh(back, Assert.Single(back.Nodes).MeshId!)!.TriangleCount);
-        Assert.Contains(SceneStore.ListAll(), x => x.Id == s.Id);
-
-        SceneStore.Delete(s.Id);
-        Assert.Null(SceneStore.Load(s.Id));
-    }
-
     [Fact]
     public void Package_export_then_import_makes_a_new_scene_with_the_same_content()
     {
         var box = Primitives.Box(10, 20, 30);
         var ball = Primitives.Sphere(5, 24, 12);
-        var s = Stored("Balik", box, ball);
+        var s = Editing.CreateScene("Balik");
+        foreach (var m in new[] { box, ball }) { m.Id = Editing.NewId(); Editing.AddMeshNode(s, m, "Teleso"); SceneStore.SaveMesh(s, m); }
         s.Materials.Add(new Material { Id = "m1", Texture = "textures/drevo.png" });
         SceneStore.Save(s);
         var tex = SceneStore.TexturePath(s, "textures/drevo.png");

@@ -30,6 +30,10 @@ static class TestEnv
         return d;
     }
 
+    /// <summary>A box added to the scene as the toolbar adds it.</summary>
+    public static ThreeDCore.Core.Node Box(ThreeDCore.App.Session s, float w = 20, float d = 20, float h = 10, string name = "Kocka") =>
+        s.AddPrimitive(new ThreeDCore.Core.Primitive { Kind = "box", Width = w, Depth = d, Height = h }, name);
+
     /// <summary>A TCP port on 127.0.0.1 that nothing listens on.</summary>
     public static int FreePort()
     {
