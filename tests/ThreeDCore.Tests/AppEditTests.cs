@@ -11,8 +11,6 @@ namespace ThreeDCore.Tests;
 [Collection("App")]
 public class AppEditTests
 {
-    static Vector3 Size(Session s, string id) { var b = s.Bounds(s.Scene.Find(id)!)!.Value; return b.max - b.min; }
-
     [Fact]
     public void Position_size_rotation_mirror_and_bed_edits_each_undo()
     {

@@ -15,8 +15,6 @@ public class AppJobsTests
 {
     static Session NewSession(string name) => new(Editing.CreateScene(name));
 
-    static Vector3 Size(Session s, Node n) { var b = s.Bounds(n)!.Value; return b.max - b.min; }
-
     internal static string Entry(string zipPath, string name)
     {
         using var zip = ZipFile.OpenRead(zipPath);
@@ -95,7 +93,7 @@ public class AppJobsTests
         var n = s.AddPrimitive(new Primitive { Kind = "text", Text = "3D", FontId = "poppins-bold", FontSize = 14, Height = 3 }, "Text", TextMesh.Build);
         var m = s.MeshOf(n)!;
         Assert.True(m.Check().Closed);
-        var size = Size(s, n);
+        var size = Size(s, n.Id);
         Assert.Equal(3, size.Z, 3);
         Assert.InRange(size.Y, 7, 14);        // cap height of a 14 mm font
         Assert.InRange(size.X, size.Y, 30);   // two glyphs side by side
@@ -106,7 +104,7 @@ public class AppJobsTests
     public void Textured_box_cylinder_sphere_and_rounded_box_export_to_3mf_with_texture_coordinates_on_every_triangle()
     {
         var s = NewSession("Textura");
-        // ako "Generovat" v paneli materialu: subor textury, potom vlastny material uzla s nim
+        // as "Generovat" in the material panel: the texture file, then the node's own material with it
         const string file = "textures/uvgrid.png";
         Materials.Generate("uvgrid", "#FFFFFF", SceneStore.TexturePath(s.Scene, file));
         foreach (var p in new Primitive[] { new() { Kind = "box" }, new() { Kind = "box", Bevel = 3 }, new() { Kind = "cylinder" }, new() { Kind = "sphere" } })
@@ -132,16 +130,16 @@ public class AppJobsTests
         var p = n.Source!.Clone();
         p.Width = 40;
         s.RebuildPrimitive(n.Id, p);
-        Assert.Equal(40, Size(s, s.Scene.Find(n.Id)!).X, 3);
+        Assert.Equal(40, Size(s, n.Id).X, 3);
 
         s.Undo();
-        Assert.Equal(20, Size(s, s.Scene.Find(n.Id)!).X, 3);
+        Assert.Equal(20, Size(s, n.Id).X, 3);
         s.Undo();
         Assert.Null(s.Scene.Find(n.Id));
         Assert.Null(s.SelectedId);
         s.Redo();
         s.Redo();
-        Assert.Equal(40, Size(s, s.Scene.Find(n.Id)!).X, 3);
+        Assert.Equal(40, Size(s, n.Id).X, 3);
 
         s.Rename("Uprava 2");
         s.Save();
@@ -150,7 +148,7 @@ public class AppJobsTests
         var bn = back.Scene.Find(n.Id)!;
         Assert.Equal("Uprava 2", back.Scene.Name);
         Assert.Equal(40, bn.Source!.Width);
-        Assert.Equal(40, Size(back, bn).X, 3);
+        Assert.Equal(40, Size(back, bn.Id).X, 3);
         Assert.Single(Directory.GetFiles(Path.Combine(SceneStore.SceneDir(s.Scene.Id), "meshes")));   // Save prunes unused meshes
         Assert.Contains(SceneStore.ListAll(), x => x.Id == s.Scene.Id);
         SceneStore.Delete(s.Scene.Id);

@@ -125,7 +125,7 @@ public class ArtAndToolsTests
         var parts = s.Scene.Nodes.Where(n => n.ParentId == a.Id).ToList();
         Assert.Equal(["Modifikator", "Negativny objem", "Podpory tu", "Bez podpor"], parts.Select(n => n.Name));
         Assert.Equal("60%", parts[0].Overrides!["fill_density"]);
-        Assert.Equal(new Vector3(20, 20, 10), s.Bounds(parts[1])!.Value.max - s.Bounds(parts[1])!.Value.min);
+        Assert.Equal(new Vector3(20, 20, 10), Size(s, parts[1].Id));
 
         var path = Path.Combine(TestEnv.NewDir("parts"), "casti.3mf");
         Export.Write(s, path);

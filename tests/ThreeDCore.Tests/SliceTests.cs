@@ -15,7 +15,7 @@ public class SliceTests
             .Select(d => Path.Combine(d, "prusa-slicer")).First(File.Exists);
         var s = new Session(Editing.CreateScene("Rez"));
         s.Scene.Printer.Profile = "Original Prusa i3 MK3S & MK3S+";   // 2.5.0's bundle has no CORE One
-        s.AddPrimitive(new Primitive { Kind = "box", Width = 20, Depth = 20, Height = 10 }, "Kocka");
+        TestEnv.Box(s);
         s.Save();
         var gcode = Path.Combine(TestEnv.NewDir("slice"), "kocka.gcode");
 

@@ -34,6 +34,9 @@ static class TestEnv
     public static ThreeDCore.Core.Node Box(ThreeDCore.App.Session s, float w = 20, float d = 20, float h = 10, string name = "Kocka") =>
         s.AddPrimitive(new ThreeDCore.Core.Primitive { Kind = "box", Width = w, Depth = d, Height = h }, name);
 
+    /// <summary>The size of the node's world bounding box.</summary>
+    public static Vector3 Size(ThreeDCore.App.Session s, string id) { var b = s.Bounds(s.Scene.Find(id)!)!.Value; return b.max - b.min; }
+
     /// <summary>A TCP port on 127.0.0.1 that nothing listens on.</summary>
     public static int FreePort()
     {
