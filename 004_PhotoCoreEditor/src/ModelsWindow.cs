@@ -14,10 +14,11 @@ public sealed class ModelsWindow : Window
     private readonly TextBlock _status = new() { Style = Ui.Style("Dim"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
     private bool _busy;
 
-    // (subor, nazov, min. velkost) - AiModels a model ClipCore z katalogu
-    private static IEnumerable<(string File, string Name, long MinBytes)> Models() =>
-        new[] { AiModels.Segmenter, AiModels.Upscaler, AiModels.Inpainter }.Select(m => (m.File, m.Name + " - " + m.Size, m.MinBytes))
-            .Append((BackgroundRemover.ModelFile, "U2-Net (odstranenie pozadia, ClipCore)", ModelCatalog.Find(BackgroundRemover.ModelFile)?.MinBytes ?? 1));
+    // (model, nazov v zozname) - AiModels a model ClipCore z katalogu
+    private static IEnumerable<(AiModels.Model Model, string Name)> Models() =>
+        new[] { AiModels.Segmenter, AiModels.Upscaler, AiModels.Inpainter }.Select(m => (m, m.Name + " - " + m.Size))
+            .Append((new AiModels.Model(BackgroundRemover.ModelFile, "", ModelCatalog.Find(BackgroundRemover.ModelFile)?.MinBytes ?? 1, "", ""),
+                "U2-Net (odstranenie pozadia, ClipCore)"));
 
     public ModelsWindow(Window owner)
     {
@@ -31,7 +32,7 @@ public sealed class ModelsWindow : Window
         var panel = new StackPanel { Margin = new Thickness(16) };
         panel.Children.Add(Ui.Dim($"Priecinok: {Captions.ModelsDir}"));
         panel.Children.Add(_list);
-        var all = Ui.Btn("Stiahnut vsetky", async () => { foreach (var m in Models().ToList()) await Download(m.File); }, true);
+        var all = Ui.Btn("Stiahnut vsetky", async () => { foreach (var m in Models().ToList()) await Download(m.Model); }, true);
         all.HorizontalAlignment = HorizontalAlignment.Left;
         panel.Children.Add(all);
         panel.Children.Add(_status);
@@ -42,34 +43,32 @@ public sealed class ModelsWindow : Window
     private void Rebuild()
     {
         _list.Children.Clear();
-        foreach (var (file, name, min) in Models())
+        foreach (var (m, name) in Models())
         {
-            bool ready = AiModels.Ready(new AiModels.Model(file, "", min, name, ""));
+            bool ready = AiModels.Ready(m);
             var row = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-            if (!ready) buttons.Children.Add(Ui.Btn("Stiahnut", async () => await Download(file)));
-            buttons.Children.Add(Ui.Btn("Zo suboru...", () => Import(file)));
-            if (File.Exists(Path.Combine(Captions.ModelsDir, file)))
-                buttons.Children.Add(Ui.Btn("Zmazat", () => { File.Delete(Path.Combine(Captions.ModelsDir, file)); Rebuild(); }));
+            if (!ready) buttons.Children.Add(Ui.Btn("Stiahnut", async () => await Download(m)));
+            buttons.Children.Add(Ui.Btn("Zo suboru...", () => Import(m.File)));
+            if (File.Exists(AiModels.PathOf(m)))
+                buttons.Children.Add(Ui.Btn("Zmazat", () => { File.Delete(AiModels.PathOf(m)); Rebuild(); }));
             DockPanel.SetDock(buttons, Dock.Right);
             row.Children.Add(buttons);
             var text = new StackPanel();
             text.Children.Add(new TextBlock { Text = name, Foreground = Ui.Brush("Text") });
-            text.Children.Add(Ui.Dim(file + ": " + (ready ? "stiahnuty" : "este nie")));
+            text.Children.Add(Ui.Dim(m.File + ": " + (ready ? "stiahnuty" : "este nie")));
             row.Children.Add(text);
             _list.Children.Add(row);
         }
     }
 
-    private async Task Download(string file)
+    private async Task Download(AiModels.Model m)
     {
         if (_busy) return;
-        var entry = ModelCatalog.Find(file);
-        if (entry is null) { _status.Text = "Model mimo katalogu: " + file; return; }
         _busy = true;
         try
         {
-            await ModelCatalog.EnsureAsync(entry, new Progress<(double P, string Detail)>(p => _status.Text = p.Detail), default);
+            await AiModels.EnsureAsync(m, new Progress<string>(d => _status.Text = d));
         }
         catch (Exception e) { _status.Text = "Stiahnutie zlyhalo: " + e.Message; }
         finally { _busy = false; Rebuild(); }
