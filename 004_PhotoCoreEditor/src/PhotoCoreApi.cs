@@ -22,7 +22,6 @@ public static class PhotoCoreApi
     /// a vrati cestu k PNG; null = zrusene.</summary>
     public static string? CreateProcedural(Window owner, string kind, int w, int h, string outputPath)
     {
-        Directory.CreateDirectory(DocStore.CacheDir);
         var src = Path.Combine(DocStore.CacheDir, "proc-" + Editing.NewId() + ".png");
         TextureGen.Generate(kind, null, w, h, src);
         try
