@@ -64,7 +64,7 @@ public static class TextureGen
                 }
             case "uvgrid":
                 {
-                    // 8 x 8 poli striedavo farba / svetla, s popisom A1..H8 a stredovou ciarou pola
+                    // 8 x 8 poli striedavo farba / tmavsia, s popisom A1..H8 a stredovou ciarou pola
                     Pixels(bmp, (x, y) =>
                     {
                         int cx = (int)(x * 8 / w), cy = (int)(y * 8 / h);
