@@ -100,16 +100,8 @@ public static class Primitives
     }
 
     /// <summary>Prstenec: R = polomer kružnice stredu trubice, r = polomer trubice; Z od 0 po 2r.</summary>
-    public static Mesh Torus(float R, float r, int segments, int tubeSegments)
-    {
-        var profile = new Vector2[tubeSegments];
-        for (int k = 0; k < tubeSegments; k++)
-        {
-            float a = 2 * MathF.PI * k / tubeSegments;
-            profile[k] = new(R + r * MathF.Cos(a), r + r * MathF.Sin(a));
-        }
-        return Lathe(profile, segments);
-    }
+    public static Mesh Torus(float R, float r, int segments, int tubeSegments) =>
+        Lathe([.. Shapes.Circle(R, r, r, tubeSegments, false)], segments);
 
     /// <summary>Pravotočivý metrický závit ISO (vonkajší) s vonkajším polomerom radius, Z od 0 po length.</summary>
     public static Mesh Thread(float radius, float pitch, float length, int segments)
@@ -246,27 +238,12 @@ public static class Primitives
     }
 
     /// <summary>Rotačné teleso: uzavretý profil (polomer, z) otočený okolo osi Z.</summary>
-    static Mesh Lathe(Vector2[] profile, int seg)
-    {
-        var rings = new List<Vector3[]>();
-        for (int i = 0; i < seg; i++)
-        {
-            float a = 2 * MathF.PI * i / seg;
-            rings.Add(profile.Select(q => new Vector3(q.X * MathF.Cos(a), q.X * MathF.Sin(a), q.Y)).ToArray());
-        }
-        return Loft(rings, true);
-    }
+    static Mesh Lathe(Vector2[] profile, int seg) =>
+        Loft(profile.Select(q => Circle(q.X, q.Y, seg)).ToList(), true);
 
-    internal static Vector3[] Circle(float r, float z, int seg)
-    {
-        var ring = new Vector3[seg];
-        for (int i = 0; i < seg; i++)
-        {
-            float a = 2 * MathF.PI * i / seg;
-            ring[i] = new(r * MathF.Cos(a), r * MathF.Sin(a), z);
-        }
-        return ring;
-    }
+    /// <summary>Kružnica Shapes.Circle so stredom na osi Z vo výške z.</summary>
+    internal static Vector3[] Circle(float r, float z, int seg) =>
+        Shapes.Circle(0, 0, r, seg, false).Select(p => new Vector3(p, z)).ToArray();
 
     /// <summary>Šesťuholník s rozmerom across cez plochy, vzorkovaný v tých istých uhloch ako závit (rohy na 0°, 60°, …).</summary>
     static Vector3[] Hex(float across, float z, int seg)
