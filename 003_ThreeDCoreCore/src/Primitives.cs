@@ -62,23 +62,13 @@ public static class Primitives
         float b = MathF.Min(bevel, MathF.Min(w, MathF.Min(d, h)) / 2);
         steps = Math.Max(1, steps);
         var rings = new List<Vector3[]>();
-        // spodný oblúk od -90° po 0°, horný od 0° po 90°; prstenec = obdĺžnik odsadený o b·cos(φ)
+        // spodný oblúk od -90° po 0°, horný od 0° po 90°; prstenec = Shapes.RoundRect vnútorného obdĺžnika odsadeného o b·cos(φ)
         for (int half = 0; half < 2; half++)
             for (int k = 0; k <= steps; k++)
             {
                 float phi = (half - 1 + k / (float)steps) * MathF.PI / 2;
                 float z = (half == 0 ? b : h - b) + b * MathF.Sin(phi), rho = b * MathF.Cos(phi);
-                var ring = new List<Vector3>();
-                for (int c = 0; c < 4; c++)
-                {
-                    var corner = new Vector2(c is 0 or 3 ? w / 2 - b : b - w / 2, c < 2 ? d / 2 - b : b - d / 2);
-                    for (int s = 0; s <= steps; s++)
-                    {
-                        float a = (c + s / (float)steps) * MathF.PI / 2;
-                        ring.Add(new(corner.X + rho * MathF.Cos(a), corner.Y + rho * MathF.Sin(a), z));
-                    }
-                }
-                rings.Add([.. ring]);
+                rings.Add([.. Shapes.RoundRect(w - 2 * b + 2 * rho, d - 2 * b + 2 * rho, rho, steps).Select(p => new Vector3(p, z))]);
             }
         return AxialUv(Loft(rings, false));
     }
