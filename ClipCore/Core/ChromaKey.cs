@@ -3,7 +3,7 @@ namespace ClipCore.Core;
 /// <summary>Kluc farby (zelene / modre platno) vrstvy.</summary>
 public sealed class ChromaKey
 {
-    public bool Enabled { get; set; } = true;
+    public bool Enabled { get; set; }
     public string Color { get; set; } = "#00FF00";
     /// <summary>Vzdialenost farby (0..1), do ktorej je pixel uplne priehladny.</summary>
     public double Tolerance { get; set; } = 0.25;
