@@ -41,19 +41,19 @@ public static class SharedGraphics
         lock (Gate)
         {
             Directory.CreateDirectory(Dir);
-            var all = System.IO.File.Exists(IndexPath)
-                ? JsonSerializer.Deserialize<List<SharedGraphic>>(System.IO.File.ReadAllText(IndexPath)) ?? []
+            var all = File.Exists(IndexPath)
+                ? JsonSerializer.Deserialize<List<SharedGraphic>>(File.ReadAllText(IndexPath)) ?? []
                 : [];
             g.Id = Editing.NewId();
             g.File = g.Id + Path.GetExtension(path);
-            System.IO.File.Copy(path, Path.Combine(Dir, g.File));
+            File.Copy(path, Path.Combine(Dir, g.File));
             if (thumbPath is not null)
             {
                 g.Thumb = g.Id + "-thumb" + Path.GetExtension(thumbPath);
-                System.IO.File.Copy(thumbPath, Path.Combine(Dir, g.Thumb));
+                File.Copy(thumbPath, Path.Combine(Dir, g.Thumb));
             }
             all.Add(g);
-            System.IO.File.WriteAllText(IndexPath, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(IndexPath, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
             return g;
         }
     }
