@@ -5,7 +5,7 @@ public static class Log
 {
     public static bool Enabled { get; set; }
 
-    public static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ClipCore", "logs");
+    static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ClipCore", "logs");
     /// <summary>Jeden subor na den.</summary>
     public static string FilePath => Path.Combine(Dir, $"log-{DateTime.Now:yyyy-MM-dd}.txt");
 
