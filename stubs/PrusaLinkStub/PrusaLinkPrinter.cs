@@ -18,7 +18,7 @@ public sealed class PrusaLinkPrinter : IDisposable
     int _jobId;
     string? _jobStorage, _jobFile;
     DateTime _started;
-    TimeSpan _before;   // cas tlace pred poslednym pozastavenim
+    TimeSpan _before;   // printing time before the last pause
     double _maxZ;
 
     public PrusaLinkPrinter(int port, string apiKey, string storageDir, TimeSpan printTime)
@@ -113,7 +113,7 @@ public sealed class PrusaLinkPrinter : IDisposable
     TimeSpan Elapsed() => _state == "PRINTING" ? _before + (DateTime.UtcNow - _started) : _before;
     double Progress() => Math.Min(100, 100 * Elapsed().TotalSeconds / _printTime.TotalSeconds);
 
-    /// <summary>Uloha, ktorej cas uplynul, je dotlacena.</summary>
+    /// <summary>A job whose time has run out is finished.</summary>
     void Advance()
     {
         if (_jobFile != null && Progress() >= 100) { _state = "FINISHED"; _jobFile = null; }
@@ -143,7 +143,7 @@ public sealed class PrusaLinkPrinter : IDisposable
         return st;
     }
 
-    /// <summary>Najvyssia vyska Z z pohybov G0/G1 v G-code.</summary>
+    /// <summary>The highest Z of the G0/G1 moves in the G-code.</summary>
     static double MaxZ(string path)
     {
         double z = 0;
@@ -156,7 +156,7 @@ public sealed class PrusaLinkPrinter : IDisposable
         return z;
     }
 
-    /// <summary>Najvacsi PNG nahlad vlozeny v G-code ("; thumbnail begin WxH len" + base64 riadky), ako ho zapisuje slicer.</summary>
+    /// <summary>The largest PNG thumbnail embedded in the G-code ("; thumbnail begin WxH len" + base64 lines), as the slicer writes it.</summary>
     static byte[]? Thumbnail(string gcode)
     {
         if (!File.Exists(gcode)) return null;
