@@ -1,14 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
-using ClipCore.Core;
 using ClipCore.Media;
 using PhotoCore.Core;
-using Editing = PhotoCore.Core.Editing;
 using SkiaSharp;
-using Document = PhotoCore.Core.Document;
 
 namespace PhotoCore.Editor;
 
