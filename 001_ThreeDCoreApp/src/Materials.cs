@@ -35,7 +35,6 @@ public static class Materials
     /// <summary>Writes a tileable texture of the kind in the colour as a 512 x 512 PNG.</summary>
     public static void Generate(string kind, string color, string outputPng)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPng)!);
         TextureGen.Generate(kind, color, 512, 512, outputPng);
     }
 
