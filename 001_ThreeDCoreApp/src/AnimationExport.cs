@@ -145,7 +145,12 @@ public static class AnimationExport
         // stalls the process before it exits.
         var errTask = p.StandardError.ReadToEndAsync(ct);
         _ = p.StandardOutput.ReadToEndAsync(ct);
-        await p.WaitForExitAsync(ct);
+        try { await p.WaitForExitAsync(ct); }
+        catch (OperationCanceledException)
+        {
+            try { p.Kill(true); p.WaitForExit(); } catch { }
+            throw;
+        }
         return (p.ExitCode, await errTask);
     }
 
