@@ -176,7 +176,7 @@ public sealed partial class EditorWindow : Window
         bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
         if (ctrl && e.Key == Key.Z) { _s.Undo(); }
         else if (ctrl && e.Key == Key.Y) { _s.Redo(); }
-        else if (ctrl && e.Key == Key.S) { SaveAll(); _status.Text = "Uložené."; }
+        else if (ctrl && e.Key == Key.S) { if (SaveAll()) _status.Text = "Uložené."; }
         else if (ctrl && e.Key == Key.D) { var n = _s.Selected; if (n != null) _s.Edit("Duplikovať", s => { var c = Editing.Duplicate(s, n.Id); if (c != null) _s.SelectedId = c.Id; }); }
         else if (e.Key == Key.Delete) DeleteSelected();
         else if (e.Key == Key.F) _vp.Fit();

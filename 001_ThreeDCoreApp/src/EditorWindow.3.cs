@@ -219,7 +219,7 @@ public sealed partial class EditorWindow : Window
         _status.Text = (ok ? "" : "Pozor: ") + info;
         _print.RefreshCheck();
     }
-    private void SaveAll()
+    private bool SaveAll()
     {
         try
         {
@@ -233,8 +233,9 @@ public sealed partial class EditorWindow : Window
             png.Frames.Add(BitmapFrame.Create(thumb));
             using var fs = File.Create(Path.Combine(SceneStore.SceneDir(_s.Scene.Id), "thumb.png"));
             png.Save(fs);
+            return true;
         }
-        catch (Exception ex) { Log.Error("editor", "ulozenie zlyhalo", ex.ToString()); }
+        catch (Exception ex) { Log.Error("editor", "ulozenie zlyhalo", ex.ToString()); _status.Text = "Ulozenie zlyhalo: " + ex.Message; return false; }
     }
 
     private void AddPrimitive(string kind, string label, Action<Primitive>? cfg)
