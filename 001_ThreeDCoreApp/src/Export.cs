@@ -18,9 +18,26 @@ public static class Export
          .Where(x => x.Item2 != null)
          .Select(x => (x.n, x.Item2!, x.Item3));
 
-    /// <summary>Objekty najvyssej urovne = polozky bez rodica alebo s rodicom, ktory v scene uz nie je.</summary>
-    static IEnumerable<(Node n, Mesh m, Matrix4x4 w)> Objects(Session s) =>
-        Items(s).Where(x => x.Item1.ParentId == null || s.Scene.Find(x.Item1.ParentId) == null);
+    /// <summary>Objekty najvyssej urovne = polozky, ktorych ziadny predok nie je exportovanou polozkou.
+    /// Modifikator ci negativny objem pod rodicom, ktory sa neexportuje (skryty), sa vynecha.</summary>
+    static IEnumerable<(Node n, Mesh m, Matrix4x4 w)> Objects(Session s)
+    {
+        var items = Items(s).ToList();
+        var ids = items.Select(x => x.Item1.Id).ToHashSet();
+        return items.Where(x => !HasItemAncestor(s, x.Item1, ids)
+            && (x.Item1.VolumeType == "part" || x.Item1.ParentId == null || s.Scene.Find(x.Item1.ParentId) == null));
+    }
+
+    static bool HasItemAncestor(Session s, Node n, HashSet<string> ids)
+    {
+        var p = n.ParentId;
+        for (int i = 0; p != null && i < 10000; i++)
+        {
+            if (ids.Contains(p)) return true;
+            p = s.Scene.Find(p)?.ParentId;
+        }
+        return false;
+    }
 
     /// <summary>ThreeDCore typ volume → PrusaSlicer 3mf part type.</summary>
     public static string VolumeTypeName(string t) => t switch

@@ -54,6 +54,11 @@ public class AppJobsTests
             Assert.Equal(new Vector3(125, 110, 0), shift, new Vector3Close(0.01f));
         }
         Assert.Throws<NotSupportedException>(() => Export.Write(s, Path.Combine(dir, "a.3dcore")));
+
+        // a part under a hidden parent is its own object; the hidden box's modifier stays out
+        s.Edit("Skryt", sc => { sc.Find(cyl.Id)!.ParentId = box.Id; sc.Find(box.Id)!.Visible = false; });
+        Export.Write(s, Path.Combine(dir, "c.3mf"));
+        Assert.Equal("Valec", Assert.Single(ThreeMf.Read(Path.Combine(dir, "c.3mf"))).Name);
     }
 
     [Fact]
