@@ -278,6 +278,7 @@ public sealed class HistoryWindow : Window
             };
             if (dlg.ShowDialog(this) == true)
             {
+                if (!File.Exists(PrintHistory.GcodePath(r))) { _status.Text = "G-code v archive chyba."; return; }
                 // overwrite is set because the save dialog has already asked the user before
                 // replacing an existing file.
                 File.Copy(PrintHistory.GcodePath(r), dlg.FileName, overwrite: true);
@@ -329,6 +330,7 @@ public sealed class HistoryWindow : Window
             _status.Text = "Chyba adresa tlaciarne alebo API kluc (hub -> Nastavenia).";
             return;
         }
+        if (!File.Exists(PrintHistory.GcodePath(r))) { _status.Text = "G-code v archive chyba."; return; }
         // Ano = nahrat a tlacit, Nie = len nahrat, Zrusit = nic
         var r_ = MessageBox.Show(this,
             "Hned aj spustit tlac?\n\nAno = nahrat a tlacit, Nie = len nahrat.",
