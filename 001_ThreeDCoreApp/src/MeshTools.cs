@@ -32,6 +32,11 @@ public static class MeshTools
         // flush with it.
         float lenLocal = (float)depth + 1f;
         var mesh = Primitives.Thread(d, (float)row.Pitch, lenLocal, 48);
+        // The node lives in the parent's frame, so the mesh is pre-transformed by the inverse of the
+        // parent's linear part to keep its world size true to the ISO table.
+        Matrix4x4.Invert(Editing.WorldMatrix(s.Scene, target), out var invLinear);
+        invLinear.Translation = Vector3.Zero;
+        mesh.Transform(invLinear);
         mesh.Id = Editing.NewId();
         s.RegisterMesh(mesh);
 

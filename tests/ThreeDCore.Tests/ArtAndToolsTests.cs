@@ -76,6 +76,12 @@ public class ArtAndToolsTests
         Assert.Equal(21, b.max.Z, 3);                   // and 1 mm out of it
         Assert.Equal(8.3, b.max.X - b.min.X, 1);        // M8 plus 0.3 clearance
 
+        // in a box scaled twice the thread keeps its ISO size
+        s.Edit("Mierka", sc => sc.Find(kocka.Id)!.Scale = new Vector3(2));
+        Assert.Null(MeshTools.AddThreadHole(s, kocka.Id, "M6", 5, 0.3, iso));
+        var m6 = s.Bounds(s.Selected!)!.Value;
+        Assert.Equal((6.3, 6.0), (Math.Round(m6.max.X - m6.min.X, 1), Math.Round(m6.max.Z - m6.min.Z, 1)));
+
         Export.Write(s, Path.Combine(dir, "kocka-zavit.3mf"), true);
         Assert.Contains("value=\"NegativeVolume\"", AppJobsTests.Entry(Path.Combine(dir, "kocka-zavit.3mf"), "Metadata/Slic3r_PE_model.config"));
     }
