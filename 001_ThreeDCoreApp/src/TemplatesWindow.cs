@@ -143,6 +143,7 @@ public sealed class TemplatesWindow : Window
         _p = t.Defaults();
         _t = t.TextDefaults();
         MarkCard();
+        if (_big.Parent is Border oldHost) oldHost.Child = null;
         _side.Children.Clear();
         _side.Children.Add(new TextBlock { Text = t.Name, FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6) });
         _side.Children.Add(new Border { Background = Ui.Brush("Surface"), CornerRadius = new CornerRadius(8), Child = _big, Margin = new Thickness(0, 4, 0, 8) });
