@@ -438,7 +438,7 @@ public sealed class Viewport : Grid
         }
         group.Children.Add(new DiffuseMaterial(baseBrush));
         group.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromArgb(70, 255, 255, 255)), 40));
-        if (_s?.SelectedId == n.Id)
+        if (_s?.SelectedId == n.Id && !_exporting)
             group.Children.Add(new EmissiveMaterial(new SolidColorBrush(Color.FromArgb(255, 42, 58, 85))));
         return group;
     }
