@@ -161,7 +161,10 @@ public sealed class Mesh
     }
 
     /// <summary>Zlúči body blízko seba (kvantizácia na eps) a zahodí degenerované trojuholníky. FaceExtruder sa prenesie na zachované trojuholníky.</summary>
-    public Mesh Weld(float eps = 0.0001f)
+    public Mesh Weld(float eps = 0.0001f) => Weld(eps, null);
+
+    /// <summary>Weld; kept dostane pôvodný index každého ponechaného trojuholníka.</summary>
+    Mesh Weld(float eps, List<int>? kept)
     {
         var m = new Mesh { Id = Id };
         var map = new Dictionary<(long, long, long), int>();
@@ -198,6 +201,7 @@ public sealed class Mesh
             // skipped so the list stays aligned.
             if (a == b || b == c || a == c) continue;
             m.Indices.Add(a); m.Indices.Add(b); m.Indices.Add(c);
+            kept?.Add(t / 3);
             if (FaceExtruder != null) (m.FaceExtruder ??= []).Add(FaceExtruder[t / 3]);
         }
         m.RecomputeNormals();
@@ -358,8 +362,8 @@ public sealed class Mesh
     public Mesh FixTJunctions(float eps, out List<int> map)
     {
         // najprv zlúčiť takmer identické body
-        var cur = Weld(Math.Max(0.00001f, eps / 2));
-        var curMap = Enumerable.Range(0, cur.TriangleCount).ToList();
+        var curMap = new List<int>();
+        var cur = Weld(Math.Max(0.00001f, eps / 2), curMap);
         for (var pass = 0; pass < 8; pass++)
         {
             // orientované hrany všetkých trojuholníkov
@@ -425,6 +429,7 @@ public sealed class Mesh
             }
             cur.Indices.Clear();
             cur.Indices.AddRange(newIdx);
+            if (FaceExtruder != null) cur.FaceExtruder = newMap.Select(i => FaceExtruder[i]).ToList();
             curMap = newMap;
             if (!changed) break;
         }

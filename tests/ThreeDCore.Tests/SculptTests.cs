@@ -24,6 +24,18 @@ public class SculptTests
     }
 
     [Fact]
+    public void Refine_maps_triangles_past_a_collapsed_one_and_keeps_extruders_where_a_t_junction_splits()
+    {
+        // a collapsed triangle first, then a triangle whose long edge has the other two's shared corner (1,1) on it
+        var m = new Mesh { FaceExtruder = [9, 1, 2, 3] };
+        m.Positions.AddRange([new(0, 0, 0), new(2, 0, 0), new(0, 2, 0), new(2, 2, 0), new(1, 1, 0)]);
+        m.Indices.AddRange([0, 0, 1, 0, 1, 2, 1, 3, 4, 4, 3, 2]);
+        var fine = m.Refine(10, 1000, out var map);
+        Assert.Equal([1, 1, 2, 3], map);
+        Assert.Equal([1, 1, 2, 3], fine.FaceExtruder);
+    }
+
+    [Fact]
     public void Push_moves_only_vertices_near_the_centre_along_the_normal()
     {
         var m = Ball(0);
