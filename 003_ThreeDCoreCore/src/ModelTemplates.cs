@@ -135,9 +135,9 @@ public static class ModelTemplates
                         new(9, 8), new(10, 12), new(10, 82), new(9, 94), new(6.5f, 104), new(3, 112), new(0, 116) }, 48), "plastic", "#F2F4F7", 1, -1),
                     new("Tryska", Lathe(new Vector2[] { new(7.5f, 0), new(5.5f, 5), new(6.5f, 9), new(0, 9) }, 48), "metal", null, 2, 0),
                     new("Stabilizatory", Merge(
-                        Moved(fin, 8, 0, 6, 0, 0, 0),
-                        Moved(fin, 8, 0, 6, 0, 0, 120),
-                        Moved(fin, 8, 0, 6, 0, 0, 240)),
+                        Moved(Moved(fin, 8, 0, 6), 0, 0, 0, 0, 0, 0),
+                        Moved(Moved(fin, 8, 0, 6), 0, 0, 0, 0, 0, 120),
+                        Moved(Moved(fin, 8, 0, 6), 0, 0, 0, 0, 0, 240)),
                         "plastic", "#D7263D", 4, 0),
                     new("Okno", Moved(Cyl(3.5f, 2, 32), 0, 9.2f, 70, -90, 0, 0), "glass", "#6EC6FF", 3, 0),
                 };
@@ -303,9 +303,9 @@ public static class ModelTemplates
                 // The profile steps in from 20 to 18 at the top. This leaves a 2 mm wall and a 5
                 // mm floor, so the mug is hollow without any boolean cut.
                 var mug = Lathe(new Vector2[] { new(0, 0), new(20, 0), new(20, 90), new(18, 90), new(18, 5), new(0, 5) }, 64);
-                // The handle torus has its centre at x = 21, just outside the 20 mm wall, and is
-                // turned upright at half the height.
-                var handle = Moved(Tor(12, 3, 32, 12), 21, 0, 45, 90, 0, 0);
+                // The handle torus has its centre at x = 33, so its near side passes x = 21, just
+                // outside the 20 mm wall, and is turned upright at half the height.
+                var handle = Moved(Tor(12, 3, 32, 12), 33, 0, 45, 90, 0, 0);
                 return new() { new("Hrnček", Merge(mug, handle), "plastic", "#F4F1EA", 1, -1) };
             } },
 
