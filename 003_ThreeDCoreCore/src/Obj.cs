@@ -85,7 +85,7 @@ public static class Obj
         var inv = System.Globalization.CultureInfo.InvariantCulture;
         using var w = new StreamWriter(path, false, new System.Text.UTF8Encoding(false));
         w.WriteLine("# 3DCore OBJ (mm, Z hore)");
-        int vOff = 1;
+        int vOff = 1, tOff = 1, nOff = 1;
         foreach (var (name, src, tf) in items)
         {
             // Clone so the caller's mesh is left untransformed.
@@ -104,13 +104,15 @@ public static class Obj
                 w.WriteLine($"vn {n.X.ToString(inv)} {n.Y.ToString(inv)} {n.Z.ToString(inv)}");
             for (int i = 0; i + 2 < m.Indices.Count; i += 3)
             {
-                // Vertex, UV and normal share the same index, shifted by vOff so it points into
-                // the file-wide lists.
-                string C(int k) => m.Indices[i + k] + vOff is var v2 ? (hasUv && hasN ? $"{v2}/{v2}/{v2}" : hasN ? $"{v2}//{v2}" : hasUv ? $"{v2}/{v2}" : v2.ToString()) : "";
+                // Vertex, UV and normal share the same local index, each shifted by its own offset
+                // so it points into the file-wide lists.
+                string C(int k) => m.Indices[i + k] is var j ? (hasUv && hasN ? $"{j + vOff}/{j + tOff}/{j + nOff}" : hasN ? $"{j + vOff}//{j + nOff}" : hasUv ? $"{j + vOff}/{j + tOff}" : (j + vOff).ToString()) : "";
                 w.WriteLine($"f {C(0)} {C(1)} {C(2)}");
             }
             // Later objects' indices start after every vertex already written.
             vOff += m.Positions.Count;
+            if (hasUv) tOff += m.Positions.Count;
+            if (hasN) nOff += m.Positions.Count;
         }
     }
 }

@@ -78,6 +78,11 @@ public class AppJobsTests
         Assert.Equal("kocka", one.Name);
 
         Assert.Equal(["A", "B"], Import.File(s, Path.Combine(dir, "dve.obj")).Select(n => n.Name));
+        // an object without UVs before one with them: the second keeps its own UVs
+        var bare = cube.Clone();
+        bare.Uvs.Clear();
+        Obj.Write([("A", bare, Matrix4x4.Identity), ("B", cube, Matrix4x4.Identity)], Path.Combine(dir, "uv.obj"));
+        Assert.True(cube.Uvs.ToHashSet().SetEquals(Obj.Read(Path.Combine(dir, "uv.obj"))[1].mesh.Uvs));
         var three = Import.File(s, Path.Combine(dir, "tri.3mf"));
         Assert.Equal([1, 3, 2], three.Select(n => n.Extruder));
 
