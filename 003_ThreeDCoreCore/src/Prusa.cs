@@ -208,8 +208,8 @@ public static class Prusa
         var log = new StringBuilder();
         using var p = Process.Start(psi)!;
         // Both streams go to one log, so stdout and stderr lines may interleave.
-        p.OutputDataReceived += (_, e) => { if (e.Data != null) { log.AppendLine(e.Data); progress?.Report(e.Data); } };
-        p.ErrorDataReceived += (_, e) => { if (e.Data != null) { log.AppendLine(e.Data); progress?.Report(e.Data); } };
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) { lock (log) log.AppendLine(e.Data); progress?.Report(e.Data); } };
+        p.ErrorDataReceived += (_, e) => { if (e.Data != null) { lock (log) log.AppendLine(e.Data); progress?.Report(e.Data); } };
         p.BeginOutputReadLine(); p.BeginErrorReadLine();
         // Cancellation ends the wait by throwing but does not kill the slicer process.
         await p.WaitForExitAsync(ct);
