@@ -62,6 +62,7 @@ public sealed class CanvasView : Grid
     // — klon / retus —
     private SKPoint? _cloneSource;
     private SKPoint _cloneAnchor; // doc bod, kde zdroj „sedí" posledný raz
+    private bool _cloneAnchorSet;
     private SKBitmap? _cloneSnapshot;
     private SKBitmap? _cloneBlur;
     private SKBitmap? _cloneOverlay;
@@ -858,6 +859,7 @@ public sealed class CanvasView : Grid
                 if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
                 {
                     _cloneSource = doc;
+                    _cloneAnchorSet = false;
                     S.Say($"Zdroj nastaveny ({(int)doc.X}, {(int)doc.Y})");
                     ReleaseMouseCapture();
                 }
@@ -1814,7 +1816,7 @@ public sealed class CanvasView : Grid
         // space on release.
         _cloneOverlay = new SKBitmap(S.Doc.Width, S.Doc.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
         using (var c = new SKCanvas(_cloneOverlay)) c.Clear(SKColors.Transparent);
-        _cloneAnchor = doc;
+        if (!_cloneAnchorSet || !Options.CloneAligned) { _cloneAnchor = doc; _cloneAnchorSet = true; }
         if (!Options.CloneAligned && _cloneSource is { } s0) _cloneAnchor = doc;
         _drag = Drag.Clone;
         _cloneLast = doc;
