@@ -326,6 +326,7 @@ public sealed class CurvesDialog : Window
         // kvôli monotónnosti
         double lo = _dragIndex == 0 ? 0 : pts[_dragIndex - 2] + 0.01;
         double hi = _dragIndex + 2 >= pts.Count ? 1 : pts[_dragIndex + 2] - 0.01;
+        if (hi < lo) lo = hi = (lo + hi) / 2;
         // The first and last points keep their x pinned at 0 and 1 so the curve always spans the
         // full input range; only inner points move, and only in x between their neighbours.
         double xv = _dragIndex == 0 ? 0 : (_dragIndex + 2 >= pts.Count ? 1 : Math.Clamp(c.X, lo, hi));
