@@ -168,9 +168,9 @@ public sealed class EditorWindow : Window
 
         var statusBar = new DockPanel { Background = Ui.Brush("Surface"), Height = 26 };
         var size = new TextBlock { Style = Ui.Style("Dim"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
-        // This handler updates the size text directly, without the dispatcher used for the Changed
-        // handler in the constructor.
-        S.Changed += () => size.Text = $"{S.Doc.Width} x {S.Doc.Height} px";
+        // This handler updates the size text through the dispatcher, like the Changed handler in
+        // the constructor.
+        S.Changed += () => Dispatcher.Invoke(() => size.Text = $"{S.Doc.Width} x {S.Doc.Height} px");
         size.Text = $"{S.Doc.Width} x {S.Doc.Height} px";
         DockPanel.SetDock(size, Dock.Right);
         _status.Margin = new Thickness(12, 0, 0, 0);
