@@ -61,9 +61,12 @@ public static class PsdReader
             if (doc.Layers.Count == 0)
             {
                 var compression = r.U16();
-                CheckArea(width, height, r.Length - r.Position);
+                // 16-bit samples are read as byte pairs and reduced to their high bytes.
+                var sampleBytes = depth == 16 ? 2 : 1;
+                CheckArea(width * sampleBytes, height, r.Length - r.Position);
                 // At most 4 planes are read: R, G, B and alpha. Further channels are ignored.
-                doc.Merged = ReadPlane(r, compression, width, height, Math.Min(channels, 4));
+                var merged = ReadPlane(r, compression, width * sampleBytes, height, Math.Min(channels, 4));
+                doc.Merged = sampleBytes == 2 ? HighBytes(merged, width, height) : merged;
             }
         }
         catch { /* zložený obraz je kozmetika */ }
@@ -183,6 +186,21 @@ public static class PsdReader
             throw new InvalidDataException("rozmery obrazu nezodpovedaju datam");
     }
 
+    private static unsafe SKBitmap HighBytes(SKBitmap wide, int w, int h)
+    {
+        var bmp = new SKBitmap(w, h, SKColorType.Bgra8888, SKAlphaType.Premul);
+        var src = (byte*)wide.GetPixels();
+        var dst = (byte*)bmp.GetPixels();
+        for (var y = 0; y < h; y++)
+        {
+            var srow = (uint*)(src + y * wide.RowBytes);
+            var drow = (uint*)(dst + y * bmp.RowBytes);
+            for (var x = 0; x < w; x++) drow[x] = srow[x * 2];
+        }
+        wide.Dispose();
+        return bmp;
+    }
+
     private static byte[] ReadChannel(BigEndianReader r, int compression, int w, int h)
     {
         var data = new byte[w * h];
@@ -205,9 +223,9 @@ public static class PsdReader
             {
                 var data = new byte[w * h];
                 r.Read(data, 0, data.Length);
-                // The fourth merged plane is stored under key -1, so Compose treats it as alpha,
-                // just like a layer's alpha channel.
-                planes[c == 3 ? -1 : c] = data;
+                // The fourth merged plane (or the second of a two-plane gray image) is stored under
+                // key -1, so Compose treats it as alpha, just like a layer's alpha channel.
+                planes[c == 3 || (channels == 2 && c == 1) ? -1 : c] = data;
             }
         }
         else if (compression == 1)
@@ -219,7 +237,7 @@ public static class PsdReader
                 var data = new byte[w * h];
                 for (var y = 0; y < h; y++)
                     UnpackBits(r.Bytes(rowLengths[c * h + y]), data, y * w, w);
-                planes[c == 3 ? -1 : c] = data;
+                planes[c == 3 || (channels == 2 && c == 1) ? -1 : c] = data;
             }
         }
         else throw new InvalidDataException($"kompresia {compression}");
