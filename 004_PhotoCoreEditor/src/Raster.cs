@@ -134,6 +134,8 @@ public static class Raster
         byte* basePtr = (byte*)outBmp.GetPixels();
         int rowBytes = outBmp.RowBytes, w = outBmp.Width;
         int amp = (int)(amount * 90);
+        // Premultiplied channels stay within alpha; unpremultiplied ones (Pixelate's output) within 255.
+        bool premul = outBmp.AlphaType == SKAlphaType.Premul;
         // per-row xorshift keyed by (seed,y) → process rows in parallel, still deterministic
         Parallel.For(0, outBmp.Height, y =>
         {
@@ -155,9 +157,10 @@ public static class Raster
                 int n = (int)(s % (uint)(2 * amp + 1)) - amp;
                 byte a = row[x + 3];
                 if (a == 0) continue;
-                row[x]     = (byte)Math.Clamp(row[x]     + n * a / 255, 0, a);
-                row[x + 1] = (byte)Math.Clamp(row[x + 1] + n * a / 255, 0, a);
-                row[x + 2] = (byte)Math.Clamp(row[x + 2] + n * a / 255, 0, a);
+                int top = premul ? a : 255;
+                row[x]     = (byte)Math.Clamp(row[x]     + n * a / 255, 0, top);
+                row[x + 1] = (byte)Math.Clamp(row[x + 1] + n * a / 255, 0, top);
+                row[x + 2] = (byte)Math.Clamp(row[x + 2] + n * a / 255, 0, top);
             }
         });
         return outBmp;
@@ -445,6 +448,9 @@ public static class Raster
         long tr = 0, tg = 0, tb = 0, n = 0;
         byte* p = (byte*)b.GetPixels();
         float r2 = r * r;
+        // A render snapshot is premultiplied BGRA; Blur's output, which Heal samples, is unpremultiplied RGBA.
+        int ri = b.ColorType == SKColorType.Rgba8888 ? 0 : 2, bi = 2 - ri;
+        bool premul = b.AlphaType == SKAlphaType.Premul;
         for (int y = y0; y <= y1; y++)
         {
             byte* row = p + y * b.RowBytes;
@@ -453,9 +459,9 @@ public static class Raster
                 if ((x - cx) * (x - cx) + (y - cy) * (y - cy) > r2) continue;
                 byte* px = row + x * 4;
                 byte a = px[3]; if (a == 0) continue;
-                tb += a == 255 ? px[0] : px[0] * 255 / a;
-                tg += a == 255 ? px[1] : px[1] * 255 / a;
-                tr += a == 255 ? px[2] : px[2] * 255 / a;
+                tb += a == 255 || !premul ? px[bi] : px[bi] * 255 / a;
+                tg += a == 255 || !premul ? px[1] : px[1] * 255 / a;
+                tr += a == 255 || !premul ? px[ri] : px[ri] * 255 / a;
                 n++;
             }
         }
@@ -575,13 +581,12 @@ public static class Raster
             byte* brow = (byte*)bp + y * brb;
             for (int x = 0; x < w * 4; x += 4)
             {
-                byte a = row[x + 3];
                 for (int ch = 0; ch < 3; ch++)
                 {
                     // Unsharp mask: 45% of the difference from a 1.5 px blur is added back. The
-                    // clamp to alpha keeps channels no higher than alpha.
+                    // clamp keeps channels within 0..255.
                     float v = row[x + ch] + (row[x + ch] - brow[x + ch]) * 0.45f;
-                    row[x + ch] = (byte)Math.Clamp(v, 0f, a);
+                    row[x + ch] = (byte)Math.Clamp(v, 0f, 255f);
                 }
             }
         });
