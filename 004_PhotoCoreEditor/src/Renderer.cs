@@ -129,7 +129,7 @@ public sealed class Renderer : IDisposable
 
             // A group eats the following layers whose ParentId matches it, moving the index
             // forward by ref. That is why its children must sit contiguously right after it.
-            if (l.Kind == "group") { DrawGroupLayer(c, d, l, layers, ref unused); i = unused - 1; continue; }
+            if (l.Kind == "group") { unused = i + 1; DrawGroupLayer(c, d, l, layers, ref unused); i = unused - 1; continue; }
 
             if (l.Kind == "adjust")
             {
