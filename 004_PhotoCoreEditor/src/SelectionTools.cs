@@ -92,6 +92,7 @@ public sealed class RefineSelectionDialog : Window
 {
     private readonly Session _s;
     private readonly SKBitmap _orig;
+    private readonly SKPath? _origPath;
     private double _grow, _feather, _contrast;
     private bool _applied;
 
@@ -100,6 +101,7 @@ public sealed class RefineSelectionDialog : Window
         // Requires an existing selection; a null one throws here. Every refinement starts from
         // this copy, so slider moves do not accumulate.
         _s = s; _orig = s.Selection!.Copy();
+        _origPath = s.SelectionPath != null ? new SKPath(s.SelectionPath) : null;
         Title = "Vylepsit okraj vyberu";
         Width = 460; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false; WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -107,7 +109,7 @@ public sealed class RefineSelectionDialog : Window
         Background = Ui.Brush("Surface");
         KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) Close(); if (e.Key == System.Windows.Input.Key.Enter) { _applied = true; Close(); } };
         // Cancel reinstates a copy, since the held original is disposed right after.
-        Closing += (_, _) => { if (!_applied) _s.SetSelection(_orig.Copy(), null); _orig.Dispose(); };
+        Closing += (_, _) => { if (!_applied) _s.SetSelection(_orig.Copy(), _origPath != null ? new SKPath(_origPath) : null); _orig.Dispose(); _origPath?.Dispose(); };
 
         var panel = new StackPanel { Margin = new Thickness(16) };
         panel.Children.Add(Ui.SliderRow("Rozsirit / zuzit", -40, 40, 0, (v, _) => { _grow = v; Apply(); }, v => Ui.Num(v) + " px", 1));
