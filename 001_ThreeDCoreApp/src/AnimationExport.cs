@@ -85,7 +85,7 @@ public static class AnimationExport
                 enc.Frames.Add(BitmapFrame.Create(frame));
                 using (var fs = File.Create(Path.Combine(workDir, $"f{i:D5}.png"))) enc.Save(fs);
                 // The thumbnail is taken from the middle frame, for example frame 45 of 90. With
-                // zero frames no thumbnail is written, so line 112 checks that the file exists
+                // zero frames no thumbnail is written, so the copy after ffmpeg checks that the file exists
                 // first.
                 if (i == frames / 2) File.Copy(Path.Combine(workDir, $"f{i:D5}.png"), thumb, true);
                 // The estimate is the average time per frame times the frames left. For example,

@@ -87,7 +87,7 @@ public static class ImportArt
                 break;
             case "rect":
                 float x = F(el, "x"), y = F(el, "y"), w = F(el, "width"), h = F(el, "height");
-                // A missing ry defaults to rx, and a missing rx is taken from ry on line 142. This
+                // A missing ry defaults to rx, and a missing rx is taken from ry when the rect is built. This
                 // matches the SVG rule that either radius alone rounds both.
                 float rx = F(el, "rx"), ry = F(el, "ry", rx);
                 if (w > 0 && h > 0)

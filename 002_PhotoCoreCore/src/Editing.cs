@@ -173,7 +173,7 @@ public static class Editing
         _ => "Uprava",
     };
 
-    // Vrstvy & skupiny (§4): skupina je prázdny prostredok; deti mu patria cez
+    // Vrstvy & skupiny: skupina je prázdny prostredok; deti mu patria cez
     // ParentId.
 
     public static Layer AddGroup(Document d, string name = "Skupina")
@@ -256,7 +256,7 @@ public static class Editing
         return (minX, minY, maxX - minX, maxY - minY);
     }
 
-    /// <summary>Zarovná označené vrstvy voči spoločnému rámcu (§9.1).</summary>
+    /// <summary>Zarovná označené vrstvy voči spoločnému rámcu.</summary>
     public static void AlignMany(Document d, IReadOnlyList<Layer> layers, string how)
     {
         if (layers.Count == 0) return;
@@ -304,7 +304,7 @@ public static class Editing
         if (i < 0) return false;
         var removed = d.Layers[i];
         d.Layers.RemoveAt(i);
-        // Skupina odnesie svoje deti (§4 – odstránenie skupiny ruší aj obsah).
+        // Skupina odnesie svoje deti (odstránenie skupiny ruší aj obsah).
         if (removed.Kind == "group") d.Layers.RemoveAll(x => x.ParentId == id);
         Touch(d);
         return true;
@@ -459,7 +459,7 @@ public static class Editing
     }
 
     /// <summary>
-    /// Homografia zo 4 rohov (§2.2): lokálny obdĺžnik vrstvy → štvoruholník
+    /// Homografia zo 4 rohov: lokálny obdĺžnik vrstvy → štvoruholník
     /// daný rohmi vrstvy. Null = bez perspektívy.
     /// </summary>
     public static double[]? PerspectiveMatrix(Layer l)
@@ -619,7 +619,7 @@ public static class Editing
         // A step of 1 or less is ignored, so the grid loops cannot add huge numbers of references.
         if (gridStep > 1)
         {
-            // magnet mriežky (§5.9.2)
+            // magnet mriežky
             for (double u = 0; u <= d.Width + 0.5; u += gridStep) xRefs.Add(u);
             for (double u = 0; u <= d.Height + 0.5; u += gridStep) yRefs.Add(u);
         }
@@ -648,7 +648,7 @@ public static class Editing
         return (bestX, bestY);
     }
 
-    // ---- kompozitný filter (§8.2–8.7) ----
+    // ---- kompozitný filter ----
 
     /// <summary>
     /// Farebná matica vrstvy: najprv filter (look), potom úpravy

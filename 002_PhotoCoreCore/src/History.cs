@@ -1,7 +1,7 @@
 namespace PhotoCore.Core;
 
 /// <summary>
-/// Undo/Redo: 60-krokový zásobník (spec §7).
+/// Undo/Redo: 60-krokový zásobník.
 /// 'mergeKey' spája sled zmien rovnakého druhu (posuvník) do jedného kroku.
 /// </summary>
 public sealed class History

@@ -40,7 +40,7 @@ public sealed class PrintRecord
 }
 
 /// <summary>
-/// Kniha tlačí — každý export G-kódu ako prehliadateľný záznam (H). Uloží sa KÓPIA G-kódu,
+/// Kniha tlačí — každý export G-kódu ako prehliadateľný záznam. Uloží sa KÓPIA G-kódu,
 /// nielen cesta: import ho neskôr môže upraviť, originál musí zostať.
 /// Úložisko: &lt;SceneStore.Root&gt;/prints/&lt;id&gt;/ (print.json + model.gcode [+ thumb.png]).
 /// </summary>
@@ -52,7 +52,7 @@ public static class PrintHistory
     public static string GcodePath(PrintRecord r) => Path.Combine(RecordDir(r.Id), r.GcodeFile);
     public static string ThumbPath(PrintRecord r) => Path.Combine(RecordDir(r.Id), "thumb.png");
 
-    /// <summary>Rozsah stavov — krivka H feedbacku:
+    /// <summary>Rozsah stavov:
     /// Narezane → Odoslane → Tlaci sa → Vytlacene/Nepodarene.</summary>
     public static readonly string[] Statuses = { "sliced", "sent", "printing", "done", "failed" };
 

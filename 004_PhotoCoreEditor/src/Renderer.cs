@@ -66,7 +66,7 @@ public sealed class Renderer : IDisposable
     public SKBitmap RenderBitmap(Document d, int? width = null, int? height = null,
                                  bool transparentBg = false, HashSet<string>? onlyLayerIds = null)
     {
-        // Sizes are floored at 1. Line 72 scales document units to the requested size.
+        // Sizes are floored at 1. The canvas scale below maps document units to the requested size.
         int w = Math.Max(1, width ?? d.Width), h = Math.Max(1, height ?? d.Height);
         var bmp = new SKBitmap(w, h, SKColorType.Bgra8888, SKAlphaType.Premul);
         using var canvas = new SKCanvas(bmp);
@@ -99,8 +99,8 @@ public sealed class Renderer : IDisposable
         // Without a surface, ApplyAdjustLayer returns at once, so adjustments are dropped rather
         // than the whole render failing.
         if (ws is null) { RenderInto(c, d, layers, background, null); return; }
-        // The document is drawn in document units onto the smaller surface, and line 98 scales it
-        // back up by the inverse ratio.
+        // The document is drawn in document units onto the smaller surface, and the c.Scale before
+        // DrawImage below scales it back up by the inverse ratio.
         ws.Canvas.Scale((float)ww / d.Width, (float)wh / d.Height);
         RenderInto(ws.Canvas, d, layers, background, ws);
         ws.Canvas.Flush();
@@ -122,7 +122,7 @@ public sealed class Renderer : IDisposable
             var l = layers[i];
             // collect clipping layers
             var clipped = new List<Layer>();
-            // This gathers the run of Clipped layers directly above this one. Line 127 then skips
+            // This gathers the run of Clipped layers directly above this one. The loop then skips
             // past them, so each is drawn only inside its base's clipping.
             int unused = i + 1;
             while (unused < layers.Count && layers[unused].Clipped) clipped.Add(layers[unused++]);

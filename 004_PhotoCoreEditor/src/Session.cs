@@ -526,7 +526,7 @@ public sealed class Session : IDisposable
         // Text is measured first so NaturalWidth and NaturalHeight are current before sizing the
         // bitmap.
         if (l.Kind == "text") Renderer.MeasureText(l);
-        // The bitmap is drawn at the absolute scale, and the sign is restored at line 500. For
+        // The bitmap is drawn at the absolute scale, and the sign is restored in the edit below. For
         // example, ScaleX = -2 with width 50 gives a 100-pixel bitmap and ScaleX = -1.
         double sx = Math.Abs(l.ScaleX);
         double sy = Math.Abs(l.ScaleY);
