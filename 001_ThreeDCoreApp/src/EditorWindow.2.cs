@@ -289,12 +289,12 @@ public sealed partial class EditorWindow : Window
         _paintBar.Children.Add(new Border { Width = 1, Height = 20, Background = UI.Brush("Border"), Margin = new Thickness(4, 0, 6, 0) });
         // Support painting reuses PaintExtruder with the values 100, 101 and 102, placed above any
         // filament index so one brush value selects either a filament or a support action.
-        foreach (var (ext, label, hex, tip) in new[] { (100, "P+", "#3CD06E", "Vynútiť podporu pod plochou"), (101, "P-", "#E54B4B", "Zakázať podporu"), (102, "Px", "#3A404E", "Zmazať namaľovanú podporu") })
+        foreach (var (ext, label, hex, tip) in new[] { (Viewport.PaintSupportEnforce, "P+", "#3CD06E", "Vynútiť podporu pod plochou"), (Viewport.PaintSupportBlock, "P-", "#E54B4B", "Zakázať podporu"), (Viewport.PaintSupportClear, "Px", "#3A404E", "Zmazať namaľovanú podporu") })
         {
             int extCapture = ext;
             var b = new Button { Content = label, Width = 30, Height = 26, Margin = new Thickness(0, 0, 3, 0),
                 Padding = new Thickness(0), Background = new SolidColorBrush(Viewport.ParseColor(hex)),
-                Foreground = ext == 102 ? Brushes.White : Brushes.Black,
+                Foreground = ext == Viewport.PaintSupportClear ? Brushes.White : Brushes.Black,
                 FontWeight = _vp.PaintExtruder == ext ? FontWeights.Bold : FontWeights.Normal,
                 BorderThickness = new Thickness(_vp.PaintExtruder == ext ? 2 : 0), BorderBrush = Brushes.White, ToolTip = tip };
             b.Click += (_, _) => { _vp.PaintExtruder = extCapture; BuildPaintBar(); };

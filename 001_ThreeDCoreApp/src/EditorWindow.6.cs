@@ -163,9 +163,9 @@ public sealed partial class EditorWindow : Window
         if (node == null || mesh == null) return;
         // PaintExtruder values of 100 and up select support painting: 100 writes state 1, 101
         // writes state 2, anything higher writes 0 and clears.
-        if (_vp.PaintExtruder >= 100) // podporky na tlac
+        if (_vp.PaintExtruder >= Viewport.PaintSupportEnforce) // podporky na tlac
         {
-            byte state = _vp.PaintExtruder switch { 100 => 1, 101 => 2, _ => 0 };
+            byte state = _vp.PaintExtruder switch { Viewport.PaintSupportEnforce => ThreeDCore.Core.Supports.Enforce, Viewport.PaintSupportBlock => ThreeDCore.Core.Supports.Block, _ => 0 };
             _s.Edit("Malovat podpory", sc =>
             {
                 var nd = sc.Find(nodeId); if (nd == null) return;

@@ -164,11 +164,11 @@ public sealed partial class EditorWindow
                 // Support stats get the world matrix so that face orientation and area match the
                 // object as it is placed and scaled in the scene.
                 var wm = Editing.WorldMatrix(_s.Scene, n);
-                var (en1, a1) = Supports.Stats(smesh!, wm, sup, 1);
-                var (enb, _) = Supports.Stats(smesh!, wm, sup, 2);
+                var (enforced, a1) = Supports.Stats(smesh!, wm, sup, Supports.Enforce);
+                var (blocked, _) = Supports.Stats(smesh!, wm, sup, Supports.Block);
                 _props.Children.Add(Ui.Header("Podpory"));
                 // Area comes in mm2; dividing by 100 gives cm2, e.g. 250 mm2 shows as 2.5 cm2.
-                _props.Children.Add(Ui.Dim($"Vynutene: {en1} plosok ({a1 / 100:0.#} cm2)" + (enb > 0 ? $", zakazane: {enb}" : "") + ". Upravit: Malovat -> P+ / P- / Px."));
+                _props.Children.Add(Ui.Dim($"Vynutene: {enforced} plosok ({a1 / 100:0.#} cm2)" + (blocked > 0 ? $", zakazane: {blocked}" : "") + ". Upravit: Malovat -> P+ / P- / Px."));
                 _props.Children.Add(Ui.Btn("Zmazat podpory objektu", () => ClearFaceSupport(id)));
             }
         }

@@ -194,16 +194,16 @@ public sealed partial class EditorWindow : Window
             if (n == null || mesh == null) return;
             // PaintExtruder values of 100 and above paint support marks, not filament. 100 stores
             // 1, 101 stores 2, and any higher value stores 0.
-            if (_vp.PaintExtruder >= 100)
+            if (_vp.PaintExtruder >= Viewport.PaintSupportEnforce)
             {
-                byte sb = _vp.PaintExtruder switch { 100 => 1, 101 => 2, _ => (byte)0 };
+                byte state = _vp.PaintExtruder switch { Viewport.PaintSupportEnforce => Supports.Enforce, Viewport.PaintSupportBlock => Supports.Block, _ => 0 };
                 _s.Edit("Malovat podpory", sc =>
                 {
                     var nn = sc.Find(nodeId); if (nn == null) return;
                     // If no support data is stored yet, the list starts at 0 for every triangle.
                     // Triangle indices outside the list are skipped.
                     var f = Paint.Decode(nn.FaceSupport, mesh.TriangleCount) ?? Enumerable.Repeat<byte>(0, mesh.TriangleCount).ToList();
-                    foreach (var t in tris) if (t >= 0 && t < f.Count) f[t] = sb;
+                    foreach (var t in tris) if (t >= 0 && t < f.Count) f[t] = state;
                     nn.FaceSupport = Paint.Encode(f);
                 }, "paintsup:" + nodeId, light: false);
                 return;

@@ -361,7 +361,7 @@ public sealed class Viewport : Grid
             // Overlays need a group; plain geometry is wrapped so the base mesh still draws under
             // them.
             if (group is null) { group = new Model3DGroup(); group.Children.Add(content); }
-            foreach (var (state, col) in new (byte State, Color C)[] { (1, Color.FromArgb(170, 0x3c, 0xd0, 0x6e)), (2, Color.FromArgb(170, 0xe5, 0x4b, 0x4b)) })
+            foreach (var (state, col) in new (byte State, Color C)[] { (Supports.Enforce, Color.FromArgb(170, 0x3c, 0xd0, 0x6e)), (Supports.Block, Color.FromArgb(170, 0xe5, 0x4b, 0x4b)) })
             {
                 var tris = Enumerable.Range(0, sup.Count).Where(t => sup[t] == state).ToList();
                 if (tris.Count == 0) continue;

@@ -20,7 +20,7 @@ public static class Supports {
             int k = keep != null && i < keep.Count ? keep[i] : 0;
             // A blocker is carried through unchanged; a keep list shorter than the mesh leaves the
             // remaining faces to be detected.
-            if (k == 2) { states.Add(2); continue; }
+            if (k == Block) { states.Add(Block); continue; }
             var a = m.Positions[m.Indices[i * 3]]; var bv = m.Positions[m.Indices[i * 3 + 1]]; var c = m.Positions[m.Indices[i * 3 + 2]];
             var n = Vector3.Cross(bv - a, c - a);
             // Degenerate faces with near-zero cross product have no usable normal and are left
