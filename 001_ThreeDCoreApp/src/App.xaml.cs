@@ -390,8 +390,7 @@ namespace ThreeDCore.App
             // like any other change.
             s.Edit("Vytiahnut", sc =>
             {
-                var lift = sc.Find(column!.Id);
-                lift.MeshId = plate.Id;
+                sc.Find(column!.Id).MeshId = plate.Id;
             });
             // podpery sa vypočítajú z hotového dielu
             var placed = s.Scene.Find(column!.Id);

@@ -225,7 +225,6 @@ public sealed partial class EditorWindow : Window
     {
         try
         {
-            _s.Scene.Find(id);
             // Each texture is given a fresh id-based name with a lowercased extension, so a new
             // copy never overwrites an existing texture file.
             var rel = "textures/" + Editing.NewId() + Path.GetExtension(imagePath).ToLowerInvariant();

@@ -170,8 +170,7 @@ public static class Export
         File.WriteAllText(inip, Prusa.BuildConfig(bundle, scene.Printer.Profile, printName, printProfs, scene.Print, filaProfs, !scene.Print.Supports && Supports.HasEnforcers(scene)));
         LastPrintProfile = printName;
         progress?.Report($"PrusaSlicer: {printName}, {nEx} filament(ov)...");
-        var r = await Prusa.SliceAsync(project, inip, outGcode, progress, ct);
-        return r;
+        return await Prusa.SliceAsync(project, inip, outGcode, progress, ct);
     }
 
     /// <summary>Print profil pouzity pri poslednom slicingu.</summary>

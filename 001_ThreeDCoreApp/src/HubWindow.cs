@@ -280,8 +280,7 @@ public sealed class HubWindow : Window
             // path is treated as a model for import.
             if (path.EndsWith(".3dcore", StringComparison.OrdinalIgnoreCase))
             {
-                Scene pkg = SceneStore.ImportPackage(path);
-                Open(pkg);
+                Open(SceneStore.ImportPackage(path));
                 return;
             }
             // For model files a new scene named after the file is created and saved first, so the

@@ -386,7 +386,7 @@ public sealed class Viewport : Grid
             var n = _s.Scene.Find(_hlNode);
             // The highlight is always the single first child of _hlRoot, because SetHighlight
             // clears it before adding.
-            if (n is not null && _hlRoot.Children.Count > 0) ((ModelVisual3D)_hlRoot.Children[0]).Transform = new MatrixTransform3D(ToWpf(Editing.WorldMatrix(_s.Scene, n)));
+            if (n is not null && _hlRoot.Children.Count > 0) _hlRoot.Children[0].Transform = new MatrixTransform3D(ToWpf(Editing.WorldMatrix(_s.Scene, n)));
         }
         UpdateSelection();
     }
@@ -463,8 +463,7 @@ public sealed class Viewport : Grid
                 var bmp = new BitmapImage();
                 bmp.BeginInit(); bmp.UriSource = new Uri(SceneStore.TexturePath(_s.Scene, mat.Texture)); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.EndInit();
                 bmp.Freeze();
-                var ib = new ImageBrush(bmp) { ViewportUnits = BrushMappingMode.Absolute, TileMode = TileMode.Tile, Viewport = new Rect(0, 0, 1, 1), Opacity = opacity };
-                diffuse = ib;
+                diffuse = new ImageBrush(bmp) { ViewportUnits = BrushMappingMode.Absolute, TileMode = TileMode.Tile, Viewport = new Rect(0, 0, 1, 1), Opacity = opacity };
             }
             catch { diffuse = new SolidColorBrush(Color.FromArgb(alpha, baseCol.R, baseCol.G, baseCol.B)); }
         }
@@ -985,7 +984,7 @@ public sealed class Viewport : Grid
                     var hp = OnPlane(_last, _dragZ);
                     // The first offset includes Z; the next line replaces it with an XY-only
                     // offset.
-                    _dragOffset = hp is null ? default : (new Vector3D(n.Position.X, n.Position.Y, n.Position.Z) - (Vector3D)hp.Value + new Vector3D(0, 0, 0));
+                    _dragOffset = hp is null ? default : (new Vector3D(n.Position.X, n.Position.Y, n.Position.Z) - (Vector3D)hp.Value);
                     // common offset (position-hp) gives a non-zero jerk on the first movement - keep only the xy delta
                     if (hp is not null) _dragOffset = new Vector3D(n.Position.X - hp.Value.X, n.Position.Y - hp.Value.Y, 0);
                 }

@@ -62,11 +62,11 @@ public static class DocTemplates
         foreach (var l in d.Layers.Where(l => l.Kind == "text"))
         {
             // Multi-line text is flattened to one line so a layer name never holds a line break.
-            var first = l.Text.Text.Replace("\n", " ");
+            var oneLine = l.Text.Text.Replace("\n", " ");
             // Names longer than 24 characters keep their first 24 and gain "...", so a
             // 30-character line ends up as 27 characters; shorter text is used whole with line
             // breaks turned into spaces.
-            l.Name = first.Length > 24 ? first[..24] + "..." : l.Text.Text.Replace("\n", " ");
+            l.Name = oneLine.Length > 24 ? oneLine[..24] + "..." : oneLine;
         }
         // Touch runs after the renaming, so the layer names set by the loop are part of what it
         // records.

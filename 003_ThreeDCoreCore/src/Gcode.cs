@@ -44,10 +44,9 @@ public static class Gcode
             // Zmena nástroja: riadok začína "Tn".
             if (line[0] == 'T' && line.Length > 1 && char.IsDigit(line[1]))
             {
-                var s3 = line[1..];
                 // A bad number after T leaves tool at 0, since TryParse writes its default on
                 // failure.
-                int.TryParse((s3.Split(' ')[0]), out tool);
+                int.TryParse(line[1..].Split(' ')[0], out tool);
                 continue;
             }
             if (line.StartsWith("G90")) { absolute = true; continue; }

@@ -87,7 +87,7 @@ public static class PrintHistory
             PrintProfile = printProfile ?? scene.Print.Profile,
             LayerHeight = scene.Print.LayerHeight,
             InfillPercent = scene.Print.InfillPercent,
-            Supports = scene.Print.Supports || Supports_(scene),
+            Supports = scene.Print.Supports || Supports.HasEnforcers(scene),
             FilamentColors = scene.Printer.Filaments.Select(f => f.Color).ToList(),
         };
         Directory.CreateDirectory(RecordDir(rec.Id));
@@ -103,8 +103,6 @@ public static class PrintHistory
         Prune();
         return rec;
     }
-
-    static bool Supports_(Scene s) => Supports.HasEnforcers(s);
 
     public static void Save(PrintRecord r)
     {

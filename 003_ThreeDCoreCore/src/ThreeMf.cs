@@ -58,12 +58,11 @@ public static class ThreeMf
             }
         }
 
-        var rels = new StringBuilder(
+        Add(zip, "_rels/.rels",
             "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n"
             + "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
             + "<Relationship Target=\"/3D/3dmodel.model\" Id=\"rel0\" "
             + "Type=\"http://schemas.microsoft.com/3dmanufacturing/2013/01/3dmodel\"/></Relationships>");
-        Add(zip, "_rels/.rels", rels.ToString());
         if (texEntry.Count > 0)
         {
             var trels = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n"

@@ -206,7 +206,7 @@ namespace PhotoCore.Editor
                 using var back = AiModels.Resized(edited, crop.Width, crop.Height);
                 // The feather is cut from the unscaled selection crop, so it matches the size of
                 // back and of the returned pixels.
-                using var soft = Raster.Blur(cropSel, Math.Max(2f, 2.0f));   // a feathered layer mask, not a knife cut
+                using var soft = Raster.Blur(cropSel, 2f);   // a feathered layer mask, not a knife cut
                 using var result = Masked(back, soft);
 
                 var nl = S.AddBitmapLayer(result, "AI: " + Short(prompt));

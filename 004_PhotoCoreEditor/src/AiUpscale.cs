@@ -106,8 +106,7 @@ public static class AiUpscale
     {
         var big = X4(src, progress, ct);
         if (factor >= 4) return big;
-        // The height uses src.Height; the src.Width * 0 term adds nothing.
-        using (big) return AiModels.Resized(big, src.Width * factor, src.Width * 0 + src.Height * factor);
+        using (big) return AiModels.Resized(big, src.Width * factor, src.Height * factor);
     }
 
     /// <summary>Vylepsí rozlišenie aj detaily pri pôvodnej velkosti (4× + nasamplovaním nadol).</summary>

@@ -20,15 +20,13 @@ public sealed partial class BatchExportDialog
         if (srcFolder != null)
         {
             var exts = new[] { ".png", ".jpg", ".jpeg", ".webp", ".bmp" };
-            foreach (var file in Directory.GetFiles(srcFolder).Where(f => exts.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(x => x))
+            foreach (var path in Directory.GetFiles(srcFolder).Where(f => exts.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(x => x))
             {
-                string path = file;
                 srcItems.Add((Path.GetFileNameWithoutExtension(path), () => DocumentFromImage(path, job.AiUpscale, job.RemoveBackground)));
             }
         }
-        foreach (string docId in docIds ?? Enumerable.Empty<string>())
+        foreach (string id in docIds ?? Enumerable.Empty<string>())
         {
-            string id = docId;
             var cur = DocStore.Load(id);
             // The document is loaded once here only to check that it exists and to get its name.
             // Ids that do not resolve are skipped. The real load happens later, so it starts from

@@ -308,11 +308,8 @@ public sealed partial class BatchExportDialog : Window
             string folder = _srcFolder.Text.Trim();
             if (!Directory.Exists(folder)) { _status.Text = "Priecinok s obrazkami neexistuje."; return; }
             var exts = new[] { ".png", ".jpg", ".jpeg", ".webp", ".bmp" };
-            foreach (var file in Directory.GetFiles(folder).Where(f => exts.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(x => x))
+            foreach (var path in Directory.GetFiles(folder).Where(f => exts.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(x => x))
             {
-                // The loop variable is copied into a local before the lambda captures it, so each
-                // deferred load keeps its own path.
-                string path = file;
                 srcItems.Add((Path.GetFileNameWithoutExtension(path), () => DocumentFromImage(path, job.AiUpscale, job.RemoveBackground)));
             }
         }
@@ -320,13 +317,10 @@ public sealed partial class BatchExportDialog : Window
         {
             foreach (var d in _docs.Where(x => x.Check.IsChecked == true).Select(x => x.Doc))
             {
-                // The id and document are copied into locals before the lambda captures them, so
-                // each deferred load keeps its own document.
-                string id = d.Id; var fallback = d;
                 // The document is reloaded from disk for each run, so edits made by ApplyJob never
                 // reach the stored copy. The in-memory instance is used only if the load returns
                 // null.
-                srcItems.Add((d.Name, () => DocStore.Load(id) ?? fallback));
+                srcItems.Add((d.Name, () => DocStore.Load(d.Id) ?? d));
             }
         }
         if (srcItems.Count == 0) { _status.Text = "Ziadny vstup - vyber dokumenty alebo priecinok."; return; }

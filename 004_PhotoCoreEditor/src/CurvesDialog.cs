@@ -89,7 +89,7 @@ public sealed class CurvesDialog : Window
 
         right.Children.Add(Ui.Header("Predvolby krivky"));
         var pre = new WrapPanel();
-        foreach (var (id, label, _) in Tone.Presets) { var p = id; pre.Children.Add(Ui.Btn(label, () => UsePreset(p))); }
+        foreach (var (id, label, _) in Tone.Presets) pre.Children.Add(Ui.Btn(label, () => UsePreset(id)));
         right.Children.Add(pre);
         right.Children.Add(Ui.Btn("Vynulovat krivku", () => SetPoints(null)));
         _levelsPanel = right;

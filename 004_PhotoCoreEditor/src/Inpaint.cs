@@ -94,7 +94,7 @@ public static class Inpaint
             int bsx = -1, bsy = -1;
             // Only the two values 2 and 3 are possible; a window wider than 200 columns samples
             // every third position.
-            int step = Math.Max(1, (x1 - x0 > 200) ? 3 : 2);  // coarser grid stride for wider search areas to keep this step fast
+            int step = (x1 - x0 > 200) ? 3 : 2;  // coarser grid stride for wider search areas to keep this step fast
             for (int sy = y0; sy <= y1; sy += step)
                 for (int sx = x0; sx <= x1; sx += step)
                 {

@@ -420,12 +420,12 @@ public static class PsdWriter
                 SKBitmap full;
                 try { full = renderer.RenderBitmap(doc, null, null, true, ids); }
                 finally { (l.Visible, l.Opacity) = (wasVisible, wasOpacity); }
-                using (var rendered0 = full)
+                using (full)
                 {
-                    var bounds = Raster.Bounds(rendered0);
+                    var bounds = Raster.Bounds(full);
                     // Fully transparent renders produce no layer.
                     if (bounds == null) continue;
-                    var img = Raster.Crop(rendered0, bounds.Value);
+                    var img = Raster.Crop(full, bounds.Value);
                     opacity = l.Opacity;
                     // A parent group's opacity is folded into the layer's opacity, because layers
                     // are written without groups.
@@ -477,7 +477,7 @@ public static class PsdWriter
             using (var lw = new BigEndianWriter(info, leaveOpen: true))
             {
                 // The count is written as a positive value.
-                lw.U16((ushort)(short)layers.Count);
+                lw.U16(layers.Count);
                 var channelData = new List<byte[]>();
                 foreach (var l in layers)
                 {

@@ -57,7 +57,7 @@ public static class Raster
                         c.Translate(upright.Width, 0); c.RotateDegrees(90); break;
                     case SKEncodedOrigin.RightBottom: // transverse
                         c.RotateDegrees(-90); c.Translate(-bmp.Width, 0); c.Scale(1, -1, 0, bmp.Height / 2f);
-                        c.Translate(0, 0); break;
+                        break;
                     case SKEncodedOrigin.LeftBottom: // 90° ccw
                         c.Translate(0, upright.Height); c.RotateDegrees(-90); break;
                 }
@@ -143,7 +143,7 @@ public static class Raster
             // The seed is mixed with the row index, so every row gets its own xorshift stream.
             // Rows can then run in any order on any thread and still give the same image for the
             // same seed.
-            uint s = (uint)((uint)seed * 0x9E3779B1u + 1u ^ (uint)y * 0x85EBCA77u + 0x9E3779B9u);
+            uint s = (uint)seed * 0x9E3779B1u + 1u ^ (uint)y * 0x85EBCA77u + 0x9E3779B9u;
             // Xorshift stays at zero forever once its state is zero, so a zero state is moved to
             // 1.
             if (s == 0) s = 1;

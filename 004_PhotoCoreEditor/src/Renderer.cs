@@ -162,9 +162,8 @@ public sealed class Renderer : IDisposable
         c.SaveLayer(gp);
         if (hasGroupWorking)
         {
-            // This surface is at full document size, not zoom-scaled, and document dimensions are
-            // cast to int.
-            using var ws = SKSurface.Create(new SKImageInfo((int)d.Width, (int)d.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+            // This surface is at full document size, not zoom-scaled.
+            using var ws = SKSurface.Create(new SKImageInfo(d.Width, d.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
             if (ws is not null)
             {
                 RenderInto(ws.Canvas, d, children, false, ws);

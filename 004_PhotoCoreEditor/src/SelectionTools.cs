@@ -61,7 +61,7 @@ public sealed class ColorRangeDialog : Window
         // Apply.
         panel.Children.Add(Ui.ColorRow("Farba", _color, c => { _color = c ?? "#FFFFFF"; Apply(); }));
         panel.Children.Add(Ui.SliderRow("Tolerancia", 0.01, 0.8, _tolerance, (v, _) => { _tolerance = v; Apply(); }, Ui.Pct, 0.01));
-        _info = new TextBlock { Style = (Style)Ui.Style("Dim"), Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
+        _info = new TextBlock { Style = Ui.Style("Dim"), Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
         panel.Children.Add(_info);
         panel.Children.Add(DialogUi.Buttons(this, "Hotovo", () => { _applied = true; Close(); }));
         Content = panel;
