@@ -277,9 +277,9 @@ public sealed class AnimationPanel : DockPanel
         w.ShowDialog();
         if (!ok) return;
         // Math.Max guards against SelectedIndex being -1 when nothing is selected.
-        string format = AnimationExport.Formats[Math.Max(0, fmt.SelectedIndex)].Item1;
+        string format = AnimationExport.Formats[Math.Max(0, fmt.SelectedIndex)].key;
         var (_, _, baseW, baseH) = AnimationExport.Sizes[Math.Max(0, size.SelectedIndex)];
-        string background = AnimationExport.Backgrounds[Math.Max(0, bg.SelectedIndex)].Item1;
+        string background = AnimationExport.Backgrounds[Math.Max(0, bg.SelectedIndex)].key;
         Directory.CreateDirectory(SceneStore.ExportsDir);
         string output;
         if (format == "png")

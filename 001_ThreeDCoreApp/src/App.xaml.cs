@@ -273,9 +273,9 @@ namespace ThreeDCore.App
             {
                 try
                 {
-                    double zao = double.Parse(args[vi + 2], System.Globalization.CultureInfo.InvariantCulture);
-                    double hmm = double.Parse(args[vi + 3], System.Globalization.CultureInfo.InvariantCulture);
-                    var mesh = Primitives.Extrude(ImportArt.SvgFlat(args[vi + 1], zao), (float)hmm);
+                    double widthMm = double.Parse(args[vi + 2], System.Globalization.CultureInfo.InvariantCulture);
+                    double heightMm = double.Parse(args[vi + 3], System.Globalization.CultureInfo.InvariantCulture);
+                    var mesh = Primitives.Extrude(ImportArt.SvgFlat(args[vi + 1], widthMm), (float)heightMm);
                     Stl.Write(mesh, args[vi + 4]);
                     var (mn, mx) = mesh.Bounds();
                     Console.Error.WriteLine($"svg {mesh.TriangleCount} trojuholnikov, {mx.X - mn.X:0.#} x {mx.Y - mn.Y:0.#} x {mx.Z - mn.Z:0.##} mm, uzavrety={mesh.Check().Closed} -> {args[vi + 4]}");
@@ -382,8 +382,8 @@ namespace ThreeDCore.App
                 // give NaN.
                 return nv.LengthSquared() > 0 && Vector3.Normalize(nv).Z > 0.9f && (p0.Z + p1.Z + p2.Z) / 3 > 29.9f;
             });
-            var plateMesh = MeshOps.PlanarRegion(m, topFace, 2);
-            var plate = MeshOps.ExtrudeRegion(m, plateMesh, 4);
+            var topRegion = MeshOps.PlanarRegion(m, topFace, 2);
+            var plate = MeshOps.ExtrudeRegion(m, topRegion, 4);
             plate.Id = Editing.NewId();
             s.RegisterMesh(plate);
             // The mesh is replaced inside Edit so the swap goes through the session's edit path

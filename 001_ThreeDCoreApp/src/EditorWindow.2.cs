@@ -33,10 +33,10 @@ public sealed partial class EditorWindow : Window
         // tvary
         Button add = new() { Content = "+ Pridať", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 4, 0) };
         var menu = new ContextMenu();
-        var tools = new MenuItem { Header = "Šablóny modelov…", FontWeight = FontWeights.SemiBold,
+        var templates = new MenuItem { Header = "Šablóny modelov…", FontWeight = FontWeights.SemiBold,
             ToolTip = "Lietadlá, lode, autá, postavičky, stavby, predmety a funkčné diely s parametrami" };
-        tools.Click += (_, _) => OpenTemplates();
-        menu.Items.Add(tools);
+        templates.Click += (_, _) => OpenTemplates();
+        menu.Items.Add(templates);
         menu.Items.Add(new Separator());
         void Item(string name, string type, Action<Primitive>? init)
         {
@@ -86,7 +86,7 @@ public sealed partial class EditorWindow : Window
         row.Children.Add(UI.Btn("Export…", DoExport, false, "STL / OBJ / 3MF (3MF nesie filamenty pre PrusaSlicer)"));
         row.Children.Add(Sep());
         // Nástroje -> rozbaľovacie menu
-        Button tools2 = new Button { Content = "Nástroje", Padding = new Thickness(10, 4, 10, 4) };
+        Button toolsButton = new Button { Content = "Nástroje", Padding = new Thickness(10, 4, 10, 4) };
         var tmenu = new ContextMenu();
         void TItem(string h, Action a, string? tip = null)
         { var mi = new MenuItem { Header = h, ToolTip = tip }; mi.Click += (_, _) => a(); tmenu.Items.Add(mi); }
@@ -108,8 +108,8 @@ public sealed partial class EditorWindow : Window
         TItem("Vynútiť podpory tu", () => Report(MeshTools.AddPart(_s, _s.SelectedId ?? "", "support_enforcer")), null);
         TItem("Zakázať podpory tu", () => Report(MeshTools.AddPart(_s, _s.SelectedId ?? "", "support_blocker")), null);
         // The Tools menu also opens on a left click.
-        tools2.Click += (_, _) => tmenu.IsOpen = true;
-        row.Children.Add(tools2);
+        toolsButton.Click += (_, _) => tmenu.IsOpen = true;
+        row.Children.Add(toolsButton);
         // maľovanie farbou a manuálne podpory - len tu sú
         _paintToggle = UI.Btn("Maľovať", () => TogglePaint(), false, "Maľovanie filamentu po plochách objektu (MMU) - ľavé tlačidlo maľujte, Esc koniec");
         row.Children.Add(_paintToggle);

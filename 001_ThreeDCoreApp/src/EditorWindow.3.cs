@@ -53,7 +53,7 @@ public sealed partial class EditorWindow : Window
         var mesh = node is null ? null : _s.MeshOf(node);
         if (node is null || mesh is null) return;
         // zadané mm platí v mieste objektu - prepoèítaj ich do jeho lokálnych súradníc (škála!)
-        var normal = MeshOps.RegionInfo(mesh, _faceTris).Item2;
+        var normal = MeshOps.RegionInfo(mesh, _faceTris).normal;
         var world = Editing.WorldMatrix(_s.Scene, node);
         // Local units differ from mm on the bed when the object is scaled. The length of the
         // world-transformed normal is the scale along the extrusion direction. At scale 2, an

@@ -200,7 +200,7 @@ public sealed partial class EditorWindow : Window
         // clicked triangle.
         _faceTris = ThreeDCore.Core.MeshOps.PlanarRegion(mesh, tri, 2f);
         _vp.SetHighlight(_faceNode, _faceTris);
-        float area = ThreeDCore.Core.MeshOps.RegionInfo(mesh, _faceTris).Item1;
+        float area = ThreeDCore.Core.MeshOps.RegionInfo(mesh, _faceTris).area;
         _status.Text = $"Plocha: {_faceTris.Count} trojuholnikov, {area:0.#} mm2 (v mierke objektu) - nastav vzdialenost a zuzenie v liste, potom Vytiahnut.";
     }
 

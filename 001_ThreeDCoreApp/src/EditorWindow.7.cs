@@ -141,7 +141,7 @@ public sealed partial class EditorWindow : Window
     {
         // A negative SelectedIndex, meaning nothing is selected, falls back to the first texture
         // kind.
-        var kind = Materials.TextureKinds[Math.Max(0, kinds.SelectedIndex)].Item1;
+        var kind = Materials.TextureKinds[Math.Max(0, kinds.SelectedIndex)].Id;
         // A new id is added to the file name so that an earlier texture of the same kind is not
         // overwritten.
         var file = "textures/" + kind + "-" + Editing.NewId() + ".png";

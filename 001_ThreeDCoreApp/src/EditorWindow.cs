@@ -228,7 +228,7 @@ public sealed partial class EditorWindow : Window
             // kept for the extrude step in the face bar.
             _faceTris = MeshOps.PlanarRegion(mesh, tri, 2f);
             _vp.SetHighlight(_faceNode, _faceTris);
-            float area = MeshOps.RegionInfo(mesh, _faceTris).Item1;
+            float area = MeshOps.RegionInfo(mesh, _faceTris).area;
             _status.Text = $"Plocha: {_faceTris.Count} trojuholnikov, {area:0.#} mm2 (v mierke objektu) - nastav vzdialenost a zuzenie v liste, potom Vytiahnut.";
         };
 

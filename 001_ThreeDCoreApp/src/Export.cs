@@ -150,13 +150,13 @@ public static class Export
         foreach (var n in scene.Nodes.Where(n => n.Visible && n.FacePaint != null))
             foreach (var tok in n.FacePaint!.Split(','))
                 if (int.TryParse(tok.Split('x')[0], out int si)) nEx = Math.Max(nEx, si);
-        var printProfs = new List<string>();
-        var filaProfs = new List<string>();
+        var filamentProfiles = new List<string>();
+        var filamentColors = new List<string>();
         for (int i = 0; i < Math.Max(nEx, 1); i++)
         {
             var f = i < scene.Printer.Filaments.Count ? scene.Printer.Filaments[i] : null;
-            printProfs.Add(f?.Profile ?? defFila);
-            filaProfs.Add(f?.Color ?? "#8B9BB4");
+            filamentProfiles.Add(f?.Profile ?? defFila);
+            filamentColors.Add(f?.Color ?? "#8B9BB4");
         }
         var tmp = Path.Combine(SceneStore.CacheDir, "slice");
         Directory.CreateDirectory(tmp);
@@ -167,7 +167,7 @@ public static class Export
         var inip = Path.Combine(tmp, scene.Id + ".ini");
         // The last argument is true only when global supports are off and the scene still contains
         // support enforcers.
-        File.WriteAllText(inip, Prusa.BuildConfig(bundle, scene.Printer.Profile, printName, printProfs, scene.Print, filaProfs, !scene.Print.Supports && Supports.HasEnforcers(scene)));
+        File.WriteAllText(inip, Prusa.BuildConfig(bundle, scene.Printer.Profile, printName, filamentProfiles, scene.Print, filamentColors, !scene.Print.Supports && Supports.HasEnforcers(scene)));
         LastPrintProfile = printName;
         progress?.Report($"PrusaSlicer: {printName}, {nEx} filament(ov)...");
         return await Prusa.SliceAsync(project, inip, outGcode, progress, ct);

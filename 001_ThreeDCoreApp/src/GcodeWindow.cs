@@ -63,14 +63,14 @@ public sealed class GcodeWindow : Window
         var root = new DockPanel();
 
         var header = new DockPanel { Height = 40, Background = Ui.Brush("Surface") };
-        var (time, lengths) = Gcode.Stats(gcodePath);
-        var (cost, matCost, runCost) = Gcode.Price(scene.Printer, lengths, time);
+        var (time, grams) = Gcode.Stats(gcodePath);
+        var (cost, matCost, runCost) = Gcode.Price(scene.Printer, grams, time);
         var left = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         // A missing time estimate shows "?"; under one hour only minutes are shown.
         left.Children.Add(new TextBlock
         {
             Text = $"{layers.Count} vrstiev  |  cas {(time is { } t ? (t.TotalHours >= 1 ? $"{(int)t.TotalHours} h {t.Minutes} min" : $"{t.Minutes} min") : "?")}" +
-                   $"  |  filament {lengths.Sum():0.#} g  |  cena ~ {cost:0.00} EUR (material {matCost:0.00} + prevadzka {runCost:0.00})",
+                   $"  |  filament {grams.Sum():0.#} g  |  cena ~ {cost:0.00} EUR (material {matCost:0.00} + prevadzka {runCost:0.00})",
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(12, 0, 0, 0),
         });

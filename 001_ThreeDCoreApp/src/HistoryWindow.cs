@@ -332,11 +332,11 @@ public sealed class HistoryWindow : Window
         }
         if (!File.Exists(PrintHistory.GcodePath(r))) { _status.Text = "G-code v archive chyba."; return; }
         // Ano = nahrat a tlacit, Nie = len nahrat, Zrusit = nic
-        var r_ = MessageBox.Show(this,
+        var answer = MessageBox.Show(this,
             "Hned aj spustit tlac?\n\nAno = nahrat a tlacit, Nie = len nahrat.",
             "3DCore", MessageBoxButton.YesNoCancel);
-        if (r_ == MessageBoxResult.Cancel) { return; }
-        bool print = r_ == MessageBoxResult.Yes;
+        if (answer == MessageBoxResult.Cancel) { return; }
+        bool print = answer == MessageBoxResult.Yes;
 
         // G-code z archivu skopirujeme do cache pod menom sceny
         string cache = Path.Combine(SceneStore.CacheDir, Export.Sanitize(r.SceneName) + ".gcode");

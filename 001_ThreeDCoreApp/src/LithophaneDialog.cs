@@ -15,12 +15,12 @@ public static class LithophaneDialog
         var panel = new StackPanel { Margin = new Thickness(16) };
         panel.Children.Add(Ui.Dim("Z jasu obrazka vznikne doska: tmave miesta su hrubsie, takze pri presvieteni je " +
                                   "vidiet obraz. Tlaci sa nastojato, 100 % vypln, bez podpor."));
-        var width = le("100");
-        // Both comma and dot decimals are accepted, because lf replaces ',' with '.' before
+        var width = NumberBox("100");
+        // Both comma and dot decimals are accepted, because ParseNumber replaces ',' with '.' before
         // parsing.
-        var min = le("0,8");
-        var max = le("3");
-        var frame = le("3");
+        var min = NumberBox("0,8");
+        var max = NumberBox("3");
+        var frame = NumberBox("3");
         var invert = new CheckBox { Content = "Invertovat (pre tlac na tmavy filament)" };
         panel.Children.Add(Dialogs.Field("Sirka (mm)", width));
         panel.Children.Add(Dialogs.Field("Najtensie (mm)", min));
@@ -34,10 +34,10 @@ public static class LithophaneDialog
         {
             result = new Lithophane.Options
             {
-                WidthMm = Math.Clamp(lf(width, 100), 5, 400),
-                MinThickness = Math.Clamp(lf(min, 0.8), 0.2, 10),
-                MaxThickness = Math.Clamp(lf(max, 3.0), 0.4, 20),
-                FrameMm = Math.Clamp(lf(frame, 3), 0, 30),
+                WidthMm = Math.Clamp(ParseNumber(width, 100), 5, 400),
+                MinThickness = Math.Clamp(ParseNumber(min, 0.8), 0.2, 10),
+                MaxThickness = Math.Clamp(ParseNumber(max, 3.0), 0.4, 20),
+                FrameMm = Math.Clamp(ParseNumber(frame, 3), 0, 30),
                 Invert = invert.IsChecked == true,
             };
             // Clamping can still leave max at or below min, for example min 10 and max 5. This
@@ -50,10 +50,10 @@ public static class LithophaneDialog
         return w.ShowDialog() == true ? result : null;
     }
 
-    internal static TextBox le(string value) => new() { Text = value, Width = 90, HorizontalAlignment = HorizontalAlignment.Left, TextAlignment = TextAlignment.Right };
+    internal static TextBox NumberBox(string value) => new() { Text = value, Width = 90, HorizontalAlignment = HorizontalAlignment.Left, TextAlignment = TextAlignment.Right };
     /// <summary>
     /// A thousands separator is not supported: "1,000" becomes 1.000, which is 1.
     /// </summary>
-    internal static double lf(TextBox tb, double def) =>
+    internal static double ParseNumber(TextBox tb, double def) =>
         double.TryParse(tb.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : def;
 }

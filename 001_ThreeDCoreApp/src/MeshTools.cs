@@ -27,11 +27,11 @@ public static class MeshTools
 
         // Thread radius is half the major diameter plus half the clearance, e.g. M6 with 0.2
         // clearance gives 3.1.
-        float d = (float)(row.Nominal / 2 + clearance / 2);
+        float radius = (float)(row.Nominal / 2 + clearance / 2);
         // One extra unit of length lets the thread stick out past the top face instead of ending
         // flush with it.
         float lenLocal = (float)depth + 1f;
-        var mesh = Primitives.Thread(d, (float)row.Pitch, lenLocal, 48);
+        var mesh = Primitives.Thread(radius, (float)row.Pitch, lenLocal, 48);
         // The node lives in the parent's frame, so the mesh is pre-transformed by the inverse of the
         // parent's linear part to keep its world size true to the ISO table.
         Matrix4x4.Invert(Editing.WorldMatrix(s.Scene, target), out var invLinear);

@@ -130,10 +130,10 @@ public sealed class PrintPanel : StackPanel
             System.Windows.Controls.DockPanel.SetDock(colorBtn, System.Windows.Controls.Dock.Left);
             row.Children.Add(colorBtn);
             // koľko objektov tlačí tento filament
-            int napr = scene.Nodes.Count(n => n.Extruder == k + 1 && n.MeshId != null);
+            int objectCount = scene.Nodes.Count(n => n.Extruder == k + 1 && n.MeshId != null);
             var usage = new TextBlock
             {
-                Text = napr > 0 ? napr + " obj." : "",
+                Text = objectCount > 0 ? objectCount + " obj." : "",
                 Style = Ui.Style("Dim"), FontSize = 10, Width = 40, VerticalAlignment = System.Windows.VerticalAlignment.Center, TextAlignment = System.Windows.TextAlignment.Center
             };
             System.Windows.Controls.DockPanel.SetDock(usage, System.Windows.Controls.Dock.Right);
@@ -338,16 +338,16 @@ public sealed class PrintPanel : StackPanel
                 _progress.Text = result.GcodePath;
                 // The second tuple item is the per-filament usage in grams. The price and the
                 // archive entry are both computed from it.
-                var (_, color) = Gcode.Stats(result.GcodePath!);
-                var (total, fc, pc) = Gcode.Price(_s.Scene.Printer, color!, result.Time);
-                _price.Text = $"Cena ~ {total:0.00} EUR (material {fc:0.00} + prevadzka {pc:0.00}); filament per cievku: " + string.Join(", ", color!.Select((g, i) => $"{i + 1}: {g:0.#} g"));
+                var (_, grams) = Gcode.Stats(result.GcodePath!);
+                var (total, fc, pc) = Gcode.Price(_s.Scene.Printer, grams!, result.Time);
+                _price.Text = $"Cena ~ {total:0.00} EUR (material {fc:0.00} + prevadzka {pc:0.00}); filament per cievku: " + string.Join(", ", grams!.Select((g, i) => $"{i + 1}: {g:0.#} g"));
                 try
                 {
                     string? thumb = null;
                     // A thumbnail failure is swallowed, so the archive entry is still written
                     // without a picture.
                     try { thumb = ThumbnailProvider?.Invoke(); } catch { }
-                    PrintHistory.Add(_s.Scene, result.GcodePath, result.Time, color!, total, Export.LastPrintProfile, thumb);
+                    PrintHistory.Add(_s.Scene, result.GcodePath, result.Time, grams!, total, Export.LastPrintProfile, thumb);
                 }
                 catch (Exception ex) { Log.Error("print", "archiv", ex.ToString()); }
                 // Clearing the signature forces the rebuild after the finally, once _busy is false,

@@ -146,15 +146,15 @@ public sealed partial class Session
         RegisterMesh(m);
         Edit("Upravit teleso", s =>
         {
-            var nodeY = s.Find(nodeId);
-            if (nodeY != null)
+            var node = s.Find(nodeId);
+            if (node != null)
             {
-                nodeY.MeshId = m.Id;
-                nodeY.Source = prim;
+                node.MeshId = m.Id;
+                node.Source = prim;
                 // Per-face data indexes the old mesh's faces and would not line up with the
                 // rebuilt one.
-                nodeY.FacePaint = null;   // nový mesh — zmaž maľovky na celé telo
-                nodeY.FaceSupport = null;
+                node.FacePaint = null;   // nový mesh — zmaž maľovky na celé telo
+                node.FaceSupport = null;
             }
         }, mergeKey);
     }

@@ -8,7 +8,6 @@ using System.Windows.Media.Media3D;
 using ClipCore.Services;
 using PhotoCore.Editor;
 using ThreeDCore.Core;
-using Brushes = System.Windows.Media.Color;
 using Material = ThreeDCore.Core.Material;
 
 namespace ThreeDCore.App;
@@ -285,12 +284,12 @@ public sealed class TemplatesWindow : Window
             byte a = (byte)Math.Round(255 * Math.Clamp(preset.Opacity, 0.2, 1));
             // Metallic darkens the diffuse color by up to half (Metallic 1 scales each channel by
             // 0.5), since this preview has no PBR reflections.
-            group.Children.Add(new DiffuseMaterial(new SolidColorBrush(Brushes.FromArgb(a,
+            group.Children.Add(new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(a,
                 (byte)(col.R * (1 - preset.Metallic * 0.5)), (byte)(col.G * (1 - preset.Metallic * 0.5)), (byte)(col.B * (1 - preset.Metallic * 0.5))))));
             if (preset.Roughness < 0.6)
-                group.Children.Add(new SpecularMaterial(new SolidColorBrush(preset.Metallic > 0.5 ? col : Brushes.FromRgb(200, 200, 200)), 20 + (1 - preset.Roughness) * 60));
+                group.Children.Add(new SpecularMaterial(new SolidColorBrush(preset.Metallic > 0.5 ? col : Color.FromRgb(200, 200, 200)), 20 + (1 - preset.Roughness) * 60));
             if (preset.Emissive > 0)
-                group.Children.Add(new EmissiveMaterial(new SolidColorBrush(Brushes.FromArgb((byte)(255 * preset.Emissive), col.R, col.G, col.B))));
+                group.Children.Add(new EmissiveMaterial(new SolidColorBrush(Color.FromArgb((byte)(255 * preset.Emissive), col.R, col.G, col.B))));
             // BackMaterial is set so open or inward-facing meshes still render from behind.
             var m = new GeometryModel3D(Viewport.Build(part.Mesh, 0f), group) { BackMaterial = group, Transform = new MatrixTransform3D(Viewport.ToWpf(worlds[i])) };
             vp.Children.Add(new ModelVisual3D { Content = m });
@@ -324,7 +323,7 @@ public sealed class TemplatesWindow : Window
         // Only shift when the scene has at least one mesh node; SceneBounds alone may be non-null
         // for empty groups. The new model then starts 10 mm past the scene's max X.
         if (sceneBounds != null && s.Scene.Nodes.Any(n => n.MeshId != null))
-            shiftX = sceneBounds.Value.Item2.X + 10 - mn.X;
+            shiftX = sceneBounds.Value.max.X + 10 - mn.X;
         // Textures are generated once per preset and color pair, and outside the Edit callback, so
         // the files already exist when the edit creates materials referring to them.
         var tex = new Dictionary<string, string?>();

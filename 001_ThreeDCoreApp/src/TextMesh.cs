@@ -59,7 +59,7 @@ public static class TextMesh
                     break;
                 case SKPathVerb.Quad:
                     if (cur != null)
-                        for (int sIx = 1; sIx <= 8; sIx++) { float t = sIx / 8f; cur.Add(P(Quad(pts[0], pts[1], pts[2], t))); }
+                        for (int i = 1; i <= 8; i++) { float t = i / 8f; cur.Add(P(Quad(pts[0], pts[1], pts[2], t))); }
                     break;
                 case SKPathVerb.Conic:
                     if (cur != null)
@@ -67,12 +67,12 @@ public static class TextMesh
                         // The conic weight is read from the iterator right after Next, while it
                         // still refers to this segment.
                         float w = it.ConicWeight();
-                        for (int sIx = 1; sIx <= 8; sIx++) { float t = sIx / 8f; cur.Add(P(Conic(pts[0], pts[1], pts[2], w, t))); }
+                        for (int i = 1; i <= 8; i++) { float t = i / 8f; cur.Add(P(Conic(pts[0], pts[1], pts[2], w, t))); }
                     }
                     break;
                 case SKPathVerb.Cubic:
                     if (cur != null)
-                        for (int sIx = 1; sIx <= 10; sIx++) { float t = sIx / 10f; cur.Add(P(Cubic(pts[0], pts[1], pts[2], pts[3], t))); }
+                        for (int i = 1; i <= 10; i++) { float t = i / 10f; cur.Add(P(Cubic(pts[0], pts[1], pts[2], pts[3], t))); }
                     break;
                 case SKPathVerb.Close:
                     Flush();

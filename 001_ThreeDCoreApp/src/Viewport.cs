@@ -754,14 +754,13 @@ public sealed class Viewport : Grid
         var up0 = _cam.UpDirection; up0.Normalize();
         var right = Vector3D.CrossProduct(fwd, up0); right.Normalize();
         var up = Vector3D.CrossProduct(right, fwd); up.Normalize();
-        double vFov = _cam.FieldOfView / 2 * Math.PI / 180;
-        // tanH is the vertical half-angle scaled by h/w; the horizontal half-angle is used for the
-        // up axis because the WPF FieldOfView is horizontal.
-        double tanV = Math.Tan(vFov), tanH = tanV * h / w;
+        double halfFov = _cam.FieldOfView / 2 * Math.PI / 180;
+        // tanY is tanX scaled by h/w, because the WPF FieldOfView is horizontal.
+        double tanX = Math.Tan(halfFov), tanY = tanX * h / w;
         // This maps the pixel to normalized coordinates from -1 to 1, with Y flipped because
         // screen Y grows downward.
         double nx = (p.X / w) * 2 - 1, ny = 1 - (p.Y / h) * 2;
-        var dir = fwd + right * (nx * tanV) + up * (ny * tanH);
+        var dir = fwd + right * (nx * tanX) + up * (ny * tanY);
         dir.Normalize();
         return (_cam.Position, dir);
     }
@@ -889,7 +888,7 @@ public sealed class Viewport : Grid
         var rd = System.Numerics.Vector3.Normalize(new System.Numerics.Vector3((float)d.X, (float)d.Y, (float)d.Z));
         string? bestId = null;
         int bestTri = -1;
-        float bestW = float.MaxValue;
+        float bestDist = float.MaxValue;
         foreach (var nn in _s.Scene.Nodes)
         {
             if (!nn.Visible || nn.MeshId is null || nn.Locked) continue;
@@ -901,9 +900,9 @@ public sealed class Viewport : Grid
             var ld = System.Numerics.Vector3.Normalize(System.Numerics.Vector3.TransformNormal(rd, inv));
             var hit = m.Raycast(lo, ld);
             if (hit is null) continue;
-            float ww = (System.Numerics.Vector3.Transform(lo + ld * hit.Value.dist, world) - ro).Length();
-            if (ww >= bestW) continue;
-            bestW = ww; bestId = nn.Id; bestTri = hit.Value.triangle;
+            float worldDist = (System.Numerics.Vector3.Transform(lo + ld * hit.Value.dist, world) - ro).Length();
+            if (worldDist >= bestDist) continue;
+            bestDist = worldDist; bestId = nn.Id; bestTri = hit.Value.triangle;
         }
         if (bestId is null) return false;
         FacePicked?.Invoke(bestId, bestTri);
@@ -980,7 +979,7 @@ public sealed class Viewport : Grid
                     var b = _s.Bounds(n);
                     // The drag plane sits at the world bottom of the object bounds, so the cursor
                     // follows the point under it at that height.
-                    _dragZ = b is null ? 0 : b.Value.Item1.Z;
+                    _dragZ = b is null ? 0 : b.Value.min.Z;
                     var hp = OnPlane(_last, _dragZ);
                     // The first offset includes Z; the next line replaces it with an XY-only
                     // offset.
