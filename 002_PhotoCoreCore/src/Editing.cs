@@ -450,8 +450,8 @@ public static class Editing
     public static (double tx, double ty) SkewTan(Layer l)
     {
         // At ±90° the tangent is infinite. Clamping to ±80° keeps it finite, at about 5.67.
-        double deg(double a) => Math.Tan(Math.Clamp(a, -80, 80) * Math.PI / 180);
-        double tx = deg(l.SkewX), ty = deg(l.SkewY);
+        double tanDeg(double a) => Math.Tan(Math.Clamp(a, -80, 80) * Math.PI / 180);
+        double tx = tanDeg(l.SkewX), ty = tanDeg(l.SkewY);
         // When tx·ty is close to 1, the skew cannot be inverted; ToLayer divides by 1 − tx·ty.
         // Dropping ty keeps that divisor away from zero.
         if (Math.Abs(1 - tx * ty) < 1e-6) ty = 0;

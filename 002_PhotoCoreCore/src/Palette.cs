@@ -41,16 +41,16 @@ public static class Palette
             // Seeding picks the point farthest from all current centres, so distant colours get a
             // centre even when they are rare.
             double best = -1;
-            int from = 0;
+            int farthest = 0;
             for (int i = 0; i < pts.Count; i++)
             {
                 double d = centers.Min(c => Dist(c, pts[i]));
-                if (d > best) { best = d; from = i; }
+                if (d > best) { best = d; farthest = i; }
             }
             // A best squared distance below 1 means every sample is within one RGB unit of a
             // centre, so fewer than count centres come back.
             if (best < 1) break;   // already captured everything
-            centers.Add(pts[from]);
+            centers.Add(pts[farthest]);
         }
 
         var assign = new int[pts.Count];

@@ -24,7 +24,7 @@ public static class Gcode
         var inv = System.Globalization.CultureInfo.InvariantCulture;
         // Keyed by Z in thousandths, so Z 0.2 and 0.2000001 both map to key 200 and share one
         // layer.
-        var moves = new Dictionary<int, Layer>();
+        var layers = new Dictionary<int, Layer>();
         Layer? current = null;
         float x = 0, y = 0, z = 0, eAbs = 0;
         bool absolute = true, eAbsolute = true;
@@ -93,15 +93,15 @@ public static class Gcode
                     // A new layer starts only on an extruding move, so travel keeps drawing into
                     // the last printed layer.
                     int key = (int)MathF.Round(z * 1000f);
-                    if (!moves.TryGetValue(key, out current))
+                    if (!layers.TryGetValue(key, out current))
                     {
                         current = new Layer(z, new List<Move>());
-                        moves[key] = current;
+                        layers[key] = current;
                     }
                 }
                 // Travel before the first extrusion has no layer and is discarded; later travel is
                 // added to the current layer.
-                current ??= moves.Values.FirstOrDefault();
+                current ??= layers.Values.FirstOrDefault();
                 current?.Moves.Add(new Move(x, y, nx, ny, extruding, tool));
                 x = nx; y = ny;
                 // The cap counts only stored moves, so a truncated file still yields its lower
@@ -112,7 +112,7 @@ public static class Gcode
 
         // Layers that hold only travel are dropped, and sorting by Z restores print order even if
         // Z went back down.
-        return moves.Values.Where(l => l.Extrusions > 0).OrderBy(l => l.Z).ToList();
+        return layers.Values.Where(l => l.Extrusions > 0).OrderBy(l => l.Z).ToList();
     }
 
     /// <summary>

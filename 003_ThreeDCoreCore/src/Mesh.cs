@@ -377,13 +377,13 @@ public sealed class Mesh
             if (border.Count == 0) break;
 
             // kandidátne vrcholy: pri menšom meshi všetky, inak len vrcholy okrajových hrán
-            var all = new HashSet<int>();
+            var candidates = new HashSet<int>();
             // Above 30000 vertices only rim vertices are tested, to limit the triangles ×
             // candidates cost.
             if (cur.Positions.Count <= 30000)
-                for (var i = 0; i < cur.Positions.Count; i++) all.Add(i);
+                for (var i = 0; i < cur.Positions.Count; i++) candidates.Add(i);
             else
-                foreach (var (a, b) in border) { all.Add(a); all.Add(b); }
+                foreach (var (a, b) in border) { candidates.Add(a); candidates.Add(b); }
 
             var newIdx = new List<int>();
             var newMap = new List<int>();
@@ -402,7 +402,7 @@ public sealed class Mesh
                     var dd = d.LengthSquared();
                     if (dd < 1e-12f) continue;
                     float best = -1f;
-                    foreach (var v in all)
+                    foreach (var v in candidates)
                     {
                         if (v == p || v == q) continue;
                         var P = cur.Positions[v];
@@ -454,15 +454,15 @@ public sealed class Mesh
                 edges[key] = edges.TryGetValue(key, out var c) ? c + 1 : 1;
             }
         }
-        var nmEdges = 0; var nmVertices = 0;
+        var openEdges = 0; var badEdges = 0;
         foreach (var ((a, b), count) in edges)
         {
             // A directed edge used more than once means two faces share it with the same
             // orientation, which breaks a 2-manifold.
-            if (count > 1) nmVertices++;
-            if (!edges.ContainsKey((b, a))) nmEdges++;
+            if (count > 1) badEdges++;
+            if (!edges.ContainsKey((b, a))) openEdges++;
         }
-        return (nmEdges == 0 && nmVertices == 0, nmEdges, nmVertices);
+        return (openEdges == 0 && badEdges == 0, openEdges, badEdges);
     }
 
     /// <summary>Priesečník lúča s trojuholníkmi (Möller–Trumbore): najbližší zásah (vzdialenosť, index trojuholníka) alebo null.</summary>

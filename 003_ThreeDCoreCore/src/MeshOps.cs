@@ -11,7 +11,7 @@ public static class MeshOps
         // Positions closer than about eps share a grid cell and merge; points on either side of a
         // cell boundary stay apart even when nearer than eps.
         var result = new Mesh { Id = src.Id };
-        var key = new Dictionary<(long, long, long), int>();
+        var cells = new Dictionary<(long, long, long), int>();
         // With the default eps of 1e-4 the scale is 10000, so x = 1.23456 mm rounds to cell 12346.
         float inv = 1f / eps;
         // UVs are carried over only when there is exactly one per position; otherwise the result
@@ -24,10 +24,10 @@ public static class MeshOps
         {
             var p = src.Positions[i];
             var k = ((long)MathF.Round(p.X * inv), (long)MathF.Round(p.Y * inv), (long)MathF.Round(p.Z * inv));
-            if (!key.TryGetValue(k, out int idx))
+            if (!cells.TryGetValue(k, out int idx))
             {
                 idx = result.Positions.Count;
-                key[k] = idx;
+                cells[k] = idx;
                 result.Positions.Add(p);
                 if (hasUv) result.Uvs.Add(src.Uvs[i]);
             }

@@ -224,8 +224,8 @@ public static class ModelTemplates
                 // Each tuple is (x, z of centre, width, height). The cutter is 10 deep at y = -25,
                 // so it passes through the front wall, and it is lowered by 6, which is half of
                 // its 12 height.
-                foreach (var (wx, wy, ww, wh) in new[] { (-18f, 30f, 14f, 12f), (18f, 30f, 14f, 12f) })
-                    walls = Csg.Subtract(walls, Moved(Box(ww, 10, wh), wx, -25, wy - 6)).FixTJunctions(0.001f);
+                foreach (var (wx, wz, ww, wh) in new[] { (-18f, 30f, 14f, 12f), (18f, 30f, 14f, 12f) })
+                    walls = Csg.Subtract(walls, Moved(Box(ww, 10, wh), wx, -25, wz - 6)).FixTJunctions(0.001f);
                 // The door cutter starts at z = -1, so it also opens the bottom edge of the wall.
                 walls = Csg.Subtract(walls, Moved(Box(14, 10, 24), 0, -25, -1)).FixTJunctions(0.001f);
                 var roof = Moved(Plate(P(-40, 0, 40, 0, 0, 28), 58, "xz"), 0, 0, 40);

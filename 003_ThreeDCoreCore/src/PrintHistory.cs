@@ -192,17 +192,17 @@ public static class PrintHistory
         var sb = new StringBuilder("datum;scena;stav;cas_min;gramy;cena_eur;vrstva;vypln;profil;poznamka\n");
         foreach (var r in records)
             sb.Append(DateTimeOffset.FromUnixTimeMilliseconds(r.CreatedAt).ToLocalTime().ToString("yyyy-MM-dd HH:mm", inv)).Append(';')
-              .Append(es(r.SceneName)).Append(';').Append(StatusLabel(r.Status)).Append(';')
+              .Append(CsvQuote(r.SceneName)).Append(';').Append(StatusLabel(r.Status)).Append(';')
               .Append(((r.TimeSeconds ?? 0) / 60).ToString("0", inv)).Append(';')
               .Append(r.TotalGrams.ToString("0.##", inv)).Append(';')
               .Append((r.Price ?? 0).ToString("0.00", inv)).Append(';')
               .Append(r.LayerHeight.ToString("0.##", inv)).Append(';').Append(r.InfillPercent).Append(';')
-              .Append(es(r.PrintProfile)).Append(';').Append(es(r.Note)).Append('\n');
+              .Append(CsvQuote(r.PrintProfile)).Append(';').Append(CsvQuote(r.Note)).Append('\n');
         return sb.ToString();
     }
     /// <summary>
     /// Quotes every text field and doubles inner quotes, so semicolons, quotes and line breaks in
     /// names or notes stay inside one CSV cell. Null becomes an empty quoted cell.
     /// </summary>
-    internal static string es(string v) => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"";
+    internal static string CsvQuote(string v) => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"";
 }

@@ -89,7 +89,7 @@ public static class Prusa
         if (model.Length == 0) return b.Names(kind).OrderBy(x => x).ToList();
         var tagExact = "@" + model + " " + variant;
         var tagPlain = "@" + model;
-        var sec = b.Names(kind).Where(n =>
+        var matching = b.Names(kind).Where(n =>
         {
             // The tag is everything from the last '@', so a name with several '@' matches only on
             // its final tag.
@@ -102,7 +102,7 @@ public static class Prusa
         }).OrderBy(x => x).ToList();
         // If nothing matches the printer, all profiles of the kind are offered instead of an empty
         // list.
-        return sec.Count > 0 ? sec : b.Names(kind).OrderBy(x => x).ToList();
+        return matching.Count > 0 ? matching : b.Names(kind).OrderBy(x => x).ToList();
     }
 
     /// <summary>Konkretne modely tlaciarni, CORE One prvy.</summary>
