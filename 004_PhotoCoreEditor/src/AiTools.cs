@@ -187,9 +187,9 @@ namespace PhotoCore.Editor
                 var doc = S.Doc;
                 var b = Raster.Bounds(S.Selection)!.Value;
                 // Context besides the selection - the model draws better against a known background.
-                var margin = Math.Max(32, b.Width / 2);
+                var margX = Math.Max(32, b.Width / 2);
                 var margY = Math.Max(32, b.Height / 2);
-                var crop = SKRectI.Intersect(new SKRectI(b.Left - margin, b.Top - margY, b.Right + margin, b.Bottom + margY),
+                var crop = SKRectI.Intersect(new SKRectI(b.Left - margX, b.Top - margY, b.Right + margX, b.Bottom + margY),
                     new SKRectI(0, 0, doc.Width, doc.Height));
                 using var comp = S.Renderer.RenderBitmap(doc);
                 using var cropImg = Raster.Crop(comp, crop);
@@ -354,12 +354,12 @@ namespace PhotoCore.Editor
             var src = S.Renderer.File(S.Doc, l.Image!.File);
             if (src == null) return;
             // Safety limit: the result at most around 64 Mpx (the model output is Mpx * factor^2).
-            long resMpx = (long)src.Width * src.Height;
+            long srcPixels = (long)src.Width * src.Height;
             // The pixel count is a long so the check cannot overflow. Example: 4000x4000 at 4x
             // gives 256 Mpx and is refused; at 2x it gives 64 Mpx and is allowed.
-            if (resMpx * factor * factor > 64_000_000)
+            if (srcPixels * factor * factor > 64_000_000)
             {
-                S.Say($"Vysledok by mal {(resMpx * factor * factor) / 1e6:0} Mpx - to je privela (najviac 64 Mpx).");
+                S.Say($"Vysledok by mal {(srcPixels * factor * factor) / 1e6:0} Mpx - to je privela (najviac 64 Mpx).");
                 return;
             }
             if (!await Begin(AiModels.Upscaler)) return;

@@ -83,14 +83,14 @@ public static class AiUpscale
                         byte qa = qp[x * 4 + 3];
                         int i = ty2 * rw + tx2;
                         // Channel planes are read back in the order they came out of the model.
-                        float b = Math.Clamp(r[i], 0, 1);
+                        float red = Math.Clamp(r[i], 0, 1);
                         float g = Math.Clamp(r[rplane + i], 0, 1);
-                        float rr = Math.Clamp(r[2 * rplane + i], 0, 1);
+                        float blue = Math.Clamp(r[2 * rplane + i], 0, 1);
                         // The color is premultiplied by the plain-upscaled alpha, so the output
                         // stays valid premultiplied data.
-                        op[x * 4] = (byte)(rr * qa + 0.5f);
+                        op[x * 4] = (byte)(blue * qa + 0.5f);
                         op[x * 4 + 1] = (byte)(g * qa + 0.5f);
-                        op[x * 4 + 2] = (byte)(b * qa + 0.5f);
+                        op[x * 4 + 2] = (byte)(red * qa + 0.5f);
                         op[x * 4 + 3] = qa;
                     }
                 }

@@ -36,7 +36,7 @@ public sealed partial class BatchExportDialog : Window
     readonly DockPanel _srcFolderRow;
     readonly ScrollViewer _docScroll;
     readonly WrapPanel _selBtns;
-    readonly WrapPanel _sizes2;
+    readonly WrapPanel _sizesPanel;
     readonly DockPanel _wmTextRow, _wmFileRow, _wmPosRow, _wmSizeRow, _wmOpRow;
     bool _running;
 
@@ -131,11 +131,11 @@ public sealed partial class BatchExportDialog : Window
         };
 
         panel.Children.Add(Ui.Header("Velkosti"));
-        _sizes2 = new WrapPanel();
+        _sizesPanel = new WrapPanel();
         void addSize(string name, int percent, int? width, bool on = false)
         {
             var cb = new CheckBox { Content = name, IsChecked = on, Margin = new Thickness(0, 2, 14, 2) };
-            _sizes.Add((name, percent, width, cb)); _sizes2.Children.Add(cb);
+            _sizes.Add((name, percent, width, cb)); _sizesPanel.Children.Add(cb);
         }
         addSize("100 %", 100, null, on: true);
         addSize("50 %", 50, null);
@@ -145,7 +145,7 @@ public sealed partial class BatchExportDialog : Window
         addSize("sirka 512", 0, 512);
         addSize("sirka 1600", 0, 1600);
         addSize("sirka 800", 0, 800);
-        panel.Children.Add(_sizes2);
+        panel.Children.Add(_sizesPanel);
 
         panel.Children.Add(Ui.Header("Upravy (na kazdy obrazok)"));
         panel.Children.Add(DialogUi.Field("", _autoLevels));

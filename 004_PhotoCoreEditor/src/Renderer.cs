@@ -85,8 +85,8 @@ public sealed class Renderer : IDisposable
         // Unclipped adjustment layers read the pixels beneath them from a surface snapshot, so
         // only they force the offscreen path. Clipped adjustments are applied as layer paints
         // inside DrawClippedGroup.
-        bool hadWorking = layers.Any(l => l.Kind == "adjust" && !l.Clipped);
-        if (!hadWorking) { RenderInto(c, d, layers, background, null); return; }
+        bool hasUnclippedAdjust = layers.Any(l => l.Kind == "adjust" && !l.Clipped);
+        if (!hasUnclippedAdjust) { RenderInto(c, d, layers, background, null); return; }
 
         var ext = c.TotalMatrix;
         // The zoom is the length of the canvas's x-axis vector, clamped to 0.02..1, so the working
@@ -124,12 +124,12 @@ public sealed class Renderer : IDisposable
             var clipped = new List<Layer>();
             // This gathers the run of Clipped layers directly above this one. The loop then skips
             // past them, so each is drawn only inside its base's clipping.
-            int unused = i + 1;
-            while (unused < layers.Count && layers[unused].Clipped) clipped.Add(layers[unused++]);
+            int next = i + 1;
+            while (next < layers.Count && layers[next].Clipped) clipped.Add(layers[next++]);
 
             // A group eats the following layers whose ParentId matches it, moving the index
             // forward by ref. That is why its children must sit contiguously right after it.
-            if (l.Kind == "group") { unused = i + 1; DrawGroupLayer(c, d, l, layers, ref unused); i = unused - 1; continue; }
+            if (l.Kind == "group") { next = i + 1; DrawGroupLayer(c, d, l, layers, ref next); i = next - 1; continue; }
 
             if (l.Kind == "adjust")
             {
@@ -140,7 +140,7 @@ public sealed class Renderer : IDisposable
             }
             else if (clipped.Count == 0) DrawLayer(c, d, l);
             else DrawClippedGroup(c, d, l, clipped);
-            i = unused - 1;
+            i = next - 1;
         }
     }
 
@@ -157,10 +157,10 @@ public sealed class Renderer : IDisposable
             BlendMode = Blend(g.Blend),
         };
         bool hasGroupMask = g.Mask is not null && (g.Mask.Shape is not null || g.Mask.File is not null);
-        bool hasGroupWorking = children.Any(x => x.Kind == "adjust");
+        bool hasGroupAdjust = children.Any(x => x.Kind == "adjust");
         // Opacity and blend are applied once to the composited children, not per child.
         c.SaveLayer(gp);
-        if (hasGroupWorking)
+        if (hasGroupAdjust)
         {
             // This surface is at full document size, not zoom-scaled.
             using var ws = SKSurface.Create(new SKImageInfo(d.Width, d.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
@@ -360,8 +360,8 @@ public sealed class Renderer : IDisposable
             // alpha boosted ×12 before DstOut cuts it away.
             float sigma = (float)st.Stroke.Width * 0.2f;
             c.SaveLayer();
-            using (var base_ = SilhouettePaint(Color(st.Stroke.Color, SKColors.White), st.Stroke.Opacity, 0))
-                ContentLayer(c, d, l, (float)w, (float)h, base_);           // content silhouette
+            using (var basePaint = SilhouettePaint(Color(st.Stroke.Color, SKColors.White), st.Stroke.Opacity, 0))
+                ContentLayer(c, d, l, (float)w, (float)h, basePaint);           // content silhouette
             using var p = new SKPaint
             {
                 BlendMode = SKBlendMode.DstOut,
@@ -753,12 +753,12 @@ public sealed class Renderer : IDisposable
         {
             float y = pad + i * lineH + baseOffset;
             var ln = lines[i];
-            float marg = fill.MeasureText(ln) + (float)(t.LetterSpacing * Math.Max(0, ln.Length - 1));
+            float lineW = fill.MeasureText(ln) + (float)(t.LetterSpacing * Math.Max(0, ln.Length - 1));
             float x = t.Align switch
             {
                 "left" => (float)t.Padding + (float)t.StrokeWidth / 2,
-                "right" => w - marg - (float)t.Padding - (float)t.StrokeWidth / 2,
-                _ => (w - marg) / 2,
+                "right" => w - lineW - (float)t.Padding - (float)t.StrokeWidth / 2,
+                _ => (w - lineW) / 2,
             };
             // Tracking needs per-glyph placement, so that case leaves the whole-line path.
             if (t.LetterSpacing != 0)

@@ -26,7 +26,7 @@ public static class Ui
     /// <summary>
     /// The code point is cast to a single char, so values above 0xFFFF are truncated.
     /// </summary>
-    public static string G(int cp) => ((char)cp).ToString();
+    public static string Glyph(int cp) => ((char)cp).ToString();
 
     public static Color ToWpf(SKColor c) => Color.FromArgb(c.Alpha, c.Red, c.Green, c.Blue);
 
@@ -50,14 +50,14 @@ public static class Ui
 
     public static TextBlock Icon(int cp, double size = 15) => new()
     {
-        Text = G(cp), FontFamily = (FontFamily)Application.Current.FindResource("IconFont"),
+        Text = Glyph(cp), FontFamily = (FontFamily)Application.Current.FindResource("IconFont"),
         FontSize = size, HorizontalAlignment = HorizontalAlignment.Center,
         VerticalAlignment = VerticalAlignment.Center,
     };
 
     public static Button IconButton(int cp, string tooltip, Action click, bool on = false)
     {
-        var b = new Button { Content = G(cp), ToolTip = tooltip, Style = Style(on ? "IconOn" : "Icon") };
+        var b = new Button { Content = Glyph(cp), ToolTip = tooltip, Style = Style(on ? "IconOn" : "Icon") };
         b.Click += (_, _) => click();
         return b;
     }
