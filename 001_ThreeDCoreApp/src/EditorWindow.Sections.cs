@@ -142,7 +142,7 @@ public sealed partial class EditorWindow : Window
         foreach (var c in presets.Children.OfType<Button>()) c.Margin = new Thickness(0, 0, 4, 4);
         _props.Children.Add(presets);
 
-        // With no lights stored, the rows show the defaults; the light edits (EditorWindow.7.cs)
+        // With no lights stored, the rows show the defaults; the light edits (EditorWindow.PanelActions.cs)
         // store the default list first and index by position.
         var lights = _s.Scene.Lights ?? Animator.DefaultLights();
         if (_s.Scene.Lights == null)
