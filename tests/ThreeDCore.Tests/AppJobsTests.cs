@@ -9,7 +9,7 @@ using static ThreeDCore.Tests.TestEnv;
 namespace ThreeDCore.Tests;
 
 /// <summary>3DCore's model jobs that need no window, through the App's own WPF-free files
-/// (linked from 001_ThreeDCoreApp/src). One collection: a Session sets the static Editing.MeshProvider.</summary>
+/// (linked from ThreeDCore.App/src). One collection: a Session sets the static Editing.MeshProvider.</summary>
 [Collection("App")]
 public class AppJobsTests
 {
