@@ -1817,7 +1817,6 @@ public sealed class CanvasView : Grid
         _cloneOverlay = new SKBitmap(S.Doc.Width, S.Doc.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
         using (var c = new SKCanvas(_cloneOverlay)) c.Clear(SKColors.Transparent);
         if (!_cloneAnchorSet || !Options.CloneAligned) { _cloneAnchor = doc; _cloneAnchorSet = true; }
-        if (!Options.CloneAligned && _cloneSource is not null) _cloneAnchor = doc;
         _drag = Drag.Clone;
         _cloneLast = doc;
         CloneDab(doc);

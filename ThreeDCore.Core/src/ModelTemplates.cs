@@ -135,7 +135,7 @@ public static class ModelTemplates
                         new(9, 8), new(10, 12), new(10, 82), new(9, 94), new(6.5f, 104), new(3, 112), new(0, 116) }, 48), "plastic", "#F2F4F7", 1, -1),
                     new("Tryska", Lathe(new Vector2[] { new(7.5f, 0), new(5.5f, 5), new(6.5f, 9), new(0, 9) }, 48), "metal", null, 2, 0),
                     new("Stabilizatory", Merge(
-                        Moved(Moved(fin, 8, 0, 6), 0, 0, 0, 0, 0, 0),
+                        Moved(fin, 8, 0, 6),
                         Moved(Moved(fin, 8, 0, 6), 0, 0, 0, 0, 0, 120),
                         Moved(Moved(fin, 8, 0, 6), 0, 0, 0, 0, 0, 240)),
                         "plastic", "#D7263D", 4, 0),
